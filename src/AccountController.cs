@@ -13,6 +13,7 @@ using Application.Services;
 using AutoMapper;
 using Domain;
 using Infrastructure.Fotos;
+using LinqKit;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Identity;
@@ -435,7 +436,7 @@ namespace API.Controllers
 			var search = buildSearchFunction(userSearchDto);
 
 			var list = await (from users in _context.Users
-							  join up in _context.SGPersona
+							  join up in _context.SGPersona.Where(search)
 							  on users.Id equals up.AppUserId
 							  orderby users.Id descending
 							  select new
@@ -569,8 +570,8 @@ namespace API.Controllers
 			//Lista de Cursos
 			var list = await (from u in _context.CATInscripciones
 							  where u.AppUserId == User
-							  join crs in _context.COPCursos
-							  on u.COPCursosId equals crs.COPCursosId
+							  join crs in _context.CATCursos
+							  on u.CATEdiciones.CATCursosId equals crs.Id
 							  select new
 							  {
 								  u,

@@ -1,0 +1,49 @@
+using System;
+using System.Linq;
+using Application.Enum;
+using Application.Interfaces;
+using Domain;
+using Persistence;
+
+namespace Application.Operaciones
+{
+    /// <summary>Writes movements on current accounts; the caller saves the context.</summary>
+    public class SetOperaciones
+    {
+        private readonly DataContext _context;
+        private readonly IUserAccessor _userAccessor;
+
+        public SetOperaciones(DataContext context, IUserAccessor userAccessor)
+        {
+            _context = context;
+            _userAccessor = userAccessor;
+        }
+
+        /// <summary>Adds a movement of the given transaction and document type with the account's next number for that type.</summary>
+        public CCTMovimiento CreateMovement(string appUserId, string cuenta, TipoTransaccion tipo, decimal monto, string referencia, int numeroDocumento, TipoDocumento documento)
+        {
+            var numeros = _context.CCTMovimiento
+                .Where(m => m.IdCliente == appUserId && m.Cuenta == cuenta && m.CodigoTipoTransaccion == (int)tipo)
+                .Select(m => m.NumeroTransaccion).ToList()
+                .Concat(_context.CCTMovimiento.Local
+                    .Where(m => m.IdCliente == appUserId && m.Cuenta == cuenta && m.CodigoTipoTransaccion == (int)tipo)
+                    .Select(m => m.NumeroTransaccion));
+            var movimiento = new CCTMovimiento
+            {
+                IdCliente = appUserId,
+                Cuenta = cuenta,
+                CodigoTipoTransaccion = (int)tipo,
+                NumeroTransaccion = (numeros.Select(n => int.TryParse(n, out var x) ? x : 0).DefaultIfEmpty(0).Max() + 1).ToString(),
+                Fecha = DateTime.Now,
+                Monto = monto,
+                CodigoTipoDocumento = (int)documento,
+                NumeroDocumento = numeroDocumento,
+                Referencia = referencia,
+                Descripcion = tipo.ToString(),
+                Estatus = "Activo"
+            };
+            _context.CCTMovimiento.Add(movimiento);
+            return movimiento;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Infrastructure.Fotos
+{
+    public class FotosSettings
+    {
+        public string fisicalPath { get; set; }
+    }
+}
