@@ -6,6 +6,8 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using Application.DTOs;
 using Application.Interfaces;
+using Domain;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
@@ -98,6 +100,26 @@ namespace API.Tests
             var user = await res.Content.ReadFromJsonAsync<UserDto>();
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", user.Token);
             return client;
+        }
+
+        /// <summary>A new user whose role holds the given permissions (seeded), signed in so the token carries them.</summary>
+        public async Task<(HttpClient Client, UserDto User)> SignUpWith(params string[] permissions)
+        {
+            var (_, user) = await SignUp();
+            Db(db =>
+            {
+                var role = new IdentityRole("rol" + Guid.NewGuid().ToString("N"));
+                role.NormalizedName = role.Name.ToUpperInvariant();
+                db.Roles.Add(role);
+                db.UserRoles.Add(new IdentityUserRole<string> { UserId = user.Id, RoleId = role.Id });
+                foreach (var name in permissions)
+                {
+                    var perm = db.RPTPerms.FirstOrDefault(p => p.Nombre == name) ?? new RPTPerms { Nombre = name };
+                    db.RPTPermsRoles.Add(new RPTPermsRoles { RoleId = role.Id, RPTPerms = perm, Activo = true });
+                }
+                return db.SaveChanges();
+            });
+            return (await SignIn(user.Email), user);
         }
 
         protected override void Dispose(bool disposing)
