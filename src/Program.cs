@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using Application.DTOs;
 using Application.ExternalServices;
 using Application.Interfaces;
 using Application.Settings;
@@ -61,6 +62,8 @@ services.AddScoped<IUserAccessor, UserAccessor>();
 services.AddScoped<IMailService, MailService>();
 services.Configure<MailSettings>(config.GetSection("MailSettings"));
 services.Configure<FotosSettings>(config.GetSection("FotosSettings"));
+services.Configure<DocsSettings>(config.GetSection("DocsSettings"));
+services.Configure<Signbox>(config.GetSection("Signbox"));
 services.AddHttpClient<Moodle>();
 
 var app = builder.Build();

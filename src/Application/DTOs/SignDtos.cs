@@ -1,0 +1,29 @@
+using Microsoft.AspNetCore.Http;
+
+namespace Application.DTOs
+{
+    /// <summary>The "Signbox" section: the signing service's address, credentials and signature look.</summary>
+    public class Signbox
+    {
+        public string URLAPI { get; set; }
+        public string URLReceive { get; set; }
+        public string Env { get; set; }
+        public string Username { get; set; }
+        public string Password { get; set; }
+        public string Pin { get; set; }
+        public string BillingUsername { get; set; }
+        public string BillingPassword { get; set; }
+        public string Position { get; set; }
+        public string Reason { get; set; }
+        public string Location { get; set; }
+        public string Paragraph { get; set; }
+    }
+
+    /// <summary>The form of SignDocument: whose document (CUI, Edition) and the PDF.</summary>
+    public class PreSignBox
+    {
+        public string CUI { get; set; }
+        public string Edition { get; set; }
+        public IFormFile File { get; set; }
+    }
+}

@@ -1,0 +1,142 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Application.DTOs;
+using Domain;
+using Microsoft.AspNetCore.Hosting;
+
+namespace API.Tests
+{
+    // Docs folder and web root under Root; the signbox stand-in keeps what it gets in Received.
+    public class SignFactory : ApiFactory
+    {
+        public string Received => Root + "/signbox";
+        private Process _signbox;
+
+        protected override void ConfigureWebHost(IWebHostBuilder builder)
+        {
+            base.ConfigureWebHost(builder);
+            _signbox = Process.Start(new ProcessStartInfo("python3", $"{RepoRoot}/stubs/signbox.py 0 {Received}") { RedirectStandardOutput = true });
+            Directory.CreateDirectory(Root + "/www");
+            builder.UseSetting("webroot", Root + "/www");
+            builder.UseSetting("DocsSettings:DirPath", Root + "/docs");
+            builder.UseSetting("Signbox:URLAPI", _signbox.StandardOutput.ReadLine().Split(' ')[3] + "api/sign");
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            _signbox?.Kill();
+            base.Dispose(disposing);
+        }
+    }
+
+    public class CertificationTests(SignFactory api) : IClassFixture<SignFactory>
+    {
+        private readonly SignFactory _api = api;
+
+        private T Seed<T>(T row) where T : class => _api.Db(db => { db.Add(row); db.SaveChanges(); return row; });
+
+        // A signed-up user with a person of a new DPI.
+        private async Task<(HttpClient, UserDto, string)> Holder()
+        {
+            var (c, u) = await _api.SignUp();
+            var dpi = Guid.NewGuid().ToString("N")[..13];
+            Seed(new SGPersona { AppUserId = u.Id, DPI = dpi, Nombres = "Ana" });
+            return (c, u, dpi);
+        }
+
+        private static Task<JsonElement> Get(HttpClient c, string url) => c.GetFromJsonAsync<JsonElement>(url);
+
+        private static IEnumerable<JsonElement> Arr(JsonElement e) => e.EnumerateArray();
+
+        [Fact]
+        public async Task Certification_request_list_and_approve()
+        {
+            var curso = Seed(new CATCursos { Nombre = "Gestión" });
+            var (c, _, _) = await Holder();
+            var id = await (await c.PostAsJsonAsync("api/CertificacionSolicitudes", new { CATCursosId = curso.Id })).Content.ReadFromJsonAsync<int>();
+            async Task<JsonElement> Row() => Arr(await Get(c, "api/CertificacionSolicitudes")).Single(s => s.GetProperty("id").GetInt32() == id);
+            var row = await Row();
+            Assert.Equal("Gestión", row.GetProperty("curso").GetProperty("nombre").GetString());
+            Assert.Equal("Ana", row.GetProperty("persona").GetProperty("nombres").GetString());
+            Assert.Equal(0, row.GetProperty("estado").GetInt32());
+
+            Assert.Equal(HttpStatusCode.OK, (await c.PostAsync($"api/CertificacionSolicitudes/{id}/approve", null)).StatusCode);
+            // Aprobada (1) is what CreateInscription reads to mark the Moodle user "cc"; InscriptionsController is not on this branch.
+            Assert.Equal(1, (await Row()).GetProperty("estado").GetInt32());
+            Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsync("api/CertificacionSolicitudes/999999/approve", null)).StatusCode);
+        }
+
+        [Fact]
+        public async Task Diplomas_filter_page_pending_and_send()
+        {
+            var (c, u1, dpi1) = await Holder();
+            var (_, u2, dpi2) = await Holder();
+            var cur = Guid.NewGuid().ToString("N");
+            var d = new[] { dpi1, dpi1, dpi2 }.Select(dpi => Seed(new Diplomas_back { Dpi = dpi, NombreCurso = cur }).Id).ToArray();
+
+            var page = await Get(c, $"api/Diplomas?nameCur={cur}&pageNumber=2&pageSize=2");
+            Assert.Equal(3, page.GetProperty("totalRegistros").GetInt32());
+            Assert.Equal(d[2], Arr(page.GetProperty("items")).Single().GetProperty("id").GetInt32());
+
+            async Task<int[]> Pending()
+            {
+                var ids = Arr(await Get(c, $"api/Diplomas/PendingIds?nameCur={cur}")).Select(e => e.GetInt32()).ToArray();
+                Assert.Equal(ids.Length, (await Get(c, $"api/Diplomas/PendingCount?nameCur={cur}")).GetInt32());
+                return ids;
+            }
+            async Task<int> Send(object body) => await (await c.PostAsJsonAsync("api/Diplomas/SendNotifications", body)).Content.ReadFromJsonAsync<int>();
+
+            Assert.Equal(d, await Pending());
+            Assert.Equal(1, await Send(new { DiplomaIds = new[] { d[0] } }));
+            Assert.Equal(d[1..], await Pending());
+            Assert.Equal(0, await Send(new { DiplomaIds = new[] { d[0] } }));
+            Assert.Equal(0, await Send(new { }));
+            Assert.True(await Send(new { SendToAll = true }) >= 2);
+            Assert.Empty(await Pending());
+            Assert.Equal(2, _api.Mail.Sent.Count(m => m.To == u1.Email && m.Body.Contains(cur)));
+            Assert.Equal(1, _api.Mail.Sent.Count(m => m.To == u2.Email && m.Body.Contains(cur)));
+        }
+
+        [Fact]
+        public async Task My_notifications_after_a_diploma_notice()
+        {
+            var (c, _, dpi) = await Holder();
+            var (other, _, _) = await Holder();
+            var d = Seed(new Diplomas_back { Dpi = dpi, NombreCurso = "Ética" });
+            await c.PostAsJsonAsync("api/Diplomas/SendNotifications", new { DiplomaIds = new[] { d.Id } });
+            Assert.Contains("Ética", Arr(await Get(c, "api/UVNotificaciones")).Single().GetProperty("mensaje").GetString());
+            Assert.Empty(Arr(await Get(other, "api/UVNotificaciones")));
+        }
+
+        [Fact]
+        public async Task Documents_receipt_my_documents_and_degrees()
+        {
+            var (c, _, dpi) = await Holder();
+            var (other, _, _) = await Holder();
+            var form = new MultipartFormDataContent { { new ByteArrayContent(new byte[] { 1, 2 }), "files", "r.pdf" }, { new StringContent(dpi), "CUI" }, { new StringContent("E1"), "Edition" } };
+            Assert.Equal(HttpStatusCode.OK, (await c.PostAsync("api/Docs/DocsXRecibos/id/17", form)).StatusCode);
+            Assert.Equal(new byte[] { 1, 2 }, File.ReadAllBytes($"{_api.Root}/docs/{dpi}/E1/17_r.pdf"));
+            Assert.Equal(17, Arr(await Get(c, "api/Docs/DocsXEstudiante")).Single().GetProperty("idRecibo").GetInt32());
+            Assert.Empty(Arr(await Get(other, "api/Docs/DocsXEstudiante")));
+
+            Seed(new Diplomas_back { Dpi = dpi, Codigo = "G1" });
+            Assert.Equal("G1", Arr(await Get(c, $"api/Docs/DegreesByUser/{dpi}")).Single().GetProperty("codigo").GetString());
+        }
+
+        [Fact]
+        public async Task Signing_keeps_the_copy_and_the_stand_in_receives_it()
+        {
+            var (c, _) = await _api.SignUp();
+            var pdf = "%PDF-1.4\n%%EOF\n"u8.ToArray();
+            var res = await c.PostAsync("api/SignDocument", new MultipartFormDataContent { { new ByteArrayContent(pdf), "File", "d.pdf" }, { new StringContent("1"), "CUI" } });
+            Assert.Equal(HttpStatusCode.Created, res.StatusCode);
+            var name = (await res.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("message").GetString();
+            Assert.Equal(pdf, File.ReadAllBytes($"{_api.Root}/www/signed/{name}.pdf"));
+            Assert.Equal(pdf, File.ReadAllBytes($"{_api.Received}/{name}"));
+
+            Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsync("api/SignDocument", new MultipartFormDataContent { { new StringContent("1"), "CUI" } })).StatusCode);
+        }
+    }
+}
