@@ -94,8 +94,8 @@ namespace API.Controllers
         [HttpPut("{CATCursoId}/{CATEdicionId}")]
         public async Task<IActionResult> EditCCTPlanCuotas(int catcursoid, int catedicionid, CCTPlanCuotasDto CCTPlanCuotas)
         {
-                    // Only the edition id is copied from the route; the course id comes from the
-                    // body and catcursoid is ignored.
+                    // Course and edition ids are copied from the route.
+                    CCTPlanCuotas.CATCursosId = catcursoid;
                     CCTPlanCuotas.CATEdicionesId = catedicionid;
                     
                     var result = await Mediator.Send(new Edit.Command{ CCTPlanCuotas = CCTPlanCuotas});
@@ -104,7 +104,7 @@ namespace API.Controllers
         }
 
         /// <summary>
-        /// Deletion needs both course and edition ids, unlike the edit route.
+        /// Deletion needs both course and edition ids, as the edit route does.
         /// </summary>
         [Authorize(Policy = "Financiera.Cuotas")]
         [HttpDelete("{catcursoid}/{catedicionid}")]
