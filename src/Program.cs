@@ -62,6 +62,7 @@ services.AddScoped<IMailService, MailService>();
 services.Configure<MailSettings>(config.GetSection("MailSettings"));
 services.Configure<FotosSettings>(config.GetSection("FotosSettings"));
 services.AddHttpClient<Moodle>();
+services.AddScoped<Application.Inscriptions.InscriptionService>();
 
 var app = builder.Build();
 AppSettings.Current = app.Configuration.GetSection("AppSettings").Get<AppSettings>() ?? new AppSettings();

@@ -1,0 +1,26 @@
+namespace Application.DTOs
+{
+    /// <summary>Body of an inscription request (Solicitud: "inscripcion" or "preinscripcion") and of an unenrolment.</summary>
+    public class InscriptionsDto
+    {
+        public int CodigoCursoId { get; set; }
+        public string AppUserId { get; set; }
+        public string Solicitud { get; set; }
+        public string CodigoInstitucional { get; set; }
+        public string MedioDeteccion { get; set; }
+    }
+
+    /// <summary>Estado 1 approves the pre-inscription, -1 refuses it.</summary>
+    public class ApproveDto
+    {
+        public int InscriptionId { get; set; }
+        public int Estado { get; set; }
+    }
+
+    public class UpdateInstitutionalCodeDto
+    {
+        public int InscriptionId { get; set; }
+        public string InstitutionalCode { get; set; }
+        public string Institution { get; set; }
+    }
+}
