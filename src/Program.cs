@@ -65,6 +65,7 @@ services.Configure<FotosSettings>(config.GetSection("FotosSettings"));
 services.Configure<DocsSettings>(config.GetSection("DocsSettings"));
 services.Configure<Signbox>(config.GetSection("Signbox"));
 services.AddHttpClient<Moodle>();
+services.AddScoped<Application.Inscriptions.InscriptionService>();
 
 var app = builder.Build();
 AppSettings.Current = app.Configuration.GetSection("AppSettings").Get<AppSettings>() ?? new AppSettings();
