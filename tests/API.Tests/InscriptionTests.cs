@@ -98,9 +98,12 @@ public class InscriptionTests : IClassFixture<ApiFactory>
     public async Task Agreement_code_and_exoneration_set_the_fee()
     {
         var e = Edition();
-        Save(new CATConvenios { CATEdicionesId = e.Id, CodigoInstitucional = "K1", SGTEntidad = new SGTEntidad { IdEntidad = "M" + e.Id, Entidad = "Muni" }, EstadoConvenio = EstadoConvenio.Aprobacion, Participantes = 4, Monto = 1000, Descuento = 20 });
+        var k1 = Save(new CATConvenios { CATEdicionesId = e.Id, CodigoInstitucional = "K1", SGTEntidad = new SGTEntidad { IdEntidad = "M" + e.Id, Entidad = "Muni" }, EstadoConvenio = EstadoConvenio.Analisis, Participantes = 4, Monto = 1000, Descuento = 20 });
         var (c, u, _) = await Student(true);
         Assert.Contains("incorrecto", await Inscribe(c, u.Id, e, code: "NO"));
+        Assert.Contains("fase de análisis", await Inscribe(c, u.Id, e, code: "K1"));
+        var aprobar = new Dictionary<string, string> { ["Id"] = k1.Id.ToString(), ["Estado"] = ((int)EstadoConvenio.Aprobacion).ToString() };
+        (await c.PostAsync("api/CATConvenios/ChangeStatus", new FormUrlEncodedContent(aprobar))).EnsureSuccessStatusCode();
         Assert.Equal("Registro creado exitosamente", await Inscribe(c, u.Id, e, code: "K1"));
         Assert.Equal((200m, 0m), Account(u.Id));
 
@@ -109,6 +112,17 @@ public class InscriptionTests : IClassFixture<ApiFactory>
         Save(new CCTExoneraciones { UserAlumnoId = v.Id, CATEdicionesId = e.Id, Estado = Estado.Exoneracion_Aprobada, porcentaje_de_solicitud = 250, Transacciones = t.Id });
         Assert.Equal("Registro creado exitosamente", await Inscribe(c, v.Id, e));
         Assert.Equal((450m, 450m), Account(v.Id));
+    }
+
+    [Fact]
+    public async Task Approved_certification_request_marks_the_moodle_user_cc()
+    {
+        var e = Edition();
+        var (c, u, dpi) = await Student(true);
+        var id = await (await c.PostAsJsonAsync("api/CertificacionSolicitudes", new { CATCursosId = e.CATCursosId })).Content.ReadFromJsonAsync<int>();
+        (await c.PostAsync($"api/CertificacionSolicitudes/{id}/approve", null)).EnsureSuccessStatusCode();
+        Assert.Equal("Registro creado exitosamente", await Inscribe(c, u.Id, e));
+        Assert.Contains((await MoodleUser(dpi)).GetProperty("customfields").EnumerateArray(), f => f.GetProperty("shortname").GetString() == "codigocert" && f.GetProperty("value").GetString() == "cc");
     }
 
     [Fact]

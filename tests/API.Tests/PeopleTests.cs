@@ -1,4 +1,3 @@
-using System.IdentityModel.Tokens.Jwt;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -56,12 +55,11 @@ namespace API.Tests
             Assert.True(await Activo(c, role));
             await c.PostAsync($"api/roles/ToAssingRole/{u.Id}/{role}", null);
             var signed = await api.SignIn(u.Email);
-            Assert.Contains(new JwtSecurityTokenHandler().ReadJwtToken(signed.DefaultRequestHeaders.Authorization.Parameter).Claims, x => x.Type == "permission" && x.Value == "Financiera.Cuotas");
-            Assert.Equal("Financiera.Cuotas", P(await Get(signed, "api/account"), "permissions")[0].GetString());
+            Assert.Equal(HttpStatusCode.OK, await S(signed.GetAsync("api/CCTPlanCuota")));
 
             await Do(c.PutAsJsonAsync("api/RPTPermissions", new { RoleId = role, Permisos = new[] { new { Id = perm, Activo = false } } }));
             Assert.False(await Activo(c, role));
-            Assert.Equal(0, P(await Get(await api.SignIn(u.Email), "api/account"), "permissions").GetArrayLength());
+            Assert.Equal(HttpStatusCode.Forbidden, await S((await api.SignIn(u.Email)).GetAsync("api/CCTPlanCuota")));
         }
 
         [Fact]
