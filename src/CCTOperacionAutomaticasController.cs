@@ -53,9 +53,7 @@ namespace API.Controllers
             CCTOperacionAutomatica.IdCliente = idcliente;
             CCTOperacionAutomatica.Cuenta = cuenta;
             CCTOperacionAutomatica.CodigoTipoTransaccion= codigotipotransaccion;
-            // The route's initial period is written into PeriodoFinal, not a PeriodoInicial field;
-            // the body's own PeriodoFinal is always lost on edit.
-            CCTOperacionAutomatica.PeriodoFinal= periodoinicial; //EN EL DEETAIL NO EXISTE PERIODO FINAL
+            CCTOperacionAutomatica.PeriodoInicial= periodoinicial;
             var result = await Mediator.Send(new Edit.Command{ CCTOperacionAutomatica = CCTOperacionAutomatica});
             
             return HandleResult(result);

@@ -1,0 +1,111 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text;
+using Domain;
+
+namespace API.Tests
+{
+    public class CatalogueTests : IClassFixture<ApiFactory>
+    {
+        private readonly ApiFactory _api;
+
+        public CatalogueTests(ApiFactory api)
+        {
+            _api = api;
+        }
+
+        private static StringContent Json(string json) => new StringContent(json.Replace('\'', '"'), Encoding.UTF8, "application/json");
+
+        // route, key in the route, key members of the body (members a catalogue lacks are ignored)
+        [Theory]
+        [InlineData("api/SGTAcademicas", "A1", "'idAcademica':'A1'")]
+        [InlineData("api/SGTComunidades", "C1", "'idComunidad':'C1'")]
+        [InlineData("api/SGTDepartamentos", "D1", "'idDeparta':'D1'")]
+        [InlineData("api/SGTEntidades", "E1", "'idEntidad':'E1'")]
+        [InlineData("api/SGTEstCiviles", "S", "'idEstCivil':'S'")]
+        [InlineData("api/SGTIdentidades", "I1", "'idIdentidad':'I1'")]
+        [InlineData("api/SGTMunicipios", "M1", "'idMuni':'M1'")]
+        [InlineData("api/SGTNacionalidades", "GT", "'idNacion':'GT'")]
+        [InlineData("api/SGTRenglones", "011", "'idRenglon':'011'")]
+        [InlineData("api/CCTTiposDeCuentas", "7", "'codigoTipoCuenta':7")]
+        [InlineData("api/CCTTiposDeDocumentos", "7", "'codigoTipoDocumento':7")]
+        [InlineData("api/CCTTiposDeTransacciones", "7", "'codigoTipoTransaccion':7")]
+        [InlineData("api/CCTTiposTransXTipoCtas", "7/8", "'codigoTipoCuenta':7,'codigoTipoTransaccion':8")]
+        [InlineData("api/CATModulos", "7", "'id':7")]
+        [InlineData("api/CCTOperacionAutomaticas", "c1/100/1/202401", "'idCliente':'c1','cuenta':'100','codigoTipoTransaccion':1,'periodoInicial':202401")]
+        public async Task Catalogue_create_read_edit_delete_then_404(string route, string key, string keyJson)
+        {
+            var (client, _) = await _api.SignUp();
+            StringContent body(string name) => Json($"{{{keyJson},'descripcion':'{name}','nombre':'{name}','entidad':'{name}'}}");
+            Assert.Equal(HttpStatusCode.OK, (await client.PostAsync(route, body("uno"))).StatusCode);
+            Assert.Contains("uno", await client.GetStringAsync(route));
+            Assert.Equal(HttpStatusCode.OK, (await client.PutAsync($"{route}/{key}", body("dos"))).StatusCode);
+            Assert.Contains("dos", await client.GetStringAsync($"{route}/{key}"));
+            Assert.Equal(HttpStatusCode.OK, (await client.DeleteAsync($"{route}/{key}")).StatusCode);
+
+            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"{route}/{key}")).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await client.PutAsync($"{route}/{key}", body("tres"))).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await client.DeleteAsync($"{route}/{key}")).StatusCode);
+        }
+
+        [Fact]
+        public async Task Dependencias_create_get_update_and_delegaciones_list()
+        {
+            var (client, _) = await _api.SignUp();
+            _api.Db(db => { db.CATDelegaciones.Add(new CATDelegaciones { Nombre = "Central" }); return db.SaveChanges(); });
+            Assert.Contains("Central", await client.GetStringAsync("api/CATDelegaciones"));
+
+            Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("api/SGTDependencias", Json("{'id':5,'nombre':'uno'}"))).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await client.PutAsync("api/SGTDependencias", Json("{'id':5,'nombre':'dos'}"))).StatusCode);
+            Assert.Contains("dos", await client.GetStringAsync("api/SGTDependencias/5"));
+            Assert.Contains("dos", await client.GetStringAsync("api/SGTDependencias"));
+            Assert.Equal(HttpStatusCode.NotFound, (await client.PutAsync("api/SGTDependencias", Json("{'id':99}"))).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("api/SGTDependencias/99")).StatusCode);
+        }
+
+        [Fact]
+        public async Task AreasFormacion_soft_delete_hides_unless_includeInactive()
+        {
+            var (client, _) = await _api.SignUp();
+            var area = await (await client.PostAsync("api/CATAreasFormacion", Json("{'codigo':'AF1','nombre':'uno'}"))).Content.ReadFromJsonAsync<CATAreasFormacion>();
+            area.Nombre = "dos";
+            Assert.Equal(HttpStatusCode.NoContent, (await client.PutAsJsonAsync($"api/CATAreasFormacion/{area.Id}", area)).StatusCode);
+            Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"api/CATAreasFormacion/{area.Id}")).StatusCode);
+
+            Assert.DoesNotContain("AF1", await client.GetStringAsync("api/CATAreasFormacion"));
+            var all = await client.GetFromJsonAsync<List<CATAreasFormacion>>("api/CATAreasFormacion?includeInactive=true");
+            Assert.Contains(all, a => a.Codigo == "AF1" && a.Nombre == "dos" && !a.Activo);
+        }
+
+        [Fact]
+        public async Task IncrementOperations_and_getTranxTipoCta_pick_transaction_kinds()
+        {
+            var (client, _) = await _api.SignUp();
+            _api.Db(db =>
+            {
+                db.CCTCuenta.Add(new CCTCuenta { IdCliente = "u1", Cuenta = "C-31", CodigoTipoCuenta = 31 });
+                foreach (var (codigo, incrementa, permitido) in new[] { (31, true, true), (32, false, true), (33, true, false) })
+                {
+                    db.CCTTiposDeTransaccion.Add(new CCTTiposDeTransaccion { CodigoTipoTransaccion = codigo, Incrementa = incrementa });
+                    if (permitido) db.CCTTiposTransXTipoCta.Add(new CCTTiposTransXTipoCta { CodigoTipoCuenta = 31, CodigoTipoTransaccion = codigo });
+                }
+                return db.SaveChanges();
+            });
+            async Task<int[]> Codes(string url) => (await client.GetFromJsonAsync<List<CCTTiposDeTransaccion>>(url)).Select(t => t.CodigoTipoTransaccion).ToArray();
+            Assert.Equal(new[] { 31, 33 }, await Codes("api/CCTTiposDeTransacciones/IncrementOperations"));
+            Assert.Equal(new[] { 31 }, await Codes("api/CCTTiposTransXTipoCtas/getTranxTipoCta/C-31/1"));
+            Assert.Equal(new[] { 32 }, await Codes("api/CCTTiposTransXTipoCtas/getTranxTipoCta/C-31/0"));
+            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("api/CCTTiposTransXTipoCtas/getTranxTipoCta/none/1")).StatusCode);
+        }
+
+        [Fact]
+        public async Task OperacionAutomatica_edit_keeps_the_body_final_period_and_the_route_key()
+        {
+            var (client, _) = await _api.SignUp();
+            await client.PostAsync("api/CCTOperacionAutomaticas", Json("{'idCliente':'c2','cuenta':'200','codigoTipoTransaccion':1,'periodoInicial':202401,'periodoFinal':202412}"));
+            Assert.Equal(HttpStatusCode.OK, (await client.PutAsync("api/CCTOperacionAutomaticas/c2/200/1/202401", Json("{'periodoInicial':0,'periodoFinal':202406,'monto':9}"))).StatusCode);
+            var row = await client.GetFromJsonAsync<CCTOperacionAutomatica>("api/CCTOperacionAutomaticas/c2/200/1/202401");
+            Assert.Equal((202401, 202406, 9m), (row.PeriodoInicial, row.PeriodoFinal, row.Monto));
+        }
+    }
+}
