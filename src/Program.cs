@@ -54,8 +54,10 @@ services.AddAuthorization(opt =>
     {
         opt.AddPolicy(permission, p => p.RequireClaim(TokenService.PermissionClaim, permission));
     }
+    opt.AddPolicy("IsActivityHost", p => p.Requirements.Add(new IsHostRequirement()));
 });
 
+services.AddTransient<IAuthorizationHandler, IsHostRequirementHandler>();
 services.AddScoped<TokenService>();
 services.AddScoped<IUserAccessor, UserAccessor>();
 services.AddScoped<IMailService, MailService>();
