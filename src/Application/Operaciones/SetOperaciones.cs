@@ -22,18 +22,12 @@ namespace Application.Operaciones
         /// <summary>Adds a movement of the given transaction and document type with the account's next number for that type.</summary>
         public CCTMovimiento CreateMovement(string appUserId, string cuenta, TipoTransaccion tipo, decimal monto, string referencia, int numeroDocumento, TipoDocumento documento)
         {
-            var numeros = _context.CCTMovimiento
-                .Where(m => m.IdCliente == appUserId && m.Cuenta == cuenta && m.CodigoTipoTransaccion == (int)tipo)
-                .Select(m => m.NumeroTransaccion).ToList()
-                .Concat(_context.CCTMovimiento.Local
-                    .Where(m => m.IdCliente == appUserId && m.Cuenta == cuenta && m.CodigoTipoTransaccion == (int)tipo)
-                    .Select(m => m.NumeroTransaccion));
             var movimiento = new CCTMovimiento
             {
                 IdCliente = appUserId,
                 Cuenta = cuenta,
                 CodigoTipoTransaccion = (int)tipo,
-                NumeroTransaccion = (numeros.Select(n => int.TryParse(n, out var x) ? x : 0).DefaultIfEmpty(0).Max() + 1).ToString(),
+                NumeroTransaccion = SiguienteNumero(_context, appUserId, cuenta, (int)tipo),
                 Fecha = DateTime.Now,
                 Monto = monto,
                 CodigoTipoDocumento = (int)documento,
@@ -44,6 +38,18 @@ namespace Application.Operaciones
             };
             _context.CCTMovimiento.Add(movimiento);
             return movimiento;
+        }
+
+        /// <summary>The account's next transaction number for that type, counting movements added and not yet saved.</summary>
+        public static string SiguienteNumero(DataContext context, string appUserId, string cuenta, int tipo)
+        {
+            var numeros = context.CCTMovimiento
+                .Where(m => m.IdCliente == appUserId && m.Cuenta == cuenta && m.CodigoTipoTransaccion == tipo)
+                .Select(m => m.NumeroTransaccion).ToList()
+                .Concat(context.CCTMovimiento.Local
+                    .Where(m => m.IdCliente == appUserId && m.Cuenta == cuenta && m.CodigoTipoTransaccion == tipo)
+                    .Select(m => m.NumeroTransaccion));
+            return (numeros.Select(n => int.TryParse(n, out var x) ? x : 0).DefaultIfEmpty(0).Max() + 1).ToString();
         }
     }
 }
