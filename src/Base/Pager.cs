@@ -28,6 +28,8 @@ namespace API.Controllers.Base
         public int TotalRegistros { get; set; }
         public int TotalPaginas { get; set; }
 
+        public static PagedList<T> Page(List<T> all, int page, int size) => getList(all.Skip((page - 1) * size).Take(size), all, page, size);
+
         public static PagedList<T> getList(IEnumerable<T> pageItems, IEnumerable<T> all, int page, int records)
         {
             var total = all.Count();
