@@ -28,7 +28,7 @@ namespace API.Controllers.Base
         public int TotalRegistros { get; set; }
         public int TotalPaginas { get; set; }
 
-        public static PagedList<T> Page(List<T> all, int page, int size) => getList(all.Skip((page - 1) * size).Take(size), all, page, size);
+        public static PagedList<T> Of(List<T> all, int page, int size) => getList(all.Skip((page - 1) * size).Take(size), all, page, size);
 
         public static PagedList<T> getList(IEnumerable<T> pageItems, IEnumerable<T> all, int page, int records)
         {
