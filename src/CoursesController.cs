@@ -6,7 +6,6 @@ using Application.CAT;
 using Application.CATCurso;
 using Application.Core;
 using Application.DTOs;
-using Application.User;
 using Domain;
 using MediatR;
 using Microsoft.AspNetCore.Mvc;
@@ -33,15 +32,16 @@ namespace API.Controllers
             int Size = 15
         )
         {
-            // Professor and Search are bound here but not forwarded, so only page, size and
-            // TypeMod reach the query. Defaults are page 1 with 15 rows.
+            // Professor and Search filter as in GetList. Defaults are page 1 with 15 rows.
             return HandleResult(
                 await Mediator.Send(
                     new List.Query
                     {
                         PageNumber = PageNumber,
                         Size = Size,
-                        TypeMod = TypeMod
+                        TypeMod = TypeMod,
+                        Professor = Professor,
+                        Search = Search
                     }
                 )
             );
@@ -139,9 +139,8 @@ namespace API.Controllers
                     });
                 }
             });
-            // ToListAsync returns an empty list rather than null, so an unknown id yields 200 with
-            // an empty array, not 404.
-            if (cATCursos == null)
+            // ToListAsync returns an empty list rather than null: an unknown id gives an empty list.
+            if (cATCursos.Count == 0)
             {
                 return NotFound();
             }
