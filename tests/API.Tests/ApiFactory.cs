@@ -1,9 +1,7 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using Application.DTOs;
 using Application.Interfaces;
 using Domain;
@@ -41,16 +39,9 @@ namespace API.Tests
         public ApiFactory StartMoodle()
         {
             if (_moodle != null) return this;
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            _moodle = Process.Start(new ProcessStartInfo("python3", $"{Path.Combine(RepoRoot, "stubs", "moodle.py")} {port}") { RedirectStandardOutput = true, RedirectStandardError = true });
-            MoodleUrl = $"http://127.0.0.1:{port}";
-            for (var i = 0; i < 50; i++)
-            {
-                try { using var c = new TcpClient("127.0.0.1", port); break; } catch (SocketException) { Thread.Sleep(100); }
-            }
+            // Port 0: the stand-in binds a free port and prints its address once it listens.
+            _moodle = Process.Start(new ProcessStartInfo("python3", $"{Path.Combine(RepoRoot, "stubs", "moodle.py")} 0") { RedirectStandardOutput = true });
+            MoodleUrl = _moodle.StandardOutput.ReadLine().Split(' ')[3];
             return this;
         }
 

@@ -113,18 +113,11 @@ namespace Application.CATCurso
             public string Search { get; set; }
         }
 
-        public class Handler : IRequestHandler<Query, Result<List<CATCursos>>>
+        public class Handler(DataContext context) : IRequestHandler<Query, Result<List<CATCursos>>>
         {
-            private readonly DataContext _context;
-
-            public Handler(DataContext context)
-            {
-                _context = context;
-            }
-
             public async Task<Result<List<CATCursos>>> Handle(Query request, CancellationToken ct)
             {
-                IQueryable<CATCursos> query = Cursos.Filtrar(_context, Cursos.Profesor(request.Professor), request.Search);
+                IQueryable<CATCursos> query = Cursos.Filtrar(context, Cursos.Profesor(request.Professor), request.Search);
                 if (!string.IsNullOrEmpty(request.TypeMod))
                 {
                     query = query.Where(c => c.Modalidad == request.TypeMod);
@@ -142,18 +135,11 @@ namespace Application.CATCurso
             public string Search { get; set; }
         }
 
-        public class Handler : IRequestHandler<Query, Result<List<CATCursos>>>
+        public class Handler(DataContext context) : IRequestHandler<Query, Result<List<CATCursos>>>
         {
-            private readonly DataContext _context;
-
-            public Handler(DataContext context)
-            {
-                _context = context;
-            }
-
             public Task<Result<List<CATCursos>>> Handle(Query request, CancellationToken ct)
             {
-                return Cursos.Lista(Cursos.Filtrar(_context, Cursos.Profesor(request.Professor), request.Search), ct);
+                return Cursos.Lista(Cursos.Filtrar(context, Cursos.Profesor(request.Professor), request.Search), ct);
             }
         }
     }
@@ -165,18 +151,11 @@ namespace Application.CATCurso
             public Guid Professor { get; set; }
         }
 
-        public class Handler : IRequestHandler<Query, Result<List<CATCursos>>>
+        public class Handler(DataContext context) : IRequestHandler<Query, Result<List<CATCursos>>>
         {
-            private readonly DataContext _context;
-
-            public Handler(DataContext context)
-            {
-                _context = context;
-            }
-
             public Task<Result<List<CATCursos>>> Handle(Query request, CancellationToken ct)
             {
-                return Cursos.Lista(Cursos.Filtrar(_context, request.Professor, null), ct);
+                return Cursos.Lista(Cursos.Filtrar(context, request.Professor, null), ct);
             }
         }
     }
@@ -188,18 +167,11 @@ namespace Application.CATCurso
             public int CodigoDireccion { get; set; }
         }
 
-        public class Handler : IRequestHandler<Query, Result<List<CATCursos>>>
+        public class Handler(DataContext context) : IRequestHandler<Query, Result<List<CATCursos>>>
         {
-            private readonly DataContext _context;
-
-            public Handler(DataContext context)
-            {
-                _context = context;
-            }
-
             public Task<Result<List<CATCursos>>> Handle(Query request, CancellationToken ct)
             {
-                return Cursos.Lista(_context.CATCursos.Where(c => c.CodigoDireccion == request.CodigoDireccion), ct);
+                return Cursos.Lista(context.CATCursos.Where(c => c.CodigoDireccion == request.CodigoDireccion), ct);
             }
         }
     }
@@ -212,18 +184,11 @@ namespace Application.CATCurso
             public int Delegacion { get; set; }
         }
 
-        public class Handler : IRequestHandler<Query, Result<List<CATCursos>>>
+        public class Handler(DataContext context) : IRequestHandler<Query, Result<List<CATCursos>>>
         {
-            private readonly DataContext _context;
-
-            public Handler(DataContext context)
-            {
-                _context = context;
-            }
-
             public Task<Result<List<CATCursos>>> Handle(Query request, CancellationToken ct)
             {
-                return Cursos.Lista(Cursos.ConEdicionActiva(_context.CATCursos.Where(c => c.CodigoDireccion == request.CodigoDireccion), request.Delegacion), ct);
+                return Cursos.Lista(Cursos.ConEdicionActiva(context.CATCursos.Where(c => c.CodigoDireccion == request.CodigoDireccion), request.Delegacion), ct);
             }
         }
     }
@@ -236,18 +201,11 @@ namespace Application.CATCurso
             public int Delegacion { get; set; }
         }
 
-        public class Handler : IRequestHandler<Query, Result<List<CATCursos>>>
+        public class Handler(DataContext context) : IRequestHandler<Query, Result<List<CATCursos>>>
         {
-            private readonly DataContext _context;
-
-            public Handler(DataContext context)
-            {
-                _context = context;
-            }
-
             public Task<Result<List<CATCursos>>> Handle(Query request, CancellationToken ct)
             {
-                return Cursos.Lista(Cursos.ConEdicionActiva(_context.CATCursos.Where(c => c.CATAreasFormacionId == request.AreaFormacionId), request.Delegacion), ct);
+                return Cursos.Lista(Cursos.ConEdicionActiva(context.CATCursos.Where(c => c.CATAreasFormacionId == request.AreaFormacionId), request.Delegacion), ct);
             }
         }
     }
@@ -259,18 +217,11 @@ namespace Application.CATCurso
             public CursosDto cursos { get; set; }
         }
 
-        public class Handler : IRequestHandler<Command, Result<Unit>>
+        public class Handler(DataContext context) : IRequestHandler<Command, Result<Unit>>
         {
-            private readonly DataContext _context;
-
-            public Handler(DataContext context)
-            {
-                _context = context;
-            }
-
             public async Task<Result<Unit>> Handle(Command request, CancellationToken ct)
             {
-                await Cursos.Crear(_context, request.cursos, ct);
+                await Cursos.Crear(context, request.cursos, ct);
                 return Result<Unit>.Success(Unit.Value);
             }
         }
@@ -283,18 +234,11 @@ namespace Application.CATCurso
             public CursosDto CATCursos { get; set; }
         }
 
-        public class Handler : IRequestHandler<Command, Result<int>>
+        public class Handler(DataContext context) : IRequestHandler<Command, Result<int>>
         {
-            private readonly DataContext _context;
-
-            public Handler(DataContext context)
-            {
-                _context = context;
-            }
-
             public async Task<Result<int>> Handle(Command request, CancellationToken ct)
             {
-                return Result<int>.Success(await Cursos.Crear(_context, request.CATCursos, ct));
+                return Result<int>.Success(await Cursos.Crear(context, request.CATCursos, ct));
             }
         }
     }
@@ -306,21 +250,14 @@ namespace Application.CATCurso
             public CursosDto cursos { get; set; }
         }
 
-        public class Handler : IRequestHandler<Command, Result<Unit>>
+        public class Handler(DataContext context) : IRequestHandler<Command, Result<Unit>>
         {
-            private readonly DataContext _context;
-
-            public Handler(DataContext context)
-            {
-                _context = context;
-            }
-
             public async Task<Result<Unit>> Handle(Command request, CancellationToken ct)
             {
-                CATCursos curso = await _context.CATCursos.FindAsync(new object[] { request.cursos.Id }, ct);
+                CATCursos curso = await context.CATCursos.FindAsync(new object[] { request.cursos.Id }, ct);
                 if (curso == null) return null;
                 Cursos.Copiar(request.cursos, curso);
-                await _context.SaveChangesAsync(ct);
+                await context.SaveChangesAsync(ct);
                 return Result<Unit>.Success(Unit.Value);
             }
         }
@@ -332,23 +269,12 @@ namespace Application.CATCurso
         {
         }
 
-        public class Handler : IRequestHandler<Query, Result<List<NotaDto>>>
+        public class Handler(DataContext context, Moodle moodle, IUserAccessor userAccessor) : IRequestHandler<Query, Result<List<NotaDto>>>
         {
-            private readonly DataContext _context;
-            private readonly Moodle _moodle;
-            private readonly IUserAccessor _userAccessor;
-
-            public Handler(DataContext context, Moodle moodle, IUserAccessor userAccessor)
-            {
-                _context = context;
-                _moodle = moodle;
-                _userAccessor = userAccessor;
-            }
-
             public Task<Result<List<NotaDto>>> Handle(Query request, CancellationToken ct)
             {
-                string userId = _userAccessor.GetUserId();
-                return Cursos.Notas(_context, _moodle, i => i.AppUserId == userId);
+                string userId = userAccessor.GetUserId();
+                return Cursos.Notas(context, moodle, i => i.AppUserId == userId);
             }
         }
     }
@@ -360,20 +286,11 @@ namespace Application.CATCurso
             public int CourseId { get; set; }
         }
 
-        public class Handler : IRequestHandler<Query, Result<List<NotaDto>>>
+        public class Handler(DataContext context, Moodle moodle) : IRequestHandler<Query, Result<List<NotaDto>>>
         {
-            private readonly DataContext _context;
-            private readonly Moodle _moodle;
-
-            public Handler(DataContext context, Moodle moodle)
-            {
-                _context = context;
-                _moodle = moodle;
-            }
-
             public Task<Result<List<NotaDto>>> Handle(Query request, CancellationToken ct)
             {
-                return Cursos.Notas(_context, _moodle, i => i.CATEdicionesId == request.CourseId);
+                return Cursos.Notas(context, moodle, i => i.CATEdicionesId == request.CourseId);
             }
         }
     }
@@ -401,27 +318,18 @@ namespace Application.CATCurso
             }
         }
 
-        public class Handler : IRequestHandler<Query, Result<byte[]>>
+        public class Handler(DataContext context, Moodle moodle) : IRequestHandler<Query, Result<byte[]>>
         {
-            private readonly DataContext _context;
-            private readonly Moodle _moodle;
-
             static Handler()
             {
                 GlobalFontSettings.FontResolver = new Fuentes();
             }
 
-            public Handler(DataContext context, Moodle moodle)
-            {
-                _context = context;
-                _moodle = moodle;
-            }
-
             public async Task<Result<byte[]>> Handle(Query request, CancellationToken ct)
             {
-                Result<List<NotaDto>> notas = await Cursos.Notas(_context, _moodle, i => i.CATEdicionesId == request.CourseId);
+                Result<List<NotaDto>> notas = await Cursos.Notas(context, moodle, i => i.CATEdicionesId == request.CourseId);
                 if (!notas.IsSuccess) return Result<byte[]>.Failure(notas.Error);
-                CATEdiciones edicion = await _context.CATEdiciones.Include(e => e.CATCursos).FirstOrDefaultAsync(e => e.Id == request.CourseId, ct);
+                CATEdiciones edicion = await context.CATEdiciones.Include(e => e.CATCursos).FirstOrDefaultAsync(e => e.Id == request.CourseId, ct);
                 XPdfFontOptions winAnsi = new XPdfFontOptions(PdfFontEncoding.WinAnsi);
                 XFont titulo = new XFont("DejaVu Sans", 14, XFontStyle.Bold, winAnsi);
                 XFont fuente = new XFont("DejaVu Sans", 10, XFontStyle.Regular, winAnsi);
@@ -455,22 +363,13 @@ namespace Application.CATCurso
         {
         }
 
-        public class Handler : IRequestHandler<Query, Result<List<Diplomas_back>>>
+        public class Handler(DataContext context, IUserAccessor userAccessor) : IRequestHandler<Query, Result<List<Diplomas_back>>>
         {
-            private readonly DataContext _context;
-            private readonly IUserAccessor _userAccessor;
-
-            public Handler(DataContext context, IUserAccessor userAccessor)
-            {
-                _context = context;
-                _userAccessor = userAccessor;
-            }
-
             public async Task<Result<List<Diplomas_back>>> Handle(Query request, CancellationToken ct)
             {
-                string userId = _userAccessor.GetUserId();
-                return Result<List<Diplomas_back>>.Success(await _context.Diplomas_back
-                    .Where(d => _context.SGPersona.Any(p => p.AppUserId == userId && p.DPI == d.Dpi))
+                string userId = userAccessor.GetUserId();
+                return Result<List<Diplomas_back>>.Success(await context.Diplomas_back
+                    .Where(d => context.SGPersona.Any(p => p.AppUserId == userId && p.DPI == d.Dpi))
                     .ToListAsync(ct));
             }
         }
@@ -486,19 +385,12 @@ namespace Application.CAT.CATCursos
             public string Student { get; set; }
         }
 
-        public class Handler : IRequestHandler<Query, Result<List<Domain.CATCursos>>>
+        public class Handler(DataContext context) : IRequestHandler<Query, Result<List<Domain.CATCursos>>>
         {
-            private readonly DataContext _context;
-
-            public Handler(DataContext context)
-            {
-                _context = context;
-            }
-
             public async Task<Result<List<Domain.CATCursos>>> Handle(Query request, CancellationToken ct)
             {
-                return Result<List<Domain.CATCursos>>.Success(await _context.CATCursos
-                    .Where(c => c.CATEdiciones.Any(e => _context.CATInscripciones.Any(i => i.CATEdicionesId == e.Id && i.AppUserId == request.Student && i.Estado == 1)))
+                return Result<List<Domain.CATCursos>>.Success(await context.CATCursos
+                    .Where(c => c.CATEdiciones.Any(e => context.CATInscripciones.Any(i => i.CATEdicionesId == e.Id && i.AppUserId == request.Student && i.Estado == 1)))
                     .ToListAsync(ct));
             }
         }
