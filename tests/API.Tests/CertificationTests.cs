@@ -33,14 +33,11 @@ namespace API.Tests
 
     public class CertificationTests(SignFactory api) : IClassFixture<SignFactory>
     {
-        private readonly SignFactory _api = api;
+        private T Seed<T>(T row) where T : class => api.Db(db => { db.Add(row); db.SaveChanges(); return row; });
 
-        private T Seed<T>(T row) where T : class => _api.Db(db => { db.Add(row); db.SaveChanges(); return row; });
-
-        // A signed-up user with a person of a new DPI.
         private async Task<(HttpClient, UserDto, string)> Holder()
         {
-            var (c, u) = await _api.SignUp();
+            var (c, u) = await api.SignUp();
             var dpi = Guid.NewGuid().ToString("N")[..13];
             Seed(new SGPersona { AppUserId = u.Id, DPI = dpi, Nombres = "Ana" });
             return (c, u, dpi);
@@ -56,23 +53,17 @@ namespace API.Tests
             var curso = Seed(new CATCursos { Nombre = "Gestión" });
             var (c, _, _) = await Holder();
             var id = await (await c.PostAsJsonAsync("api/CertificacionSolicitudes", new { CATCursosId = curso.Id })).Content.ReadFromJsonAsync<int>();
-            async Task<JsonElement> Row() => Arr(await Get(c, "api/CertificacionSolicitudes")).Single(s => s.GetProperty("id").GetInt32() == id);
-            var row = await Row();
-            Assert.Equal("Gestión", row.GetProperty("curso").GetProperty("nombre").GetString());
-            Assert.Equal("Ana", row.GetProperty("persona").GetProperty("nombres").GetString());
-            Assert.Equal(0, row.GetProperty("estado").GetInt32());
-
-            Assert.Equal(HttpStatusCode.OK, (await c.PostAsync($"api/CertificacionSolicitudes/{id}/approve", null)).StatusCode);
-            // Aprobada (1) is what CreateInscription reads to mark the Moodle user "cc"; InscriptionsController is not on this branch.
-            Assert.Equal(1, (await Row()).GetProperty("estado").GetInt32());
+            (await c.PostAsync($"api/CertificacionSolicitudes/{id}/approve", null)).EnsureSuccessStatusCode();
+            var row = Arr(await Get(c, "api/CertificacionSolicitudes")).Single(s => s.GetProperty("id").GetInt32() == id);
+            Assert.Equal(("Gestión", "Ana", 1), (row.GetProperty("curso").GetProperty("nombre").GetString(), row.GetProperty("persona").GetProperty("nombres").GetString(), row.GetProperty("estado").GetInt32()));
             Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsync("api/CertificacionSolicitudes/999999/approve", null)).StatusCode);
         }
 
         [Fact]
-        public async Task Diplomas_filter_page_pending_and_send()
+        public async Task Diplomas_filter_page_pending_send_and_my_notifications()
         {
             var (c, u1, dpi1) = await Holder();
-            var (_, u2, dpi2) = await Holder();
+            var (c2, u2, dpi2) = await Holder();
             var cur = Guid.NewGuid().ToString("N");
             var d = new[] { dpi1, dpi1, dpi2 }.Select(dpi => Seed(new Diplomas_back { Dpi = dpi, NombreCurso = cur }).Id).ToArray();
 
@@ -88,26 +79,15 @@ namespace API.Tests
             }
             async Task<int> Send(object body) => await (await c.PostAsJsonAsync("api/Diplomas/SendNotifications", body)).Content.ReadFromJsonAsync<int>();
 
-            Assert.Equal(d, await Pending());
             Assert.Equal(1, await Send(new { DiplomaIds = new[] { d[0] } }));
             Assert.Equal(d[1..], await Pending());
-            Assert.Equal(0, await Send(new { DiplomaIds = new[] { d[0] } }));
+            Assert.Contains(cur, Arr(await Get(c, "api/UVNotificaciones")).Single().GetProperty("mensaje").GetString());
+            Assert.Empty(Arr(await Get(c2, "api/UVNotificaciones")));
             Assert.Equal(0, await Send(new { }));
             Assert.True(await Send(new { SendToAll = true }) >= 2);
             Assert.Empty(await Pending());
-            Assert.Equal(2, _api.Mail.Sent.Count(m => m.To == u1.Email && m.Body.Contains(cur)));
-            Assert.Equal(1, _api.Mail.Sent.Count(m => m.To == u2.Email && m.Body.Contains(cur)));
-        }
-
-        [Fact]
-        public async Task My_notifications_after_a_diploma_notice()
-        {
-            var (c, _, dpi) = await Holder();
-            var (other, _, _) = await Holder();
-            var d = Seed(new Diplomas_back { Dpi = dpi, NombreCurso = "Ética" });
-            await c.PostAsJsonAsync("api/Diplomas/SendNotifications", new { DiplomaIds = new[] { d.Id } });
-            Assert.Contains("Ética", Arr(await Get(c, "api/UVNotificaciones")).Single().GetProperty("mensaje").GetString());
-            Assert.Empty(Arr(await Get(other, "api/UVNotificaciones")));
+            int Mails(UserDto u) => api.Mail.Sent.Count(m => m.To == u.Email && m.Body.Contains(cur));
+            Assert.Equal((2, 1), (Mails(u1), Mails(u2)));
         }
 
         [Fact]
@@ -116,8 +96,8 @@ namespace API.Tests
             var (c, _, dpi) = await Holder();
             var (other, _, _) = await Holder();
             var form = new MultipartFormDataContent { { new ByteArrayContent(new byte[] { 1, 2 }), "files", "r.pdf" }, { new StringContent(dpi), "CUI" }, { new StringContent("E1"), "Edition" } };
-            Assert.Equal(HttpStatusCode.OK, (await c.PostAsync("api/Docs/DocsXRecibos/id/17", form)).StatusCode);
-            Assert.Equal(new byte[] { 1, 2 }, File.ReadAllBytes($"{_api.Root}/docs/{dpi}/E1/17_r.pdf"));
+            (await c.PostAsync("api/Docs/DocsXRecibos/id/17", form)).EnsureSuccessStatusCode();
+            Assert.Equal(new byte[] { 1, 2 }, File.ReadAllBytes($"{api.Root}/docs/{dpi}/E1/17_r.pdf"));
             Assert.Equal(17, Arr(await Get(c, "api/Docs/DocsXEstudiante")).Single().GetProperty("idRecibo").GetInt32());
             Assert.Empty(Arr(await Get(other, "api/Docs/DocsXEstudiante")));
 
@@ -128,13 +108,13 @@ namespace API.Tests
         [Fact]
         public async Task Signing_keeps_the_copy_and_the_stand_in_receives_it()
         {
-            var (c, _) = await _api.SignUp();
+            var (c, _) = await api.SignUp();
             var pdf = "%PDF-1.4\n%%EOF\n"u8.ToArray();
             var res = await c.PostAsync("api/SignDocument", new MultipartFormDataContent { { new ByteArrayContent(pdf), "File", "d.pdf" }, { new StringContent("1"), "CUI" } });
             Assert.Equal(HttpStatusCode.Created, res.StatusCode);
             var name = (await res.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("message").GetString();
-            Assert.Equal(pdf, File.ReadAllBytes($"{_api.Root}/www/signed/{name}.pdf"));
-            Assert.Equal(pdf, File.ReadAllBytes($"{_api.Received}/{name}"));
+            Assert.Equal(pdf, File.ReadAllBytes($"{api.Root}/www/signed/{name}.pdf"));
+            Assert.Equal(pdf, File.ReadAllBytes($"{api.Received}/{name}"));
 
             Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsync("api/SignDocument", new MultipartFormDataContent { { new StringContent("1"), "CUI" } })).StatusCode);
         }

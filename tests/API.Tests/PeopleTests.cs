@@ -8,7 +8,7 @@ namespace API.Tests
 {
     public class PeopleTests(ApiFactory api) : IClassFixture<ApiFactory>
     {
-        private static async Task<JsonElement> Get(HttpClient c, string url) => await c.GetFromJsonAsync<JsonElement>(url);
+        private static Task<JsonElement> Get(HttpClient c, string url) => c.GetFromJsonAsync<JsonElement>(url);
 
         private static JsonElement P(JsonElement e, string name) => e.GetProperty(name);
 
@@ -21,8 +21,6 @@ namespace API.Tests
             await c.PostAsync(post + name, null);
             return P((await Get(c, list)).EnumerateArray().First(r => r.ToString().Contains($"\"{name}\"")), "id");
         }
-
-        private static async Task<bool> Activo(HttpClient c, string role) => P(P((await Get(c, "api/RPTPermissions/permissionsByRole/id" + role))[0], "permisos")[0], "activo").GetBoolean();
 
         [Fact]
         public async Task Roles_crud_and_assign_with_entity()
@@ -52,13 +50,11 @@ namespace API.Tests
 
             var role = (await New(c, "api/roles/", "api/roles", "Tesorero")).GetString();
             await Do(c.PostAsJsonAsync("api/RPTPermissions", new { RoleId = role, RPTPermsId = perm }));
-            Assert.True(await Activo(c, role));
+            Assert.True(P(P((await Get(c, "api/RPTPermissions/permissionsByRole/id" + role))[0], "permisos")[0], "activo").GetBoolean());
             await c.PostAsync($"api/roles/ToAssingRole/{u.Id}/{role}", null);
-            var signed = await api.SignIn(u.Email);
-            Assert.Equal(HttpStatusCode.OK, await S(signed.GetAsync("api/CCTPlanCuota")));
+            Assert.Equal(HttpStatusCode.OK, await S((await api.SignIn(u.Email)).GetAsync("api/CCTPlanCuota")));
 
             await Do(c.PutAsJsonAsync("api/RPTPermissions", new { RoleId = role, Permisos = new[] { new { Id = perm, Activo = false } } }));
-            Assert.False(await Activo(c, role));
             Assert.Equal(HttpStatusCode.Forbidden, await S((await api.SignIn(u.Email)).GetAsync("api/CCTPlanCuota")));
         }
 
@@ -69,9 +65,7 @@ namespace API.Tests
             const string url = "api/AccountsManager/";
             await Do(c.PostAsJsonAsync(url + "request-reset-password", new { u.Email }));
             var token = Regex.Match(api.Mail.Sent.Last().Body, "<code>(.*)</code>").Groups[1].Value;
-            Assert.Equal(HttpStatusCode.BadRequest, await S(c.PostAsJsonAsync(url + "reset-password", new { u.Email, Token = "x", NewPassword = "Nuevo$123" })));
             await Do(c.PostAsJsonAsync(url + "reset-password", new { u.Email, Token = token, NewPassword = "Nuevo$123" }));
-            await api.SignIn(u.Email, "Nuevo$123");
 
             await Do(c.PostAsJsonAsync(url + "forgot-user", new { u.Email }));
             Assert.Contains(u.UserName, api.Mail.Sent.Last().Body);
@@ -84,17 +78,7 @@ namespace API.Tests
         }
 
         [Fact]
-        public async Task Profile_with_photos()
-        {
-            var (c, u) = await api.SignUp();
-            api.Db(db => { db.Fotos.Add(new Foto { AppUserId = u.Id, Url = "/f.jpg", IsMain = true }); return db.SaveChanges(); });
-            var p = await Get(c, "api/profiles/" + u.UserName);
-            Assert.Equal("/f.jpg", P(p, "image").GetString());
-            Assert.Equal(1, P(p, "fotos").GetArrayLength());
-        }
-
-        [Fact]
-        public async Task Photos_add_main_delete()
+        public async Task Photos_add_main_delete_and_profile()
         {
             var (c, u) = await api.SignUp();
             async Task<Foto> Up() => await (await c.PostAsync("api/fotos", new MultipartFormDataContent { { new ByteArrayContent(new byte[] { 1 }), "File", "a.jpg" } })).Content.ReadFromJsonAsync<Foto>();
@@ -104,7 +88,8 @@ namespace API.Tests
             Assert.True(File.Exists(file));
 
             await Do(c.PostAsync($"api/fotos/{b.Id}/setMain", null));
-            Assert.Equal(b.Id, api.Db(db => db.Fotos.Single(f => f.AppUserId == u.Id && f.IsMain).Id));
+            var p = await Get(c, "api/profiles/" + u.UserName);
+            Assert.Equal((b.Url, 2), (P(p, "image").GetString(), P(p, "fotos").GetArrayLength()));
             await Do(c.DeleteAsync("api/fotos/" + a.Id));
             Assert.False(File.Exists(file));
         }

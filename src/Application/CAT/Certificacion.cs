@@ -13,34 +13,24 @@ using Persistence;
 
 namespace Application.CAT.CATCertificacionSolicitud.Create
 {
-    /// <summary>The signed-in user applies for the certification of a course.</summary>
     public class Command : IRequest<Result<int>>
     {
         public int CATCursosId { get; set; }
     }
 
-    public class Handler : IRequestHandler<Command, Result<int>>
+    public class Handler(DataContext context, IUserAccessor userAccessor) : IRequestHandler<Command, Result<int>>
     {
-        private readonly DataContext _context;
-        private readonly IUserAccessor _userAccessor;
-
-        public Handler(DataContext context, IUserAccessor userAccessor)
-        {
-            _context = context;
-            _userAccessor = userAccessor;
-        }
-
-        public async Task<Result<int>> Handle(Command request, CancellationToken cancellationToken)
+        public async Task<Result<int>> Handle(Command request, CancellationToken ct)
         {
             var solicitud = new CATCertificacionSolicitudes
             {
-                AppUserId = _userAccessor.GetUserId(),
+                AppUserId = userAccessor.GetUserId(),
                 CATCursosId = request.CATCursosId,
                 Estado = CertificacionSolicitudEstado.Pendiente,
                 FechaSolicitud = DateTime.Now
             };
-            _context.CATCertificacionSolicitudes.Add(solicitud);
-            await _context.SaveChangesAsync(cancellationToken);
+            context.CATCertificacionSolicitudes.Add(solicitud);
+            await context.SaveChangesAsync(ct);
             return Result<int>.Success(solicitud.Id);
         }
     }
@@ -58,23 +48,14 @@ namespace Application.CAT.CATCertificacionSolicitud.List
         public Domain.CATCursos Curso { get; set; }
     }
 
-    /// <summary>Every request with the applicant's person and the course.</summary>
     public class Query : IRequest<Result<List<Solicitud>>>
     {
     }
 
-    public class Handler : IRequestHandler<Query, Result<List<Solicitud>>>
+    public class Handler(DataContext context) : IRequestHandler<Query, Result<List<Solicitud>>>
     {
-        private readonly DataContext _context;
-
-        public Handler(DataContext context)
-        {
-            _context = context;
-        }
-
-        public async Task<Result<List<Solicitud>>> Handle(Query request, CancellationToken cancellationToken)
-        {
-            return Result<List<Solicitud>>.Success(await _context.CATCertificacionSolicitudes
+        public async Task<Result<List<Solicitud>>> Handle(Query request, CancellationToken ct) =>
+            Result<List<Solicitud>>.Success(await context.CATCertificacionSolicitudes
                 .OrderByDescending(s => s.Id)
                 .Select(s => new Solicitud
                 {
@@ -82,36 +63,27 @@ namespace Application.CAT.CATCertificacionSolicitud.List
                     AppUserId = s.AppUserId,
                     Estado = s.Estado,
                     FechaSolicitud = s.FechaSolicitud,
-                    Persona = _context.SGPersona.FirstOrDefault(p => p.AppUserId == s.AppUserId),
+                    Persona = context.SGPersona.FirstOrDefault(p => p.AppUserId == s.AppUserId),
                     Curso = s.CATCursos
-                }).ToListAsync(cancellationToken));
-        }
+                }).ToListAsync(ct));
     }
 }
 
 namespace Application.CAT.CATCertificacionSolicitud.Approve
 {
-    /// <summary>Sets the request Aprobada, which CreateInscription reads to mark the Moodle user "cc".</summary>
     public class Command : IRequest<Result<Unit>>
     {
         public int Id { get; set; }
     }
 
-    public class Handler : IRequestHandler<Command, Result<Unit>>
+    public class Handler(DataContext context) : IRequestHandler<Command, Result<Unit>>
     {
-        private readonly DataContext _context;
-
-        public Handler(DataContext context)
+        public async Task<Result<Unit>> Handle(Command request, CancellationToken ct)
         {
-            _context = context;
-        }
-
-        public async Task<Result<Unit>> Handle(Command request, CancellationToken cancellationToken)
-        {
-            var solicitud = await _context.CATCertificacionSolicitudes.FindAsync(new object[] { request.Id }, cancellationToken);
+            var solicitud = await context.CATCertificacionSolicitudes.FindAsync(new object[] { request.Id }, ct);
             if (solicitud == null) return Result<Unit>.Failure("No existe la solicitud");
             solicitud.Estado = CertificacionSolicitudEstado.Aprobada;
-            await _context.SaveChangesAsync(cancellationToken);
+            await context.SaveChangesAsync(ct);
             return Result<Unit>.Success(Unit.Value);
         }
     }

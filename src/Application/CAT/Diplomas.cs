@@ -15,7 +15,6 @@ using Persistence;
 
 namespace Application.CAT.CATDiplomas
 {
-    /// <summary>The four filters of the list, the pending count and the pending ids, written once.</summary>
     public class Filtros
     {
         public string Dpi { get; set; }
@@ -32,7 +31,6 @@ namespace Application.CAT.CATDiplomas
             return q.OrderBy(d => d.Id);
         }
 
-        /// <summary>Pending = not yet notified.</summary>
         public IQueryable<Diplomas_back> Pendientes(DataContext context) => Aplicar(context.Diplomas_back.Where(d => d.FechaNotificacion == null));
     }
 }
@@ -45,30 +43,11 @@ namespace Application.CAT.CATDiplomas.ListDiplomas
         public int PageSize { get; set; }
     }
 
-    public class Handler : IRequestHandler<Query, Result<PagedList<Diplomas_back>>>
+    public class Handler(DataContext context) : IRequestHandler<Query, Result<PagedList<Diplomas_back>>>
     {
-        private readonly DataContext _context;
-
-        public Handler(DataContext context)
-        {
-            _context = context;
-        }
-
-        public async Task<Result<PagedList<Diplomas_back>>> Handle(Query request, CancellationToken cancellationToken)
-        {
-            var q = request.Aplicar(_context.Diplomas_back);
-            var total = await q.CountAsync(cancellationToken);
-            var items = await q.Skip((request.PageNumber - 1) * request.PageSize).Take(request.PageSize).ToListAsync(cancellationToken);
-            var pager = new Pager(total, request.PageNumber, request.PageSize);
-            return Result<PagedList<Diplomas_back>>.Success(new PagedList<Diplomas_back>
-            {
-                Items = items,
-                Page = request.PageNumber,
-                Records = request.PageSize,
-                TotalRegistros = total,
-                TotalPaginas = pager.TotalPaginas
-            });
-        }
+        public async Task<Result<PagedList<Diplomas_back>>> Handle(Query request, CancellationToken ct) =>
+            Result<PagedList<Diplomas_back>>.Success(PagedList<Diplomas_back>.Of(
+                await request.Aplicar(context.Diplomas_back).ToListAsync(ct), request.PageNumber, request.PageSize));
     }
 }
 
@@ -78,19 +57,10 @@ namespace Application.CAT.CATDiplomas.CountPendingDiplomas
     {
     }
 
-    public class Handler : IRequestHandler<Query, Result<int>>
+    public class Handler(DataContext context) : IRequestHandler<Query, Result<int>>
     {
-        private readonly DataContext _context;
-
-        public Handler(DataContext context)
-        {
-            _context = context;
-        }
-
-        public async Task<Result<int>> Handle(Query request, CancellationToken cancellationToken)
-        {
-            return Result<int>.Success(await request.Pendientes(_context).CountAsync(cancellationToken));
-        }
+        public async Task<Result<int>> Handle(Query request, CancellationToken ct) =>
+            Result<int>.Success(await request.Pendientes(context).CountAsync(ct));
     }
 }
 
@@ -100,66 +70,44 @@ namespace Application.CAT.CATDiplomas.GetPendingIds
     {
     }
 
-    public class Handler : IRequestHandler<Query, Result<List<int>>>
+    public class Handler(DataContext context) : IRequestHandler<Query, Result<List<int>>>
     {
-        private readonly DataContext _context;
-
-        public Handler(DataContext context)
-        {
-            _context = context;
-        }
-
-        public async Task<Result<List<int>>> Handle(Query request, CancellationToken cancellationToken)
-        {
-            return Result<List<int>>.Success(await request.Pendientes(_context).Select(d => d.Id).ToListAsync(cancellationToken));
-        }
+        public async Task<Result<List<int>>> Handle(Query request, CancellationToken ct) =>
+            Result<List<int>>.Success(await request.Pendientes(context).Select(d => d.Id).ToListAsync(ct));
     }
 }
 
 namespace Application.CAT.CATDiplomas.SendNotifications
 {
-    /// <summary>Notifies the holders of the chosen pending diplomas (every pending one with SendToAll); answers how many were sent.</summary>
     public class Command : IRequest<Result<int>>
     {
         public List<int> DiplomaIds { get; set; }
         public bool SendToAll { get; set; }
     }
 
-    public class Handler : IRequestHandler<Command, Result<int>>
+    public class Handler(DataContext context, IMailService mailService, IWebHostEnvironment env) : IRequestHandler<Command, Result<int>>
     {
-        private readonly DataContext _context;
-        private readonly IMailService _mailService;
-        private readonly IWebHostEnvironment _env;
-
-        public Handler(DataContext context, IMailService mailService, IWebHostEnvironment env)
+        public async Task<Result<int>> Handle(Command request, CancellationToken ct)
         {
-            _context = context;
-            _mailService = mailService;
-            _env = env;
-        }
-
-        public async Task<Result<int>> Handle(Command request, CancellationToken cancellationToken)
-        {
-            var pendientes = _context.Diplomas_back.Where(d => d.FechaNotificacion == null);
+            var pendientes = context.Diplomas_back.Where(d => d.FechaNotificacion == null);
             if (!request.SendToAll)
             {
                 var ids = request.DiplomaIds ?? new List<int>();
                 pendientes = pendientes.Where(d => ids.Contains(d.Id));
             }
-            // The holder is the person with the diploma's DPI; the mail goes to that person's user.
             var envios = await (from d in pendientes
-                                join p in _context.SGPersona on d.Dpi equals p.DPI
-                                join u in _context.Users on p.AppUserId equals u.Id
-                                select new { Diploma = d, UserId = u.Id, u.Email }).ToListAsync(cancellationToken);
-            var plantilla = await File.ReadAllTextAsync(Path.Combine(_env.ContentRootPath, "Mailing", "diploma.htm"), cancellationToken);
+                                join p in context.SGPersona on d.Dpi equals p.DPI
+                                join u in context.Users on p.AppUserId equals u.Id
+                                select new { Diploma = d, UserId = u.Id, u.Email }).ToListAsync(ct);
+            var plantilla = await File.ReadAllTextAsync(Path.Combine(env.ContentRootPath, "Mailing", "diploma.htm"), ct);
             foreach (var e in envios)
             {
                 var d = e.Diploma;
-                await _mailService.SendEmailAsync(e.Email, "Su diploma está disponible", plantilla.Replace("[NAME]", d.Nombre).Replace("[COURSE]", d.NombreCurso).Replace("[CODE]", d.Codigo));
-                _context.UVNotificacion.Add(new UVNotificacion { AppUserId = e.UserId, Mensaje = $"Su diploma del curso {d.NombreCurso} está disponible (código {d.Codigo}).", Fecha = DateTime.Now });
+                await mailService.SendEmailAsync(e.Email, "Su diploma está disponible", plantilla.Replace("[NAME]", d.Nombre).Replace("[COURSE]", d.NombreCurso).Replace("[CODE]", d.Codigo));
+                context.UVNotificacion.Add(new UVNotificacion { AppUserId = e.UserId, Mensaje = $"Su diploma del curso {d.NombreCurso} está disponible (código {d.Codigo}).", Fecha = DateTime.Now });
                 d.FechaNotificacion = DateTime.Now;
             }
-            await _context.SaveChangesAsync(cancellationToken);
+            await context.SaveChangesAsync(ct);
             return Result<int>.Success(envios.Count);
         }
     }
@@ -167,27 +115,17 @@ namespace Application.CAT.CATDiplomas.SendNotifications
 
 namespace Application.Notifications.Count
 {
-    /// <summary>The signed-in user's notifications, newest first.</summary>
     public class Query : IRequest<Result<List<UVNotificacion>>>
     {
     }
 
-    public class Handler : IRequestHandler<Query, Result<List<UVNotificacion>>>
+    public class Handler(DataContext context, IUserAccessor userAccessor) : IRequestHandler<Query, Result<List<UVNotificacion>>>
     {
-        private readonly DataContext _context;
-        private readonly IUserAccessor _userAccessor;
-
-        public Handler(DataContext context, IUserAccessor userAccessor)
+        public async Task<Result<List<UVNotificacion>>> Handle(Query request, CancellationToken ct)
         {
-            _context = context;
-            _userAccessor = userAccessor;
-        }
-
-        public async Task<Result<List<UVNotificacion>>> Handle(Query request, CancellationToken cancellationToken)
-        {
-            var userId = _userAccessor.GetUserId();
-            return Result<List<UVNotificacion>>.Success(await _context.UVNotificacion.Where(n => n.AppUserId == userId)
-                .OrderByDescending(n => n.Id).ToListAsync(cancellationToken));
+            var userId = userAccessor.GetUserId();
+            return Result<List<UVNotificacion>>.Success(await context.UVNotificacion.Where(n => n.AppUserId == userId)
+                .OrderByDescending(n => n.Id).ToListAsync(ct));
         }
     }
 }

@@ -19,7 +19,6 @@ namespace Application.CATDocumentos
 {
     public class CatchReceipts
     {
-        /// <summary>Stores the receipt file under DirPath/CUI/Edition and records it for the signed-in user.</summary>
         public class Command : IRequest<Response<int>>
         {
             public IFormFile File { get; set; }
@@ -29,41 +28,28 @@ namespace Application.CATDocumentos
             public string CourseName { get; set; }
         }
 
-        public class Handler : IRequestHandler<Command, Response<int>>
+        public class Handler(DataContext context, IUserAccessor userAccessor, IOptions<DocsSettings> settings, IWebHostEnvironment env) : IRequestHandler<Command, Response<int>>
         {
-            private readonly DataContext _context;
-            private readonly IUserAccessor _userAccessor;
-            private readonly DocsSettings _settings;
-            private readonly IWebHostEnvironment _env;
-
-            public Handler(DataContext context, IUserAccessor userAccessor, IOptions<DocsSettings> settings, IWebHostEnvironment env)
-            {
-                _context = context;
-                _userAccessor = userAccessor;
-                _settings = settings.Value;
-                _env = env;
-            }
-
-            public async Task<Response<int>> Handle(Command request, CancellationToken cancellationToken)
+            public async Task<Response<int>> Handle(Command request, CancellationToken ct)
             {
                 var ruta = Path.Combine(request.CUI, request.Edition, $"{request.IdRecibo}_{Path.GetFileName(request.File.FileName)}");
-                var destino = Path.Combine(_env.ContentRootPath, _settings.DirPath, ruta);
+                var destino = Path.Combine(env.ContentRootPath, settings.Value.DirPath, ruta);
                 Directory.CreateDirectory(Path.GetDirectoryName(destino));
                 using (var fs = new FileStream(destino, FileMode.Create))
                 {
-                    await request.File.CopyToAsync(fs, cancellationToken);
+                    await request.File.CopyToAsync(fs, ct);
                 }
                 var doc = new Domain.CATDocumentos
                 {
-                    AppUserId = _userAccessor.GetUserId(),
+                    AppUserId = userAccessor.GetUserId(),
                     IdRecibo = request.IdRecibo,
                     Edicion = request.Edition,
                     NombreCurso = request.CourseName,
                     Ruta = ruta,
                     Fecha = DateTime.Now
                 };
-                _context.CATDocumentos.Add(doc);
-                await _context.SaveChangesAsync(cancellationToken);
+                context.CATDocumentos.Add(doc);
+                await context.SaveChangesAsync(ct);
                 return Response<int>.Ok(doc.Id, "Recibo almacenado");
             }
         }
@@ -71,26 +57,16 @@ namespace Application.CATDocumentos
 
     public class ListDocsXStudent
     {
-        /// <summary>The signed-in student's documents.</summary>
         public class Query : IRequest<Result<List<Domain.CATDocumentos>>>
         {
         }
 
-        public class Handler : IRequestHandler<Query, Result<List<Domain.CATDocumentos>>>
+        public class Handler(DataContext context, IUserAccessor userAccessor) : IRequestHandler<Query, Result<List<Domain.CATDocumentos>>>
         {
-            private readonly DataContext _context;
-            private readonly IUserAccessor _userAccessor;
-
-            public Handler(DataContext context, IUserAccessor userAccessor)
+            public async Task<Result<List<Domain.CATDocumentos>>> Handle(Query request, CancellationToken ct)
             {
-                _context = context;
-                _userAccessor = userAccessor;
-            }
-
-            public async Task<Result<List<Domain.CATDocumentos>>> Handle(Query request, CancellationToken cancellationToken)
-            {
-                var userId = _userAccessor.GetUserId();
-                return Result<List<Domain.CATDocumentos>>.Success(await _context.CATDocumentos.Where(d => d.AppUserId == userId).ToListAsync(cancellationToken));
+                var userId = userAccessor.GetUserId();
+                return Result<List<Domain.CATDocumentos>>.Success(await context.CATDocumentos.Where(d => d.AppUserId == userId).ToListAsync(ct));
             }
         }
     }
@@ -100,25 +76,15 @@ namespace Application.CAT.CATDocumentos
 {
     public class DegreesByUser
     {
-        /// <summary>The diplomas of a DPI.</summary>
         public class Query : IRequest<Result<List<Diplomas_back>>>
         {
             public string CUI { get; set; }
         }
 
-        public class Handler : IRequestHandler<Query, Result<List<Diplomas_back>>>
+        public class Handler(DataContext context) : IRequestHandler<Query, Result<List<Diplomas_back>>>
         {
-            private readonly DataContext _context;
-
-            public Handler(DataContext context)
-            {
-                _context = context;
-            }
-
-            public async Task<Result<List<Diplomas_back>>> Handle(Query request, CancellationToken cancellationToken)
-            {
-                return Result<List<Diplomas_back>>.Success(await _context.Diplomas_back.Where(d => d.Dpi == request.CUI).ToListAsync(cancellationToken));
-            }
+            public async Task<Result<List<Diplomas_back>>> Handle(Query request, CancellationToken ct) =>
+                Result<List<Diplomas_back>>.Success(await context.Diplomas_back.Where(d => d.Dpi == request.CUI).ToListAsync(ct));
         }
     }
 }

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Http;
 
 namespace Application.DTOs
 {
-    /// <summary>The "Signbox" section: the signing service's address, credentials and signature look.</summary>
     public class Signbox
     {
         public string URLAPI { get; set; }
@@ -19,7 +18,6 @@ namespace Application.DTOs
         public string Paragraph { get; set; }
     }
 
-    /// <summary>The form of SignDocument: whose document (CUI, Edition) and the PDF.</summary>
     public class PreSignBox
     {
         public string CUI { get; set; }

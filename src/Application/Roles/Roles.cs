@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -25,8 +26,6 @@ namespace Application.Roles.Create
 
 namespace Application.Roles.List
 {
-    using System.Collections.Generic;
-
     public class Roles
     {
         public string Id { get; set; }
@@ -126,12 +125,8 @@ namespace Application.Roles.DeleteRolUser
 
 namespace Application.Roles.ListByUser
 {
-    using System.Collections.Generic;
-
-    public class RoleDto
+    public class RoleDto : List.Roles
     {
-        public string Id { get; set; }
-        public string Name { get; set; }
     }
 
     public class Query : IRequest<Result<List<RoleDto>>>

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -9,8 +10,6 @@ using Persistence;
 
 namespace Application.SGPersonas.List
 {
-    using System.Collections.Generic;
-
     public class Query : IRequest<Result<List<SGPersona>>>
     {
     }
@@ -36,8 +35,6 @@ namespace Application.SGPersonas.Details
 
 namespace Application.SGPersonas.ListByNameAndDPI
 {
-    using System.Collections.Generic;
-
     public class Response
     {
         public string DPI { get; set; }
@@ -104,8 +101,6 @@ namespace Application.SGPersonas.Delete
 
 namespace Application.SGPersonas.FindByDPI
 {
-    using System.Collections.Generic;
-
     public class ResponseFindByDPI
     {
         public string AppUserId { get; set; }
