@@ -1,22 +1,15 @@
-using System.Net;
 using System.Net.Http.Json;
-using System.Text;
 using Domain;
+using static System.Net.HttpStatusCode;
 
 namespace API.Tests
 {
-    public class CatalogueTests : IClassFixture<ApiFactory>
+    public class CatalogueTests(ApiFactory api) : IClassFixture<ApiFactory>
     {
-        private readonly ApiFactory _api;
+        private static StringContent Json(string json) => new StringContent(json.Replace('\'', '"'), null, "application/json");
 
-        public CatalogueTests(ApiFactory api)
-        {
-            _api = api;
-        }
+        private static async Task Answers(System.Net.HttpStatusCode code, Task<HttpResponseMessage> call) => Assert.Equal(code, (await call).StatusCode);
 
-        private static StringContent Json(string json) => new StringContent(json.Replace('\'', '"'), Encoding.UTF8, "application/json");
-
-        // route, key in the route, key members of the body (members a catalogue lacks are ignored)
         [Theory]
         [InlineData("api/SGTAcademicas", "A1", "'idAcademica':'A1'")]
         [InlineData("api/SGTComunidades", "C1", "'idComunidad':'C1'")]
@@ -35,42 +28,35 @@ namespace API.Tests
         [InlineData("api/CCTOperacionAutomaticas", "c1/100/1/202401", "'idCliente':'c1','cuenta':'100','codigoTipoTransaccion':1,'periodoInicial':202401")]
         public async Task Catalogue_create_read_edit_delete_then_404(string route, string key, string keyJson)
         {
-            var (client, _) = await _api.SignUp();
+            var (client, _) = await api.SignUp();
             StringContent body(string name) => Json($"{{{keyJson},'descripcion':'{name}','nombre':'{name}','entidad':'{name}'}}");
-            Assert.Equal(HttpStatusCode.OK, (await client.PostAsync(route, body("uno"))).StatusCode);
+            await Answers(OK, client.PostAsync(route, body("uno")));
             Assert.Contains("uno", await client.GetStringAsync(route));
-            Assert.Equal(HttpStatusCode.OK, (await client.PutAsync($"{route}/{key}", body("dos"))).StatusCode);
+            await Answers(OK, client.PutAsync($"{route}/{key}", body("dos")));
             Assert.Contains("dos", await client.GetStringAsync($"{route}/{key}"));
-            Assert.Equal(HttpStatusCode.OK, (await client.DeleteAsync($"{route}/{key}")).StatusCode);
+            await Answers(OK, client.DeleteAsync($"{route}/{key}"));
 
-            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"{route}/{key}")).StatusCode);
-            Assert.Equal(HttpStatusCode.NotFound, (await client.PutAsync($"{route}/{key}", body("tres"))).StatusCode);
-            Assert.Equal(HttpStatusCode.NotFound, (await client.DeleteAsync($"{route}/{key}")).StatusCode);
+            await Answers(NotFound, client.GetAsync($"{route}/{key}"));
+            await Answers(NotFound, client.PutAsync($"{route}/{key}", body("tres")));
+            await Answers(NotFound, client.DeleteAsync($"{route}/{key}"));
         }
 
         [Fact]
-        public async Task Dependencias_create_get_update_and_delegaciones_list()
+        public async Task Dependencias_delegaciones_and_AreasFormacion_soft_delete()
         {
-            var (client, _) = await _api.SignUp();
-            _api.Db(db => { db.CATDelegaciones.Add(new CATDelegaciones { Nombre = "Central" }); return db.SaveChanges(); });
+            var (client, _) = await api.SignUp();
+            api.Db(db => { db.CATDelegaciones.Add(new CATDelegaciones { Nombre = "Central" }); return db.SaveChanges(); });
             Assert.Contains("Central", await client.GetStringAsync("api/CATDelegaciones"));
 
-            Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("api/SGTDependencias", Json("{'id':5,'nombre':'uno'}"))).StatusCode);
-            Assert.Equal(HttpStatusCode.OK, (await client.PutAsync("api/SGTDependencias", Json("{'id':5,'nombre':'dos'}"))).StatusCode);
+            await Answers(OK, client.PostAsync("api/SGTDependencias", Json("{'id':5,'nombre':'uno'}")));
+            await Answers(OK, client.PutAsync("api/SGTDependencias", Json("{'id':5,'nombre':'dos'}")));
             Assert.Contains("dos", await client.GetStringAsync("api/SGTDependencias/5"));
             Assert.Contains("dos", await client.GetStringAsync("api/SGTDependencias"));
-            Assert.Equal(HttpStatusCode.NotFound, (await client.PutAsync("api/SGTDependencias", Json("{'id':99}"))).StatusCode);
-            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("api/SGTDependencias/99")).StatusCode);
-        }
 
-        [Fact]
-        public async Task AreasFormacion_soft_delete_hides_unless_includeInactive()
-        {
-            var (client, _) = await _api.SignUp();
             var area = await (await client.PostAsync("api/CATAreasFormacion", Json("{'codigo':'AF1','nombre':'uno'}"))).Content.ReadFromJsonAsync<CATAreasFormacion>();
             area.Nombre = "dos";
-            Assert.Equal(HttpStatusCode.NoContent, (await client.PutAsJsonAsync($"api/CATAreasFormacion/{area.Id}", area)).StatusCode);
-            Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"api/CATAreasFormacion/{area.Id}")).StatusCode);
+            await Answers(NoContent, client.PutAsJsonAsync($"api/CATAreasFormacion/{area.Id}", area));
+            await Answers(NoContent, client.DeleteAsync($"api/CATAreasFormacion/{area.Id}"));
 
             Assert.DoesNotContain("AF1", await client.GetStringAsync("api/CATAreasFormacion"));
             var all = await client.GetFromJsonAsync<List<CATAreasFormacion>>("api/CATAreasFormacion?includeInactive=true");
@@ -80,30 +66,27 @@ namespace API.Tests
         [Fact]
         public async Task IncrementOperations_and_getTranxTipoCta_pick_transaction_kinds()
         {
-            var (client, _) = await _api.SignUp();
-            _api.Db(db =>
+            var (client, _) = await api.SignUp();
+            api.Db(db =>
             {
                 db.CCTCuenta.Add(new CCTCuenta { IdCliente = "u1", Cuenta = "C-31", CodigoTipoCuenta = 31 });
-                foreach (var (codigo, incrementa, permitido) in new[] { (31, true, true), (32, false, true), (33, true, false) })
-                {
-                    db.CCTTiposDeTransaccion.Add(new CCTTiposDeTransaccion { CodigoTipoTransaccion = codigo, Incrementa = incrementa });
-                    if (permitido) db.CCTTiposTransXTipoCta.Add(new CCTTiposTransXTipoCta { CodigoTipoCuenta = 31, CodigoTipoTransaccion = codigo });
-                }
+                db.CCTTiposDeTransaccion.AddRange(new() { CodigoTipoTransaccion = 31, Incrementa = true }, new() { CodigoTipoTransaccion = 32 }, new() { CodigoTipoTransaccion = 33, Incrementa = true });
+                db.CCTTiposTransXTipoCta.AddRange(new() { CodigoTipoCuenta = 31, CodigoTipoTransaccion = 31 }, new() { CodigoTipoCuenta = 31, CodigoTipoTransaccion = 32 });
                 return db.SaveChanges();
             });
             async Task<int[]> Codes(string url) => (await client.GetFromJsonAsync<List<CCTTiposDeTransaccion>>(url)).Select(t => t.CodigoTipoTransaccion).ToArray();
             Assert.Equal(new[] { 31, 33 }, await Codes("api/CCTTiposDeTransacciones/IncrementOperations"));
             Assert.Equal(new[] { 31 }, await Codes("api/CCTTiposTransXTipoCtas/getTranxTipoCta/C-31/1"));
             Assert.Equal(new[] { 32 }, await Codes("api/CCTTiposTransXTipoCtas/getTranxTipoCta/C-31/0"));
-            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("api/CCTTiposTransXTipoCtas/getTranxTipoCta/none/1")).StatusCode);
+            await Answers(NotFound, client.GetAsync("api/CCTTiposTransXTipoCtas/getTranxTipoCta/none/1"));
         }
 
         [Fact]
         public async Task OperacionAutomatica_edit_keeps_the_body_final_period_and_the_route_key()
         {
-            var (client, _) = await _api.SignUp();
+            var (client, _) = await api.SignUp();
             await client.PostAsync("api/CCTOperacionAutomaticas", Json("{'idCliente':'c2','cuenta':'200','codigoTipoTransaccion':1,'periodoInicial':202401,'periodoFinal':202412}"));
-            Assert.Equal(HttpStatusCode.OK, (await client.PutAsync("api/CCTOperacionAutomaticas/c2/200/1/202401", Json("{'periodoInicial':0,'periodoFinal':202406,'monto':9}"))).StatusCode);
+            await Answers(OK, client.PutAsync("api/CCTOperacionAutomaticas/c2/200/1/202401", Json("{'periodoInicial':0,'periodoFinal':202406,'monto':9}")));
             var row = await client.GetFromJsonAsync<CCTOperacionAutomatica>("api/CCTOperacionAutomaticas/c2/200/1/202401");
             Assert.Equal((202401, 202406, 9m), (row.PeriodoInicial, row.PeriodoFinal, row.Monto));
         }

@@ -34,7 +34,6 @@ namespace Application.Activities
         }
     }
 
-    /// <summary>The signed-in user becomes the activity's host.</summary>
     public class Create
     {
         public class Command : IRequest<Result<Unit>> { public Activity Activity { get; set; } }
@@ -45,7 +44,8 @@ namespace Application.Activities
             {
                 request.Activity.Attendees.Add(new ActivityAttendee { AppUserId = userAccessor.GetUserId(), IsHost = true });
                 context.Activities.Add(request.Activity);
-                return await context.SaveChangesAsync(ct) > 0 ? Result<Unit>.Success(Unit.Value) : Result<Unit>.Failure("No se pudo crear la actividad");
+                await context.SaveChangesAsync(ct);
+                return Result<Unit>.Success(Unit.Value);
             }
         }
     }
@@ -62,7 +62,6 @@ namespace Application.Activities
         public class Handler(DataContext c) : DeleteHandler<Command, Activity>(c);
     }
 
-    /// <summary>The host cancels or restores the activity; another user joins or leaves it.</summary>
     public class UpdateAttendance
     {
         public class Command : IRequest<Result<Unit>> { public Guid Id { get; set; } }
@@ -78,7 +77,8 @@ namespace Application.Activities
                 if (attendance?.IsHost == true) activity.IsCancelled = !activity.IsCancelled;
                 else if (attendance != null) activity.Attendees.Remove(attendance);
                 else activity.Attendees.Add(new ActivityAttendee { AppUserId = userId });
-                return await context.SaveChangesAsync(ct) > 0 ? Result<Unit>.Success(Unit.Value) : Result<Unit>.Failure("No se pudo actualizar la asistencia");
+                await context.SaveChangesAsync(ct);
+                return Result<Unit>.Success(Unit.Value);
             }
         }
     }

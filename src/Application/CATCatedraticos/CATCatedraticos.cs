@@ -12,7 +12,6 @@ namespace Application.CATCatedraticos
 {
     public class List
     {
-        /// <summary>Teachers with their person and edition, of the DPI in CUI when given, one page of Size rows.</summary>
         public class Query : IRequest<Result<PagedList<Domain.CATCatedraticos>>>
         {
             public string CUI { get; set; }
@@ -20,25 +19,17 @@ namespace Application.CATCatedraticos
             public int Size { get; set; }
         }
 
-        public class Handler : IRequestHandler<Query, Result<PagedList<Domain.CATCatedraticos>>>
+        public class Handler(DataContext context) : IRequestHandler<Query, Result<PagedList<Domain.CATCatedraticos>>>
         {
-            private readonly DataContext _context;
-
-            public Handler(DataContext context)
-            {
-                _context = context;
-            }
-
             public async Task<Result<PagedList<Domain.CATCatedraticos>>> Handle(Query request, CancellationToken ct)
             {
-                var query = _context.CATCatedraticos.Include(x => x.SGPersona).Include(x => x.CATEdiciones).AsQueryable();
+                var query = context.CATCatedraticos.Include(x => x.SGPersona).Include(x => x.CATEdiciones).AsQueryable();
                 if (!string.IsNullOrEmpty(request.CUI))
                 {
                     query = query.Where(x => x.SGPersona.DPI == request.CUI);
                 }
                 var todos = await query.OrderBy(x => x.Id).ToListAsync(ct);
-                var pagina = todos.Skip((Math.Max(1, request.Page) - 1) * request.Size).Take(request.Size);
-                return Result<PagedList<Domain.CATCatedraticos>>.Success(PagedList<Domain.CATCatedraticos>.getList(pagina, todos, request.Page, request.Size));
+                return Result<PagedList<Domain.CATCatedraticos>>.Success(PagedList<Domain.CATCatedraticos>.Of(todos, request.Page, request.Size));
             }
         }
     }
@@ -52,9 +43,6 @@ namespace Application.CATCatedraticos
             public Domain.CATCatedraticos Entity => new Domain.CATCatedraticos { CATEdicionesId = CATEdicionesId, SGPersonaId = SGPersonaId };
         }
 
-        public class Handler : CreateHandler<Command, Domain.CATCatedraticos>
-        {
-            public Handler(DataContext context) : base(context) { }
-        }
+        public class Handler(DataContext context) : CreateHandler<Command, Domain.CATCatedraticos>(context);
     }
 }

@@ -7,73 +7,49 @@ using Application.DTOs;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Persistence;
+using Edicion = Domain.CATEdiciones;
 
 namespace Application.CATEdicion
 {
     public class List
     {
-        public class Query : IRequest<Result<List<Domain.CATEdiciones>>> { }
+        public class Query : IRequest<Result<List<Edicion>>> { }
+        public class Handler(DataContext context) : ListHandler<Query, Edicion>(context);
+    }
 
-        public class Handler : ListHandler<Query, Domain.CATEdiciones>
-        {
-            public Handler(DataContext context) : base(context) { }
-        }
+    public class Clave<R> : IRequest<R>, IKeyed
+    {
+        public int Id { get; set; }
+        public object[] Keys => [Id];
     }
 
     public class Details
     {
-        public class Query : IRequest<Result<Domain.CATEdiciones>>, IKeyed
-        {
-            public int Id { get; set; }
-            public object[] Keys => new object[] { Id };
-        }
-
-        public class Handler : DetailsHandler<Query, Domain.CATEdiciones>
-        {
-            public Handler(DataContext context) : base(context) { }
-        }
+        public class Query : Clave<Result<Edicion>> { }
+        public class Handler(DataContext context) : DetailsHandler<Query, Edicion>(context);
     }
 
     public class Create
     {
-        public class Command : IRequest<Result<Unit>>, IHasEntity<Domain.CATEdiciones>
+        public class Command : IRequest<Result<Unit>>, IHasEntity<Edicion>
         {
             public CATEdicionesDto CATEdiciones { get; set; }
-            public Domain.CATEdiciones Entity => CATEdiciones.ToEntity();
+            public Edicion Entity => CATEdiciones.ToEntity();
         }
 
-        public class Handler : CreateHandler<Command, Domain.CATEdiciones>
-        {
-            public Handler(DataContext context) : base(context) { }
-        }
+        public class Handler(DataContext context) : CreateHandler<Command, Edicion>(context);
     }
 
     public class Edit
     {
-        public class Command : IRequest<Result<Unit>>, IHasEntity<Domain.CATEdiciones>
-        {
-            public CATEdicionesDto CATEdiciones { get; set; }
-            public Domain.CATEdiciones Entity => CATEdiciones.ToEntity();
-        }
-
-        public class Handler : EditHandler<Command, Domain.CATEdiciones>
-        {
-            public Handler(DataContext context) : base(context) { }
-        }
+        public class Command : Create.Command { }
+        public class Handler(DataContext context) : EditHandler<Command, Edicion>(context);
     }
 
     public class Delete
     {
-        public class Command : IRequest<Result<Unit>>, IKeyed
-        {
-            public int Id { get; set; }
-            public object[] Keys => new object[] { Id };
-        }
-
-        public class Handler : DeleteHandler<Command, Domain.CATEdiciones>
-        {
-            public Handler(DataContext context) : base(context) { }
-        }
+        public class Command : Clave<Result<Unit>> { }
+        public class Handler(DataContext context) : DeleteHandler<Command, Edicion>(context);
     }
 }
 
@@ -81,27 +57,20 @@ namespace Application.CAT.CATEdiciones
 {
     public class ListXcourse
     {
-        public class Query : IRequest<Result<List<Domain.CATEdiciones>>>
+        public class Query : IRequest<Result<List<Edicion>>>
         {
             public int CATCursosId { get; set; }
         }
 
-        public class Handler : IRequestHandler<Query, Result<List<Domain.CATEdiciones>>>
+        /// <summary>The one query behind both course lookups: this one and CAT_Ediciones.List.</summary>
+        public class Handler(DataContext context) : IRequestHandler<Query, Result<List<Edicion>>>, IRequestHandler<CAT_Ediciones.List.Query, Result<List<Edicion>>>
         {
-            private readonly DataContext _context;
+            public Task<Result<List<Edicion>>> Handle(Query request, CancellationToken ct) => DelCurso(request.CATCursosId, ct);
 
-            public Handler(DataContext context)
-            {
-                _context = context;
-            }
+            public Task<Result<List<Edicion>>> Handle(CAT_Ediciones.List.Query request, CancellationToken ct) => DelCurso(request.CodigoCurso, ct);
 
-            public Task<Result<List<Domain.CATEdiciones>>> Handle(Query request, CancellationToken ct) => DelCurso(_context, request.CATCursosId, ct);
-
-            /// <summary>The one query behind both course lookups (this one and CAT_Ediciones.List).</summary>
-            public static async Task<Result<List<Domain.CATEdiciones>>> DelCurso(DataContext context, int cursoId, CancellationToken ct)
-            {
-                return Result<List<Domain.CATEdiciones>>.Success(await context.CATEdiciones.Where(x => x.CATCursosId == cursoId).ToListAsync(ct));
-            }
+            private async Task<Result<List<Edicion>>> DelCurso(int cursoId, CancellationToken ct) =>
+                Result<List<Edicion>>.Success(await context.CATEdiciones.Where(x => x.CATCursosId == cursoId).ToListAsync(ct));
         }
     }
 }
@@ -110,29 +79,16 @@ namespace Application.CAT_Ediciones
 {
     public class List
     {
-        public class Query : IRequest<Result<List<Domain.CATEdiciones>>>
+        public class Query : IRequest<Result<List<Edicion>>>
         {
             public int CodigoCurso { get; set; }
-        }
-
-        public class Handler : IRequestHandler<Query, Result<List<Domain.CATEdiciones>>>
-        {
-            private readonly DataContext _context;
-
-            public Handler(DataContext context)
-            {
-                _context = context;
-            }
-
-            public Task<Result<List<Domain.CATEdiciones>>> Handle(Query request, CancellationToken ct) =>
-                CAT.CATEdiciones.ListXcourse.Handler.DelCurso(_context, request.CodigoCurso, ct);
         }
     }
 
     /// <summary>Editions with their course, prerequisites and fee rows (in ListaCuotas).</summary>
     public static class Detallado
     {
-        public static async Task<List<Domain.CATEdiciones>> Cargar(DataContext context, IQueryable<Domain.CATEdiciones> ediciones, CancellationToken ct)
+        public static async Task<List<Edicion>> Cargar(DataContext context, IQueryable<Edicion> ediciones, CancellationToken ct)
         {
             var lista = await ediciones.AsNoTracking().Include(x => x.CATCursos).Include(x => x.Prerequisitos).ToListAsync(ct);
             var ids = lista.Select(x => x.Id).ToList();
@@ -145,43 +101,29 @@ namespace Application.CAT_Ediciones
 
 namespace Application.CAT_Ediciones.IndividualDetailed
 {
-    public class Query : IRequest<Result<Domain.CATEdiciones>>
+    public class Query : IRequest<Result<Edicion>>
     {
         public string CodigoCuenta { get; set; }
     }
 
-    public class Handler : IRequestHandler<Query, Result<Domain.CATEdiciones>>
+    public class Handler(DataContext context) : IRequestHandler<Query, Result<Edicion>>
     {
-        private readonly DataContext _context;
-
-        public Handler(DataContext context)
+        public async Task<Result<Edicion>> Handle(Query request, CancellationToken ct)
         {
-            _context = context;
-        }
-
-        public async Task<Result<Domain.CATEdiciones>> Handle(Query request, CancellationToken ct)
-        {
-            var lista = await Detallado.Cargar(_context, _context.CATEdiciones.Where(x => x.CodigoCuenta == request.CodigoCuenta), ct);
-            return Result<Domain.CATEdiciones>.Success(lista.FirstOrDefault());
+            var lista = await Detallado.Cargar(context, context.CATEdiciones.Where(x => x.CodigoCuenta == request.CodigoCuenta), ct);
+            return Result<Edicion>.Success(lista.FirstOrDefault());
         }
     }
 }
 
 namespace Application.CAT_Ediciones.IndividualDetailedList
 {
-    public class Query : IRequest<Result<List<Domain.CATEdiciones>>> { }
+    public class Query : IRequest<Result<List<Edicion>>> { }
 
-    public class Handler : IRequestHandler<Query, Result<List<Domain.CATEdiciones>>>
+    public class Handler(DataContext context) : IRequestHandler<Query, Result<List<Edicion>>>
     {
-        private readonly DataContext _context;
-
-        public Handler(DataContext context)
-        {
-            _context = context;
-        }
-
-        public async Task<Result<List<Domain.CATEdiciones>>> Handle(Query request, CancellationToken ct) =>
-            Result<List<Domain.CATEdiciones>>.Success(await Detallado.Cargar(_context, _context.CATEdiciones, ct));
+        public async Task<Result<List<Edicion>>> Handle(Query request, CancellationToken ct) =>
+            Result<List<Edicion>>.Success(await Detallado.Cargar(context, context.CATEdiciones, ct));
     }
 }
 
@@ -192,17 +134,10 @@ namespace Application.CAT.CATPrerequisitos.List
         public int CATEdicionesId { get; set; }
     }
 
-    public class Handler : IRequestHandler<Query, Result<List<Domain.CATPrerequisitos>>>
+    public class Handler(DataContext context) : IRequestHandler<Query, Result<List<Domain.CATPrerequisitos>>>
     {
-        private readonly DataContext _context;
-
-        public Handler(DataContext context)
-        {
-            _context = context;
-        }
-
         public async Task<Result<List<Domain.CATPrerequisitos>>> Handle(Query request, CancellationToken ct) =>
-            Result<List<Domain.CATPrerequisitos>>.Success(await _context.CATPrerequisitos.Where(x => x.CATEdicionesId == request.CATEdicionesId).ToListAsync(ct));
+            Result<List<Domain.CATPrerequisitos>>.Success(await context.CATPrerequisitos.Where(x => x.CATEdicionesId == request.CATEdicionesId).ToListAsync(ct));
     }
 }
 
@@ -214,22 +149,11 @@ namespace Application.CAT.CATPrerequisitos.Create
         public Domain.CATPrerequisitos Entity => Prerequisito;
     }
 
-    public class Handler : CreateHandler<Command, Domain.CATPrerequisitos>
-    {
-        public Handler(DataContext context) : base(context) { }
-    }
+    public class Handler(DataContext context) : CreateHandler<Command, Domain.CATPrerequisitos>(context);
 }
 
 namespace Application.CAT.CATPrerequisitos.Delete
 {
-    public class Command : IRequest<Result<Unit>>, IKeyed
-    {
-        public int Id { get; set; }
-        public object[] Keys => new object[] { Id };
-    }
-
-    public class Handler : DeleteHandler<Command, Domain.CATPrerequisitos>
-    {
-        public Handler(DataContext context) : base(context) { }
-    }
+    public class Command : CATEdicion.Clave<Result<Unit>> { }
+    public class Handler(DataContext context) : DeleteHandler<Command, Domain.CATPrerequisitos>(context);
 }

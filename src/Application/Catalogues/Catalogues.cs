@@ -9,8 +9,6 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Persistence;
 
-// The plain catalogues: each request names its entity and key (Clave); its handler is the generic one of Application.Core.
-
 namespace Application.SGTAcademicas
 {
     using E = SGTAcademica;
@@ -132,7 +130,6 @@ namespace Application.CATModulo
     public class List { public class Query : IRequest<Result<List<E>>> { } public class Handler(DataContext c) : ListHandler<Query, E>(c); }
     public class Details { public class Query : Clave<Result<E>> { } public class Handler(DataContext c) : DetailsHandler<Query, E>(c); }
     public class Create { public class Command : IRequest<Result<Unit>>, IHasEntity<E> { public E CATModulos { get; set; } E IHasEntity<E>.Entity => CATModulos; } public class Handler(DataContext c) : CreateHandler<Command, E>(c); }
-    /// <summary>The row is the route's Id; the DTO carries the rest.</summary>
     public class Edit { public class Command : Clave<Result<Unit>>, IHasEntity<E> { public CATModulosDto CATModulos { get; set; } E IHasEntity<E>.Entity => new E { Id = Id, Nombre = CATModulos.Nombre }; } public class Handler(DataContext c) : EditHandler<Command, E>(c); }
     public class Delete { public class Command : Clave<Result<Unit>> { } public class Handler(DataContext c) : DeleteHandler<Command, E>(c); }
 }
@@ -167,7 +164,6 @@ namespace Application.CCTTiposDeTransacciones
     {
         public class Query : IRequest<Result<List<E>>> { }
         public class Handler(DataContext c) : ListHandler<Query, E>(c);
-        /// <summary>The transaction types that raise a balance.</summary>
         public class IncrementOperations
         {
             public class Query : IRequest<Result<List<E>>> { }
@@ -197,7 +193,6 @@ namespace Application.CCTTiposTransXTipoCtas
     public class Create { public class Command : IRequest<Result<Unit>>, IHasEntity<E> { public E CCTTiposTransXTipoCta { get; set; } E IHasEntity<E>.Entity => CCTTiposTransXTipoCta; } public class Handler(DataContext c) : CreateHandler<Command, E>(c); }
     public class Edit { public class Command : Create.Command { } public class Handler(DataContext c) : EditHandler<Command, E>(c); }
     public class Delete { public class Command : Clave<Result<Unit>> { } public class Handler(DataContext c) : DeleteHandler<Command, E>(c); }
-    /// <summary>The transaction types allowed for the account type of account code Account, of kind Tipo: "1" those that raise a balance, "0" those that lower it.</summary>
     public class GetTransactionByTypeAccount
     {
         public class Query : IRequest<Result<List<CCTTiposDeTransaccion>>> { public string Account { get; set; } public string Tipo { get; set; } }

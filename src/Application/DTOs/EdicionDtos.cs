@@ -9,7 +9,6 @@ namespace Application.DTOs
         public string Nombre { get; set; }
     }
 
-    /// <summary>The body of an edition's create and edit: its own columns, no navigations.</summary>
     public class CATEdicionesDto
     {
         public int Id { get; set; }

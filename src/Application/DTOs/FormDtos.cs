@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Http;
 
 namespace Application.DTOs
 {
-    /// <summary>Form of api/Storage: the file, its owner's Id and its content type.</summary>
     public class StorageContent
     {
         public IFormFile File { get; set; }
@@ -10,7 +9,6 @@ namespace Application.DTOs
         public string ContentType { get; set; }
     }
 
-    /// <summary>Form of api/Notifications.</summary>
     public class MailBox
     {
         public string To { get; set; }

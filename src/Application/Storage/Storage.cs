@@ -14,7 +14,6 @@ using Persistence;
 
 namespace Application
 {
-    /// <summary>Writes the file under StorageSettings:Path (relative to the content root), in a folder per content type and owner, and records it; Data is the record's Id.</summary>
     public class SaveStorage
     {
         public class Command : IRequest<Response<int>> { public StorageContent StorageContent { get; set; } }
@@ -36,7 +35,6 @@ namespace Application
         }
     }
 
-    /// <summary>What is stored for the owner Id and content type.</summary>
     public class GetList
     {
         public class Query : IRequest<Result<List<StorageRecord>>> { public int Id { get; set; } public string ContentType { get; set; } }

@@ -17,7 +17,7 @@ namespace Infrastructure.Security
         protected override async Task HandleRequirementAsync(AuthorizationHandlerContext authContext, IsHostRequirement requirement)
         {
             var userId = authContext.User.FindFirstValue(ClaimTypes.NameIdentifier);
-            if (userId == null || !Guid.TryParse(httpContextAccessor.HttpContext?.GetRouteValue("id")?.ToString(), out var activityId)) return;
+            if (!Guid.TryParse(httpContextAccessor.HttpContext?.GetRouteValue("id")?.ToString(), out var activityId)) return;
             if (await context.ActivityAttendees.AnyAsync(x => x.AppUserId == userId && x.ActivityId == activityId && x.IsHost)) authContext.Succeed(requirement);
         }
     }
