@@ -21,14 +21,9 @@ namespace Application.Core
     }
 
     /// <summary>The five handlers that every plain catalogue shares; a catalogue's request only names its entity and key.</summary>
-    public abstract class CrudHandler<E> where E : class
+    public abstract class CrudHandler<E>(DataContext context) where E : class
     {
-        protected readonly DataContext _context;
-
-        protected CrudHandler(DataContext context)
-        {
-            _context = context;
-        }
+        protected readonly DataContext _context = context;
 
         protected Task<E> Find(object[] keys, CancellationToken ct) => _context.Set<E>().FindAsync(keys, ct).AsTask();
 
@@ -41,24 +36,18 @@ namespace Application.Core
         }
     }
 
-    public class ListHandler<Q, E> : CrudHandler<E>, IRequestHandler<Q, Result<List<E>>> where Q : IRequest<Result<List<E>>> where E : class
+    public class ListHandler<Q, E>(DataContext context) : CrudHandler<E>(context), IRequestHandler<Q, Result<List<E>>> where Q : IRequest<Result<List<E>>> where E : class
     {
-        public ListHandler(DataContext context) : base(context) { }
-
         public async Task<Result<List<E>>> Handle(Q request, CancellationToken ct) => Result<List<E>>.Success(await _context.Set<E>().ToListAsync(ct));
     }
 
-    public class DetailsHandler<Q, E> : CrudHandler<E>, IRequestHandler<Q, Result<E>> where Q : IRequest<Result<E>>, IKeyed where E : class
+    public class DetailsHandler<Q, E>(DataContext context) : CrudHandler<E>(context), IRequestHandler<Q, Result<E>> where Q : IRequest<Result<E>>, IKeyed where E : class
     {
-        public DetailsHandler(DataContext context) : base(context) { }
-
         public async Task<Result<E>> Handle(Q request, CancellationToken ct) => Result<E>.Success(await Find(request.Keys, ct));
     }
 
-    public class CreateHandler<C, E> : CrudHandler<E>, IRequestHandler<C, Result<Unit>> where C : IRequest<Result<Unit>>, IHasEntity<E> where E : class
+    public class CreateHandler<C, E>(DataContext context) : CrudHandler<E>(context), IRequestHandler<C, Result<Unit>> where C : IRequest<Result<Unit>>, IHasEntity<E> where E : class
     {
-        public CreateHandler(DataContext context) : base(context) { }
-
         public async Task<Result<Unit>> Handle(C request, CancellationToken ct)
         {
             _context.Set<E>().Add(request.Entity);
@@ -66,10 +55,8 @@ namespace Application.Core
         }
     }
 
-    public class EditHandler<C, E> : CrudHandler<E>, IRequestHandler<C, Result<Unit>> where C : IRequest<Result<Unit>>, IHasEntity<E> where E : class
+    public class EditHandler<C, E>(DataContext context) : CrudHandler<E>(context), IRequestHandler<C, Result<Unit>> where C : IRequest<Result<Unit>>, IHasEntity<E> where E : class
     {
-        public EditHandler(DataContext context) : base(context) { }
-
         public async Task<Result<Unit>> Handle(C request, CancellationToken ct)
         {
             var row = await Find(KeysOf(request.Entity), ct);
@@ -80,10 +67,8 @@ namespace Application.Core
         }
     }
 
-    public class DeleteHandler<C, E> : CrudHandler<E>, IRequestHandler<C, Result<Unit>> where C : IRequest<Result<Unit>>, IKeyed where E : class
+    public class DeleteHandler<C, E>(DataContext context) : CrudHandler<E>(context), IRequestHandler<C, Result<Unit>> where C : IRequest<Result<Unit>>, IKeyed where E : class
     {
-        public DeleteHandler(DataContext context) : base(context) { }
-
         public async Task<Result<Unit>> Handle(C request, CancellationToken ct)
         {
             var row = await Find(request.Keys, ct);

@@ -11,17 +11,8 @@ using Persistence;
 namespace Application.ExternalServices
 {
     // Moodle's web-service REST endpoint (<SiteUrl>/webservice/rest/server.php). Moodle's course id is the edition id.
-    public class Moodle
+    public class Moodle(HttpClient http, DataContext context)
     {
-        private readonly HttpClient _http;
-        private readonly DataContext _context;
-
-        public Moodle(HttpClient http, DataContext context)
-        {
-            _http = http;
-            _context = context;
-        }
-
         public Task<string> searchUserByDpi(string dpi)
         {
             return Call("core_user_get_users_by_field", new Dictionary<string, string> { ["field"] = "username", ["values[0]"] = dpi });
@@ -95,7 +86,7 @@ namespace Application.ExternalServices
 
         private string EmailOf(SGPersona persona)
         {
-            return _context.Users.Where(u => u.Id == persona.AppUserId).Select(u => u.Email).FirstOrDefault() ?? string.Empty;
+            return context.Users.Where(u => u.Id == persona.AppUserId).Select(u => u.Email).FirstOrDefault() ?? string.Empty;
         }
 
         private async Task<string> Call(string function, Dictionary<string, string> parameters, bool throwOnError = true)
@@ -104,7 +95,7 @@ namespace Application.ExternalServices
             parameters["wsfunction"] = function;
             parameters["moodlewsrestformat"] = "json";
             string url = AppSettings.Current.SiteUrl.TrimEnd('/') + "/webservice/rest/server.php";
-            using var response = await _http.PostAsync(url, new FormUrlEncodedContent(parameters));
+            using var response = await http.PostAsync(url, new FormUrlEncodedContent(parameters));
             string answer = await response.Content.ReadAsStringAsync();
             if (throwOnError)
             {

@@ -10,16 +10,9 @@ using Microsoft.IdentityModel.Tokens;
 
 namespace Application.Services
 {
-    public class TokenService
+    public class TokenService(IConfiguration config)
     {
         public const string PermissionClaim = "permission";
-        private readonly IConfiguration _config;
-
-        public TokenService(IConfiguration config)
-        {
-            _config = config;
-        }
-
         public static SymmetricSecurityKey Key(IConfiguration config) => new SymmetricSecurityKey(Encoding.UTF8.GetBytes(config["TokenKey"]));
 
         public string CreateTokenWithPermissions(AppUser user, List<string> permissions)
@@ -35,7 +28,7 @@ namespace Application.Services
             var token = new JwtSecurityToken(
                 claims: claims,
                 expires: DateTime.UtcNow.AddDays(7),
-                signingCredentials: new SigningCredentials(Key(_config), SecurityAlgorithms.HmacSha512Signature));
+                signingCredentials: new SigningCredentials(Key(config), SecurityAlgorithms.HmacSha512Signature));
             return new JwtSecurityTokenHandler().WriteToken(token);
         }
 

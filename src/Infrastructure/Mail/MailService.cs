@@ -16,14 +16,9 @@ namespace Infrastructure.Mail
         public int Port { get; set; }
     }
 
-    public class MailService : IMailService
+    public class MailService(IOptions<MailSettings> options) : IMailService
     {
-        private readonly MailSettings _settings;
-
-        public MailService(IOptions<MailSettings> settings)
-        {
-            _settings = settings.Value;
-        }
+        private readonly MailSettings _settings = options.Value;
 
         public async Task SendEmailAsync(string toEmail, string subject, string body)
         {

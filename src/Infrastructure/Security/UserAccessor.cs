@@ -4,17 +4,10 @@ using Microsoft.AspNetCore.Http;
 
 namespace Infrastructure.Security
 {
-    public class UserAccessor : IUserAccessor
+    public class UserAccessor(IHttpContextAccessor httpContextAccessor) : IUserAccessor
     {
-        private readonly IHttpContextAccessor _httpContextAccessor;
+        public string GetUserId() => httpContextAccessor.HttpContext?.User?.FindFirstValue(ClaimTypes.NameIdentifier);
 
-        public UserAccessor(IHttpContextAccessor httpContextAccessor)
-        {
-            _httpContextAccessor = httpContextAccessor;
-        }
-
-        public string GetUserId() => _httpContextAccessor.HttpContext?.User?.FindFirstValue(ClaimTypes.NameIdentifier);
-
-        public string GetUsername() => _httpContextAccessor.HttpContext?.User?.FindFirstValue(ClaimTypes.Name);
+        public string GetUsername() => httpContextAccessor.HttpContext?.User?.FindFirstValue(ClaimTypes.Name);
     }
 }
