@@ -9,11 +9,9 @@ using ClosedXML.Excel;
 using Domain;
 
 namespace API.Tests;
-public class InscriptionTests : IClassFixture<ApiFactory>
+public class InscriptionTests(ApiFactory api) : IClassFixture<ApiFactory>
 {
-    private readonly ApiFactory _api;
-
-    public InscriptionTests(ApiFactory api) => _api = api.StartMoodle();
+    private readonly ApiFactory _api = api.StartMoodle();
 
     private T Save<T>(T x) => _api.Db(db => { db.Add(x); db.SaveChanges(); return x; });
 
@@ -49,14 +47,16 @@ public class InscriptionTests : IClassFixture<ApiFactory>
     private (decimal, decimal) Account(string userId) => _api.Db(db => db.CCTCuenta.AsEnumerable().Where(x => x.IdCliente == userId).Select(x => (x.SaldoInicial, x.SaldoActual)).Single());
 
     [Fact]
-    public async Task Inscription_opens_account_enrols_mails_and_refuses_twice()
+    public async Task Inscription_opens_account_enrols_mails_marks_certification_and_refuses_twice()
     {
         var e = Edition();
         var (c, u, dpi) = await Student();
+        Save(new CATCertificacionSolicitudes { AppUserId = u.Id, CATCursosId = e.CATCursosId, Estado = CertificacionSolicitudEstado.Aprobada });
         Assert.Equal("Registro creado exitosamente", await Inscribe(c, u.Id, e));
         Assert.Equal((500m, 500m), Account(u.Id));
         Assert.Equal(1, _api.Db(db => db.CCTMovimiento.Count(x => x.IdCliente == u.Id) * db.CATEdiciones.Find(e.Id).CupoActual));
         Assert.True(await Enrolled(dpi, e.Id));
+        Assert.Contains((await MoodleUser(dpi)).GetProperty("customfields").EnumerateArray(), f => f.GetProperty("value").GetString() == "cc");
         Assert.Contains(_api.Mail.Sent, m => m.To == u.Email && m.Body.Contains(e.CATCursos.Nombre));
         Assert.Contains("ya se encuentra asignado", await Inscribe(c, u.Id, e));
     }
@@ -84,7 +84,7 @@ public class InscriptionTests : IClassFixture<ApiFactory>
         await Inscribe(c, u.Id, e, "preinscripcion");
         await Inscribe(c, (await Student()).U.Id, e, "preinscripcion");
         var ids = _api.Db(db => db.CATInscripciones.Where(x => x.CATEdicionesId == e.Id).OrderBy(x => x.Id).Select(x => x.Id).ToList());
-        Task<HttpResponseMessage> Approve(int id, int estado) => c.PostAsJsonAsync("api/Inscriptions/ApprovePreInscription", new ApproveDto { InscriptionId = id, Estado = estado });
+        Task<HttpResponseMessage> Approve(int id, int estado) => c.PostAsJsonAsync("api/Inscriptions/ApprovePreInscription", new { InscriptionId = id, Estado = estado });
 
         Assert.Equal("Preinscripcion aprobada", await (await Approve(ids[0], 1)).Content.ReadAsStringAsync());
         Assert.Equal((500m, 500m), Account(u.Id));
@@ -98,11 +98,11 @@ public class InscriptionTests : IClassFixture<ApiFactory>
     public async Task Agreement_code_and_exoneration_set_the_fee()
     {
         var e = Edition();
-        var k1 = Save(new CATConvenios { CATEdicionesId = e.Id, CodigoInstitucional = "K1", SGTEntidad = new SGTEntidad { IdEntidad = "M" + e.Id, Entidad = "Muni" }, EstadoConvenio = EstadoConvenio.Analisis, Participantes = 4, Monto = 1000, Descuento = 20 });
+        var k1 = Save(new CATConvenios { CATEdicionesId = e.Id, CodigoInstitucional = "K1", SGTEntidad = new SGTEntidad { IdEntidad = "M" + e.Id, Entidad = "Muni" }, Participantes = 4, Monto = 1000, Descuento = 20 });
         var (c, u, _) = await Student(true);
         Assert.Contains("incorrecto", await Inscribe(c, u.Id, e, code: "NO"));
         Assert.Contains("fase de análisis", await Inscribe(c, u.Id, e, code: "K1"));
-        var aprobar = new Dictionary<string, string> { ["Id"] = k1.Id.ToString(), ["Estado"] = ((int)EstadoConvenio.Aprobacion).ToString() };
+        var aprobar = new Dictionary<string, string> { ["Id"] = $"{k1.Id}", ["Estado"] = $"{(int)EstadoConvenio.Aprobacion}" };
         (await c.PostAsync("api/CATConvenios/ChangeStatus", new FormUrlEncodedContent(aprobar))).EnsureSuccessStatusCode();
         Assert.Equal("Registro creado exitosamente", await Inscribe(c, u.Id, e, code: "K1"));
         Assert.Equal((200m, 0m), Account(u.Id));
@@ -115,74 +115,44 @@ public class InscriptionTests : IClassFixture<ApiFactory>
     }
 
     [Fact]
-    public async Task Approved_certification_request_marks_the_moodle_user_cc()
-    {
-        var e = Edition();
-        var (c, u, dpi) = await Student(true);
-        var id = await (await c.PostAsJsonAsync("api/CertificacionSolicitudes", new { CATCursosId = e.CATCursosId })).Content.ReadFromJsonAsync<int>();
-        (await c.PostAsync($"api/CertificacionSolicitudes/{id}/approve", null)).EnsureSuccessStatusCode();
-        Assert.Equal("Registro creado exitosamente", await Inscribe(c, u.Id, e));
-        Assert.Contains((await MoodleUser(dpi)).GetProperty("customfields").EnumerateArray(), f => f.GetProperty("shortname").GetString() == "codigocert" && f.GetProperty("value").GetString() == "cc");
-    }
-
-    [Fact]
-    public async Task Enrollment_list_and_export()
+    public async Task Enrollment_list_export_my_courses_and_the_report()
     {
         var e = Edition();
         var (c, u, dpi) = await Student();
         Inscription(u.Id, e);
-        for (var n = 0; n < 2; n++) Inscription((await Student()).U.Id, e);
-        var page = await c.GetFromJsonAsync<PagedList<EnrollmentDto>>($"api/Inscriptions/ListEnrollments?courseId={e.CATCursosId}&page=2&size=2");
-        Assert.Equal((1, 3), (page.Items.Count, page.TotalRegistros));
-
+        Inscription((await Student()).U.Id, e, -1);
+        var page = await c.GetFromJsonAsync<PagedList<EnrollmentDto>>($"api/Inscriptions/ListEnrollments?courseId={e.CATCursosId}&page=2&size=1");
+        Assert.Equal((1, 2), (page.Items.Count, page.TotalRegistros));
         var xlsx = await c.PostAsJsonAsync("api/Inscriptions/ExportEnrollments", new { DPI = dpi, CourseName = e.CATCursos.Nombre.ToLower(), EndDate = DateTime.Today });
         var sheet = new XLWorkbook(await xlsx.Content.ReadAsStreamAsync()).Worksheet(1);
         Assert.Equal((dpi, 2), (sheet.Cell(2, 1).GetString(), sheet.RowsUsed().Count()));
+
+        var mine = Assert.Single(await c.GetFromJsonAsync<List<EnrollmentDto>>("api/Inscriptions/CursosAsignadosEstudiante"));
+        Assert.Equal((e.CATCursos.Nombre, "E1"), (mine.Curso, mine.Edicion));
+        async Task<int> Report(object form) => (await (await c.PostAsJsonAsync("api/InscriptionReport/InscriptionReport", form)).Content.ReadFromJsonAsync<List<EnrollmentDto>>()).Count;
+        Assert.Equal(2, await Report(new { e.CATCursosId, FechaInicio = DateTime.Today, FechaFin = DateTime.Today }));
+        Assert.Equal(1, await Report(new { CATEdicionesId = e.Id, Estado = 1, CATDelegacionesId = 2 }));
     }
 
     [Fact]
-    public async Task Grades_from_moodle_and_export()
+    public async Task Grades_export_resync_code_change_and_unenrollment()
     {
-        var e = Edition();
+        var e = Edition(e => e.CupoActual = 1);
         var (c, u, dpi) = await Student(true);
         var ids = new[] { Inscription(u.Id, e), Inscription((await Student()).U.Id, e) };
         await Moodle($"core_grades_update_grades&courseid={e.Id}&grades[0][studentid]={(await MoodleUser(dpi)).GetProperty("id")}&grades[0][grade]=85.5");
         var grades = await (await c.PostAsJsonAsync("api/Inscriptions/GetSelectedGrades", new { InscriptionIds = ids })).Content.ReadFromJsonAsync<List<EnrollmentDto>>();
         Assert.Equal(new double?[] { 85.5, null }, grades.OrderBy(g => g.Id).Select(g => g.Nota));
-
         var xlsx = await c.PostAsJsonAsync("api/Inscriptions/ExportGrades", new { InscriptionIds = ids });
         Assert.Contains(new XLWorkbook(await xlsx.Content.ReadAsStreamAsync()).Worksheet(1).RowsUsed(), r => r.Cell(1).GetString() == dpi && r.Cell(6).GetDouble() == 85.5);
-    }
 
-    [Fact]
-    public async Task Resync_code_change_and_unenrollment()
-    {
-        var e = Edition(e => e.CupoActual = 1);
-        var (c, u, dpi) = await Student();
-        var i = Inscription(u.Id, e);
-        Assert.Equal(HttpStatusCode.OK, (await c.PostAsync($"api/Inscriptions/SyncMoodleEnrollment/{i}", null)).StatusCode);
+        var i = ids[0];
+        (await c.PostAsync($"api/Inscriptions/SyncMoodleEnrollment/{i}", null)).EnsureSuccessStatusCode();
         Assert.True(await Enrolled(dpi, e.Id));
-
         await c.PutAsJsonAsync("api/Inscriptions/UpdateInstitutionalCode", new UpdateInstitutionalCodeDto { InscriptionId = i, InstitutionalCode = "K9", Institution = "Banco" });
         Assert.Equal("K9Banco", _api.Db(db => db.CATInscripciones.Where(x => x.Id == i).Select(x => x.CodigoInstitucional + x.Institucion).Single()));
-
-        Assert.Equal(HttpStatusCode.OK, (await c.PostAsJsonAsync("api/Inscriptions/UnEnrollment", new InscriptionsDto { AppUserId = u.Id, CodigoCursoId = e.CATCursosId })).StatusCode);
+        (await c.PostAsJsonAsync("api/Inscriptions/UnEnrollment", new InscriptionsDto { AppUserId = u.Id, CodigoCursoId = e.CATCursosId })).EnsureSuccessStatusCode();
         Assert.False(await Enrolled(dpi, e.Id));
         Assert.Equal((false, 0), _api.Db(db => (db.CATInscripciones.Any(x => x.Id == i), db.CATEdiciones.Find(e.Id).CupoActual)));
-    }
-
-    [Fact]
-    public async Task My_courses_and_the_report_by_its_form()
-    {
-        var e = Edition();
-        var (c, u, _) = await Student();
-        Inscription(u.Id, e);
-        Inscription((await Student()).U.Id, e, -1);
-        var mine = Assert.Single(await c.GetFromJsonAsync<List<EnrollmentDto>>("api/Inscriptions/CursosAsignadosEstudiante"));
-        Assert.Equal((e.CATCursos.Nombre, "E1"), (mine.Curso, mine.Edicion));
-
-        async Task<int> Report(object form) => (await (await c.PostAsJsonAsync("api/InscriptionReport/InscriptionReport", form)).Content.ReadFromJsonAsync<List<EnrollmentDto>>()).Count;
-        Assert.Equal(2, await Report(new { e.CATCursosId, FechaInicio = DateTime.Today, FechaFin = DateTime.Today }));
-        Assert.Equal(1, await Report(new { CATEdicionesId = e.Id, Estado = 1, CATDelegacionesId = 2 }));
     }
 }

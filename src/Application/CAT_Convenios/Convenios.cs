@@ -19,8 +19,6 @@ namespace Application.CAT_Convenios
 {
     public static class Convenios
     {
-        public static PagedList<T> Page<T>(List<T> all, int page, int size) => PagedList<T>.getList(all.Skip((page - 1) * size).Take(size), all, page, size);
-
         public static CATConvenios Fill(CATConvenios c, CATConveniosDto d)
         {
             c.CATEdicionesId = d.CATEdicionesId;
@@ -34,7 +32,7 @@ namespace Application.CAT_Convenios
             return c;
         }
 
-        /// <summary>Agreement charges (document ElConvenido) of the accounts whose agreement payments don't cover them.</summary>
+        // Agreement charges of the accounts whose agreement payments don't cover them.
         public static async Task<List<CCTMovimiento>> Unpaid(IQueryable<CCTMovimiento> movimientos)
         {
             var list = await movimientos.Where(m => m.CodigoTipoDocumento == (int)TipoDocumento.ElConvenido).ToListAsync();
@@ -51,7 +49,6 @@ namespace Application.CAT_Convenios
             return unpaid;
         }
 
-        /// <summary>The movements on the edition's account of the members inscribed under the agreement's code.</summary>
         public static IQueryable<CCTMovimiento> OfMembers(DataContext context, CATConvenios c) =>
             from m in context.CCTMovimiento
             join i in context.CATInscripciones on m.IdCliente equals i.AppUserId
@@ -68,13 +65,10 @@ namespace Application.CAT_Convenios
             public int Size { get; set; }
         }
 
-        public class Handler : IRequestHandler<Query, Result<PagedList<CATConvenios>>>
+        public class Handler(DataContext context) : IRequestHandler<Query, Result<PagedList<CATConvenios>>>
         {
-            private readonly DataContext _context;
-            public Handler(DataContext context) { _context = context; }
-
             public async Task<Result<PagedList<CATConvenios>>> Handle(Query request, CancellationToken ct) =>
-                Result<PagedList<CATConvenios>>.Success(Convenios.Page(await _context.CATConvenios.Include(c => c.SGTEntidad).OrderByDescending(c => c.Id).ToListAsync(ct), request.Page, request.Size));
+                Result<PagedList<CATConvenios>>.Success(PagedList<CATConvenios>.Of(await context.CATConvenios.Include(c => c.SGTEntidad).OrderByDescending(c => c.Id).ToListAsync(ct), request.Page, request.Size));
         }
     }
 
@@ -85,13 +79,10 @@ namespace Application.CAT_Convenios
             public int Id { get; set; }
         }
 
-        public class Handler : IRequestHandler<Query, Result<CATConvenios>>
+        public class Handler(DataContext context) : IRequestHandler<Query, Result<CATConvenios>>
         {
-            private readonly DataContext _context;
-            public Handler(DataContext context) { _context = context; }
-
             public async Task<Result<CATConvenios>> Handle(Query request, CancellationToken ct) =>
-                Result<CATConvenios>.Success(await _context.CATConvenios.Include(c => c.SGTEntidad).FirstOrDefaultAsync(c => c.Id == request.Id, ct));
+                Result<CATConvenios>.Success(await context.CATConvenios.Include(c => c.SGTEntidad).FirstOrDefaultAsync(c => c.Id == request.Id, ct));
         }
     }
 
@@ -103,17 +94,14 @@ namespace Application.CAT_Convenios
             public int Size { get; set; }
         }
 
-        public class Handler : IRequestHandler<Query, Result<PagedList<object>>>
+        public class Handler(DataContext context) : IRequestHandler<Query, Result<PagedList<object>>>
         {
-            private readonly DataContext _context;
-            public Handler(DataContext context) { _context = context; }
-
             public async Task<Result<PagedList<object>>> Handle(Query request, CancellationToken ct)
             {
                 var list = new List<object>();
-                foreach (var c in await _context.CATConvenios.Include(c => c.SGTEntidad).OrderByDescending(c => c.Id).ToListAsync(ct))
+                foreach (var c in await context.CATConvenios.Include(c => c.SGTEntidad).OrderByDescending(c => c.Id).ToListAsync(ct))
                 {
-                    var movimientos = await Convenios.OfMembers(_context, c).Where(m => m.CodigoTipoDocumento == (int)TipoDocumento.ElConvenido).ToListAsync(ct);
+                    var movimientos = await Convenios.OfMembers(context, c).Where(m => m.CodigoTipoDocumento == (int)TipoDocumento.ElConvenido).ToListAsync(ct);
                     list.Add(new
                     {
                         c.Id, c.CodigoInstitucional, Entidad = c.SGTEntidad?.Entidad, c.EstadoConvenio, c.Monto, c.Descuento, c.Participantes,
@@ -121,7 +109,7 @@ namespace Application.CAT_Convenios
                         Pagado = movimientos.Where(m => m.CodigoTipoTransaccion == (int)TipoTransaccion.Pago).Sum(m => m.Monto)
                     });
                 }
-                return Result<PagedList<object>>.Success(Convenios.Page(list, request.Page, request.Size));
+                return Result<PagedList<object>>.Success(PagedList<object>.Of(list, request.Page, request.Size));
             }
         }
     }
@@ -135,13 +123,10 @@ namespace Application.CAT_Convenios
             public int Size { get; set; }
         }
 
-        public class Handler : IRequestHandler<Query, Result<PagedList<CATConvenios>>>
+        public class Handler(DataContext context) : IRequestHandler<Query, Result<PagedList<CATConvenios>>>
         {
-            private readonly DataContext _context;
-            public Handler(DataContext context) { _context = context; }
-
             public async Task<Result<PagedList<CATConvenios>>> Handle(Query request, CancellationToken ct) =>
-                Result<PagedList<CATConvenios>>.Success(Convenios.Page(await _context.CATConvenios
+                Result<PagedList<CATConvenios>>.Success(PagedList<CATConvenios>.Of(await context.CATConvenios
                     .Where(c => c.IdEntidad == request.Id.ToString()).OrderByDescending(c => c.Id).ToListAsync(ct), request.Page, request.Size));
         }
     }
@@ -155,23 +140,20 @@ namespace Application.CAT_Convenios
             public int Size { get; set; }
         }
 
-        public class Handler : IRequestHandler<Query, Result<PagedList<object>>>
+        public class Handler(DataContext context) : IRequestHandler<Query, Result<PagedList<object>>>
         {
-            private readonly DataContext _context;
-            public Handler(DataContext context) { _context = context; }
-
             public async Task<Result<PagedList<object>>> Handle(Query request, CancellationToken ct)
             {
-                var c = await _context.CATConvenios.FindAsync(new object[] { request.Id }, ct);
+                var c = await context.CATConvenios.FindAsync(new object[] { request.Id }, ct);
                 if (c == null) return null;
-                var list = await (from i in _context.CATInscripciones
+                var list = await (from i in context.CATInscripciones
                                   where i.CodigoInstitucional == c.CodigoInstitucional && i.CATEdicionesId == c.CATEdicionesId
-                                  join p in _context.SGPersona on i.AppUserId equals p.AppUserId into ps
+                                  join p in context.SGPersona on i.AppUserId equals p.AppUserId into ps
                                   from p in ps.DefaultIfEmpty()
                                   orderby i.Id
                                   select (object)new { i.Id, i.AppUserId, p.DPI, p.Nombres, p.Apellidos, Curso = i.CATEdiciones.CATCursos.Nombre, i.Estado, i.FechaCreacion })
                                   .ToListAsync(ct);
-                return Result<PagedList<object>>.Success(Convenios.Page(list, request.Page, request.Size));
+                return Result<PagedList<object>>.Success(PagedList<object>.Of(list, request.Page, request.Size));
             }
         }
     }
@@ -180,13 +162,10 @@ namespace Application.CAT_Convenios
     {
         public class Query : IRequest<Result<List<CCTMovimiento>>> { }
 
-        public class Handler : IRequestHandler<Query, Result<List<CCTMovimiento>>>
+        public class Handler(DataContext context) : IRequestHandler<Query, Result<List<CCTMovimiento>>>
         {
-            private readonly DataContext _context;
-            public Handler(DataContext context) { _context = context; }
-
             public async Task<Result<List<CCTMovimiento>>> Handle(Query request, CancellationToken ct) =>
-                Result<List<CCTMovimiento>>.Success(await Convenios.Unpaid(_context.CCTMovimiento));
+                Result<List<CCTMovimiento>>.Success(await Convenios.Unpaid(context.CCTMovimiento));
         }
     }
 
@@ -197,16 +176,13 @@ namespace Application.CAT_Convenios
             public CATConveniosDto CATConvenios { get; set; }
         }
 
-        public class Handler : IRequestHandler<Command, Response<int>>
+        public class Handler(DataContext context) : IRequestHandler<Command, Response<int>>
         {
-            private readonly DataContext _context;
-            public Handler(DataContext context) { _context = context; }
-
             public async Task<Response<int>> Handle(Command request, CancellationToken ct)
             {
                 var c = Convenios.Fill(new CATConvenios { EstadoConvenio = EstadoConvenio.Analisis }, request.CATConvenios);
-                _context.CATConvenios.Add(c);
-                await _context.SaveChangesAsync(ct);
+                context.CATConvenios.Add(c);
+                await context.SaveChangesAsync(ct);
                 return Response<int>.Ok(c.Id, "Convenio creado");
             }
         }
@@ -219,17 +195,14 @@ namespace Application.CAT_Convenios
             public CATConveniosDto CATConvenios { get; set; }
         }
 
-        public class Handler : IRequestHandler<Command, Result<Unit>>
+        public class Handler(DataContext context) : IRequestHandler<Command, Result<Unit>>
         {
-            private readonly DataContext _context;
-            public Handler(DataContext context) { _context = context; }
-
             public async Task<Result<Unit>> Handle(Command request, CancellationToken ct)
             {
-                var c = await _context.CATConvenios.FindAsync(new object[] { request.CATConvenios.Id }, ct);
+                var c = await context.CATConvenios.FindAsync(new object[] { request.CATConvenios.Id }, ct);
                 if (c == null) return null;
                 Convenios.Fill(c, request.CATConvenios);
-                await _context.SaveChangesAsync(ct);
+                await context.SaveChangesAsync(ct);
                 return Result<Unit>.Success(Unit.Value);
             }
         }
@@ -242,11 +215,8 @@ namespace Application.CAT_Convenios
             public IFormFile File { get; set; }
         }
 
-        public class Handler : IRequestHandler<Command, Result<int>>
+        public class Handler(DataContext context) : IRequestHandler<Command, Result<int>>
         {
-            private readonly DataContext _context;
-            public Handler(DataContext context) { _context = context; }
-
             public async Task<Result<int>> Handle(Command request, CancellationToken ct)
             {
                 if (request.File == null) return Result<int>.Failure("Archivo requerido");
@@ -254,7 +224,7 @@ namespace Application.CAT_Convenios
                 var rows = book.Worksheet(1).RowsUsed().Skip(1).ToList();
                 foreach (var r in rows)
                 {
-                    _context.CATConvenios.Add(Convenios.Fill(new CATConvenios { EstadoConvenio = EstadoConvenio.Analisis }, new CATConveniosDto
+                    context.CATConvenios.Add(Convenios.Fill(new CATConvenios { EstadoConvenio = EstadoConvenio.Analisis }, new CATConveniosDto
                     {
                         CATEdicionesId = r.Cell(1).GetValue<int>(),
                         CodigoInstitucional = r.Cell(2).GetString(),
@@ -266,7 +236,7 @@ namespace Application.CAT_Convenios
                         Certificacion = r.Cell(8).GetString().ToUpper() == "SI"
                     }));
                 }
-                await _context.SaveChangesAsync(ct);
+                await context.SaveChangesAsync(ct);
                 return Result<int>.Success(rows.Count);
             }
         }
@@ -279,17 +249,14 @@ namespace Application.CAT_Convenios
             public ChangeStatusDTO StatusRequest { get; set; }
         }
 
-        public class Handler : IRequestHandler<Command, Response<Unit>>
+        public class Handler(DataContext context) : IRequestHandler<Command, Response<Unit>>
         {
-            private readonly DataContext _context;
-            public Handler(DataContext context) { _context = context; }
-
             public async Task<Response<Unit>> Handle(Command request, CancellationToken ct)
             {
-                var c = await _context.CATConvenios.FindAsync(new object[] { request.StatusRequest.Id }, ct);
+                var c = await context.CATConvenios.FindAsync(new object[] { request.StatusRequest.Id }, ct);
                 if (c == null) return Response<Unit>.Fail("Convenio no encontrado");
                 c.EstadoConvenio = request.StatusRequest.Estado;
-                await _context.SaveChangesAsync(ct);
+                await context.SaveChangesAsync(ct);
                 return Response<Unit>.Ok(Unit.Value, "Estado del convenio actualizado");
             }
         }
@@ -302,29 +269,25 @@ namespace Application.CAT_Convenios
             public ApplyPaymentDto StatusRequest { get; set; }
         }
 
-        public class Handler : IRequestHandler<Command, Response<int>>
+        public class Handler(DataContext context, IUserAccessor userAccessor) : IRequestHandler<Command, Response<int>>
         {
-            private readonly DataContext _context;
-            private readonly IUserAccessor _userAccessor;
-            public Handler(DataContext context, IUserAccessor userAccessor) { _context = context; _userAccessor = userAccessor; }
-
             public async Task<Response<int>> Handle(Command request, CancellationToken ct)
             {
-                var c = await _context.CATConvenios.FindAsync(new object[] { request.StatusRequest.Id }, ct);
+                var c = await context.CATConvenios.FindAsync(new object[] { request.StatusRequest.Id }, ct);
                 if (c == null) return Response<int>.Fail("Convenio no encontrado");
-                var operaciones = new SetOperaciones(_context, _userAccessor);
-                var cargos = await Convenios.Unpaid(Convenios.OfMembers(_context, c));
+                var operaciones = new SetOperaciones(context, userAccessor);
+                var cargos = await Convenios.Unpaid(Convenios.OfMembers(context, c));
                 foreach (var cargo in cargos)
                 {
                     operaciones.CreateMovement(cargo.IdCliente, cargo.Cuenta, TipoTransaccion.Pago, cargo.Monto, c.CodigoInstitucional, 0, TipoDocumento.ElConvenido);
-                    var cuenta = await _context.CCTCuenta.FindAsync(new object[] { cargo.IdCliente, cargo.Cuenta }, ct);
+                    var cuenta = await context.CCTCuenta.FindAsync(new object[] { cargo.IdCliente, cargo.Cuenta }, ct);
                     if (cuenta != null)
                     {
                         cuenta.SaldoActual -= cargo.Monto;
                         cuenta.FechaUltimoMovimiento = System.DateTime.Now;
                     }
                 }
-                await _context.SaveChangesAsync(ct);
+                await context.SaveChangesAsync(ct);
                 return Response<int>.Ok(cargos.Count, $"Pago aplicado a {cargos.Count} cargos");
             }
         }

@@ -17,7 +17,6 @@ namespace Application.Cotizaciones
     {
         public static IQueryable<CATCotizaciones> WithLines(DataContext context) => context.CATCotizaciones.Include(c => c.Detalles);
 
-        /// <summary>Writes the quote's fields and lines from the model, with line and quote totals.</summary>
         public static CATCotizaciones Fill(DataContext context, CATCotizaciones c, CATCotiDto d)
         {
             c.IdEnquiry = d.IdEnquiry;
@@ -41,18 +40,14 @@ namespace Application.Cotizaciones
             public string Destinatario { get; set; }
         }
 
-        public class Handler : IRequestHandler<Query, Result<PagedList<CATCotizaciones>>>
+        public class Handler(DataContext context) : IRequestHandler<Query, Result<PagedList<CATCotizaciones>>>
         {
-            private readonly DataContext _context;
-            public Handler(DataContext context) { _context = context; }
-
             public async Task<Result<PagedList<CATCotizaciones>>> Handle(Query request, CancellationToken ct)
             {
-                var query = _context.CATCotizaciones.AsQueryable();
+                var query = context.CATCotizaciones.AsQueryable();
                 if (!string.IsNullOrEmpty(request.Correlativo)) query = query.Where(c => c.Correlativo.Contains(request.Correlativo));
                 if (!string.IsNullOrEmpty(request.Destinatario)) query = query.Where(c => c.Destinatario.Contains(request.Destinatario));
-                var all = await query.OrderByDescending(c => c.Id).ToListAsync(ct);
-                return Result<PagedList<CATCotizaciones>>.Success(PagedList<CATCotizaciones>.getList(all.Skip((request.Page - 1) * request.Size).Take(request.Size), all, request.Page, request.Size));
+                return Result<PagedList<CATCotizaciones>>.Success(PagedList<CATCotizaciones>.Of(await query.OrderByDescending(c => c.Id).ToListAsync(ct), request.Page, request.Size));
             }
         }
     }
@@ -64,13 +59,10 @@ namespace Application.Cotizaciones
             public int Id { get; set; }
         }
 
-        public class Handler : IRequestHandler<Query, Result<CATCotizaciones>>
+        public class Handler(DataContext context) : IRequestHandler<Query, Result<CATCotizaciones>>
         {
-            private readonly DataContext _context;
-            public Handler(DataContext context) { _context = context; }
-
             public async Task<Result<CATCotizaciones>> Handle(Query request, CancellationToken ct) =>
-                Result<CATCotizaciones>.Success(await Cotizacion.WithLines(_context).FirstOrDefaultAsync(c => c.Id == request.Id, ct));
+                Result<CATCotizaciones>.Success(await Cotizacion.WithLines(context).FirstOrDefaultAsync(c => c.Id == request.Id, ct));
         }
     }
 
@@ -84,19 +76,16 @@ namespace Application.Cotizaciones
             public DateTime? Fecha { get; set; }
         }
 
-        public class Handler : IRequestHandler<Command, Result<Unit>>
+        public class Handler(DataContext context) : IRequestHandler<Command, Result<Unit>>
         {
-            private readonly DataContext _context;
-            public Handler(DataContext context) { _context = context; }
-
             public async Task<Result<Unit>> Handle(Command request, CancellationToken ct)
             {
-                var c = await _context.CATCotizaciones.FindAsync(new object[] { request.Id }, ct);
+                var c = await context.CATCotizaciones.FindAsync(new object[] { request.Id }, ct);
                 if (c == null) return null;
                 c.Correlativo = request.Correlativo ?? c.Correlativo;
                 c.Destinatario = request.Destinatario ?? c.Destinatario;
                 c.Fecha = request.Fecha ?? c.Fecha;
-                await _context.SaveChangesAsync(ct);
+                await context.SaveChangesAsync(ct);
                 return Result<Unit>.Success(Unit.Value);
             }
         }
@@ -109,13 +98,10 @@ namespace Application
     {
         public class Query : IRequest<Result<List<CATCotizaciones>>> { }
 
-        public class Handler : IRequestHandler<Query, Result<List<CATCotizaciones>>>
+        public class Handler(DataContext context) : IRequestHandler<Query, Result<List<CATCotizaciones>>>
         {
-            private readonly DataContext _context;
-            public Handler(DataContext context) { _context = context; }
-
             public async Task<Result<List<CATCotizaciones>>> Handle(Query request, CancellationToken ct) =>
-                Result<List<CATCotizaciones>>.Success(await Cotizaciones.Cotizacion.WithLines(_context).ToListAsync(ct));
+                Result<List<CATCotizaciones>>.Success(await Cotizaciones.Cotizacion.WithLines(context).ToListAsync(ct));
         }
     }
 
@@ -126,31 +112,25 @@ namespace Application
             public int IdEnquiry { get; set; }
         }
 
-        public class Handler : IRequestHandler<Query, Result<List<CATCotizaciones>>>
+        public class Handler(DataContext context) : IRequestHandler<Query, Result<List<CATCotizaciones>>>
         {
-            private readonly DataContext _context;
-            public Handler(DataContext context) { _context = context; }
-
             public async Task<Result<List<CATCotizaciones>>> Handle(Query request, CancellationToken ct) =>
-                Result<List<CATCotizaciones>>.Success(await Cotizaciones.Cotizacion.WithLines(_context).Where(c => c.IdEnquiry == request.IdEnquiry).ToListAsync(ct));
+                Result<List<CATCotizaciones>>.Success(await Cotizaciones.Cotizacion.WithLines(context).Where(c => c.IdEnquiry == request.IdEnquiry).ToListAsync(ct));
         }
     }
 
     public class GetCoti
     {
-        /// <summary>One quote: IdEnquiry carries the route's id, the quote's.</summary>
+        // IdEnquiry carries the route's id, the quote's.
         public class Query : IRequest<Result<CATCotizaciones>>
         {
             public int IdEnquiry { get; set; }
         }
 
-        public class Handler : IRequestHandler<Query, Result<CATCotizaciones>>
+        public class Handler(IMediator mediator) : IRequestHandler<Query, Result<CATCotizaciones>>
         {
-            private readonly IMediator _mediator;
-            public Handler(IMediator mediator) { _mediator = mediator; }
-
             public Task<Result<CATCotizaciones>> Handle(Query request, CancellationToken ct) =>
-                _mediator.Send(new Cotizaciones.GetCotizacion.Query { Id = request.IdEnquiry }, ct);
+                mediator.Send(new Cotizaciones.GetCotizacion.Query { Id = request.IdEnquiry }, ct);
         }
     }
 
@@ -161,16 +141,13 @@ namespace Application
             public CATCotiDto Enquiry { get; set; }
         }
 
-        public class Handler : IRequestHandler<Command, Response<int>>
+        public class Handler(DataContext context) : IRequestHandler<Command, Response<int>>
         {
-            private readonly DataContext _context;
-            public Handler(DataContext context) { _context = context; }
-
             public async Task<Response<int>> Handle(Command request, CancellationToken ct)
             {
-                var c = Cotizaciones.Cotizacion.Fill(_context, new CATCotizaciones(), request.Enquiry);
-                _context.CATCotizaciones.Add(c);
-                await _context.SaveChangesAsync(ct);
+                var c = Cotizaciones.Cotizacion.Fill(context, new CATCotizaciones(), request.Enquiry);
+                context.CATCotizaciones.Add(c);
+                await context.SaveChangesAsync(ct);
                 return Response<int>.Ok(c.Id, "Cotizacion guardada");
             }
         }
@@ -183,17 +160,14 @@ namespace Application
             public CATCotiDto Enquiry { get; set; }
         }
 
-        public class Handler : IRequestHandler<Command, Response<int>>
+        public class Handler(DataContext context) : IRequestHandler<Command, Response<int>>
         {
-            private readonly DataContext _context;
-            public Handler(DataContext context) { _context = context; }
-
             public async Task<Response<int>> Handle(Command request, CancellationToken ct)
             {
-                var c = await Cotizaciones.Cotizacion.WithLines(_context).FirstOrDefaultAsync(x => x.Id == request.Enquiry.Id, ct);
+                var c = await Cotizaciones.Cotizacion.WithLines(context).FirstOrDefaultAsync(x => x.Id == request.Enquiry.Id, ct);
                 if (c == null) return Response<int>.Fail("Cotizacion no encontrada");
-                Cotizaciones.Cotizacion.Fill(_context, c, request.Enquiry);
-                await _context.SaveChangesAsync(ct);
+                Cotizaciones.Cotizacion.Fill(context, c, request.Enquiry);
+                await context.SaveChangesAsync(ct);
                 return Response<int>.Ok(c.Id, "Cotizacion actualizada");
             }
         }

@@ -14,7 +14,6 @@ using Persistence;
 
 namespace Application.CuentaCorriente.Inscriptions
 {
-    /// <summary>Removes the student's inscription in the course's active edition, frees its place and unenrols the student in Moodle.</summary>
     public class UnEnrollment
     {
         public class Command : IRequest<Response<Unit>>
@@ -22,35 +21,25 @@ namespace Application.CuentaCorriente.Inscriptions
             public InscriptionsDto Suscription { get; set; }
         }
 
-        public class Handler : IRequestHandler<Command, Response<Unit>>
+        public class Handler(DataContext context, Moodle moodle) : IRequestHandler<Command, Response<Unit>>
         {
-            private readonly DataContext _context;
-            private readonly Moodle _moodle;
-
-            public Handler(DataContext context, Moodle moodle)
-            {
-                _context = context;
-                _moodle = moodle;
-            }
-
             public async Task<Response<Unit>> Handle(Command request, CancellationToken ct)
             {
                 var s = request.Suscription;
-                var inscripcion = await _context.CATInscripciones.Include(x => x.CATEdiciones)
+                var inscripcion = await context.CATInscripciones.Include(x => x.CATEdiciones)
                     .FirstOrDefaultAsync(x => x.AppUserId == s.AppUserId && x.CATEdiciones.CATCursosId == s.CodigoCursoId && x.CATEdiciones.is_active && x.Estado >= 0, ct);
                 if (inscripcion == null) return Response<Unit>.Fail("El estudiante no se encuentra asignado en la edicion activa de este curso");
-                string dpi = await _context.SGPersona.Where(x => x.AppUserId == s.AppUserId).Select(x => x.DPI).FirstOrDefaultAsync(ct);
-                int userId = string.IsNullOrEmpty(dpi) ? 0 : new ToolBoxHelper().getIdUser(await _moodle.searchUserByDpi(dpi));
-                if (userId > 0) await _moodle.UnenrollStudent(userId, inscripcion.CATEdicionesId);
-                _context.CATInscripciones.Remove(inscripcion);
+                string dpi = await context.SGPersona.Where(x => x.AppUserId == s.AppUserId).Select(x => x.DPI).FirstOrDefaultAsync(ct);
+                int userId = string.IsNullOrEmpty(dpi) ? 0 : new ToolBoxHelper().getIdUser(await moodle.searchUserByDpi(dpi));
+                if (userId > 0) await moodle.UnenrollStudent(userId, inscripcion.CATEdicionesId);
+                context.CATInscripciones.Remove(inscripcion);
                 inscripcion.CATEdiciones.CupoActual--;
-                await _context.SaveChangesAsync(ct);
+                await context.SaveChangesAsync(ct);
                 return Response<Unit>.Ok(Unit.Value, "Desasignacion realizada exitosamente");
             }
         }
     }
 
-    /// <summary>The inscriptions that match the report's form (dates of inscription, course, edition, delegation, state).</summary>
     public class InscriptionReport
     {
         public class Query : IRequest<Result<List<EnrollmentDto>>>
@@ -58,19 +47,12 @@ namespace Application.CuentaCorriente.Inscriptions
             public BusquedaInscripcion _Form { get; set; }
         }
 
-        public class Handler : IRequestHandler<Query, Result<List<EnrollmentDto>>>
+        public class Handler(DataContext context) : IRequestHandler<Query, Result<List<EnrollmentDto>>>
         {
-            private readonly DataContext _context;
-
-            public Handler(DataContext context)
-            {
-                _context = context;
-            }
-
             public async Task<Result<List<EnrollmentDto>>> Handle(Query request, CancellationToken ct)
             {
                 var f = request._Form;
-                var q = _context.CATInscripciones.AsQueryable();
+                var q = context.CATInscripciones.AsQueryable();
                 if (f.FechaInicio != null) q = q.Where(x => x.FechaCreacion >= f.FechaInicio);
                 if (f.FechaFin != null)
                 {
@@ -81,7 +63,7 @@ namespace Application.CuentaCorriente.Inscriptions
                 if (f.CATEdicionesId != null) q = q.Where(x => x.CATEdicionesId == f.CATEdicionesId);
                 if (f.CATDelegacionesId != null) q = q.Where(x => x.CATDelegacionesId == f.CATDelegacionesId);
                 if (f.Estado != null) q = q.Where(x => x.Estado == f.Estado);
-                return Result<List<EnrollmentDto>>.Success(await Enrollments.Project(_context, q).ToListAsync(ct));
+                return Result<List<EnrollmentDto>>.Success(await Enrollments.Project(context, q).ToListAsync(ct));
             }
         }
     }

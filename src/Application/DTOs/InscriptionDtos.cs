@@ -1,6 +1,5 @@
 namespace Application.DTOs
 {
-    /// <summary>Body of an inscription request (Solicitud: "inscripcion" or "preinscripcion") and of an unenrolment.</summary>
     public class InscriptionsDto
     {
         public int CodigoCursoId { get; set; }
@@ -10,7 +9,6 @@ namespace Application.DTOs
         public string MedioDeteccion { get; set; }
     }
 
-    /// <summary>Estado 1 approves the pre-inscription, -1 refuses it.</summary>
     public class ApproveDto
     {
         public int InscriptionId { get; set; }

@@ -22,7 +22,6 @@ using Persistence;
 
 namespace Application.Inscriptions
 {
-    /// <summary>An inscription with its student, course and edition; Nota is the Moodle grade when read.</summary>
     public class EnrollmentDto
     {
         public int Id { get; set; }
@@ -43,7 +42,6 @@ namespace Application.Inscriptions
         public double? Nota { get; set; }
     }
 
-    /// <summary>The enrollment list's filter (ListEnrollments and ExportEnrollments); each given member filters.</summary>
     public class EnrollmentFilter
     {
         public string DPI { get; set; }
@@ -55,8 +53,9 @@ namespace Application.Inscriptions
         public DateTime? EndDate { get; set; }
         public string InstitutionalCode { get; set; }
 
-        public IQueryable<EnrollmentDto> Apply(IQueryable<EnrollmentDto> q)
+        public IQueryable<EnrollmentDto> Apply(DataContext context)
         {
+            var q = Enrollments.Project(context, context.CATInscripciones);
             if (!string.IsNullOrEmpty(DPI)) q = q.Where(x => x.DPI == DPI);
             if (!string.IsNullOrEmpty(Name)) q = q.Where(x => x.Nombre.ToLower().Contains(Name.ToLower()));
             if (CourseId != null) q = q.Where(x => x.CATCursosId == CourseId);
@@ -75,6 +74,8 @@ namespace Application.Inscriptions
 
     public static class Enrollments
     {
+        public const string MoodleNotConfigured = "Se encontro un error con la configuracion de Moodle contacta al administador";
+
         public static IQueryable<EnrollmentDto> Project(DataContext context, IQueryable<CATInscripciones> inscripciones)
         {
             return from i in inscripciones
@@ -92,11 +93,11 @@ namespace Application.Inscriptions
                    };
         }
 
-        /// <summary>The selected inscriptions, each with its student's grade read from Moodle now (null when the student has no Moodle user or grade).</summary>
+        // Nota stays null when the student has no Moodle user or grade.
         public static async Task<Result<List<EnrollmentDto>>> Grades(DataContext context, Moodle moodle, List<int> ids, CancellationToken ct)
         {
             var helper = new ToolBoxHelper();
-            if (!helper.CheckConfMoodle()) return Result<List<EnrollmentDto>>.Failure("Se encontro un error con la configuracion de Moodle contacta al administador");
+            if (!helper.CheckConfMoodle()) return Result<List<EnrollmentDto>>.Failure(MoodleNotConfigured);
             var rows = await Project(context, context.CATInscripciones.Where(x => ids.Contains(x.Id))).ToListAsync(ct);
             try
             {
@@ -125,40 +126,24 @@ namespace Application.Inscriptions
         }
     }
 
-    /// <summary>What an inscription does once its checks pass: open the account and enrol in Moodle (Approve, SyncMoodleEnrollment).</summary>
-    public class InscriptionService
+    // What an inscription does once its checks pass (Approve, SyncMoodleEnrollment).
+    public class InscriptionService(DataContext context, IUserAccessor userAccessor, Moodle moodle, IMailService mailService, IWebHostEnvironment env)
     {
-        private readonly DataContext _context;
-        private readonly IUserAccessor _userAccessor;
-        private readonly Moodle _moodle;
-        private readonly IMailService _mailService;
-        private readonly IWebHostEnvironment _env;
-
-        public InscriptionService(DataContext context, IUserAccessor userAccessor, Moodle moodle, IMailService mailService, IWebHostEnvironment env)
-        {
-            _context = context;
-            _userAccessor = userAccessor;
-            _moodle = moodle;
-            _mailService = mailService;
-            _env = env;
-        }
-
-        /// <summary>The agreement of the inscription's edition that its institutional code names, if any.</summary>
         public Task<CATConvenios> Convenio(CATInscripciones inscripcion)
         {
-            return _context.CATConvenios.FirstOrDefaultAsync(x => x.CATEdicionesId == inscripcion.CATEdicionesId && x.CodigoInstitucional == inscripcion.CodigoInstitucional);
+            return context.CATConvenios.FirstOrDefaultAsync(x => x.CATEdicionesId == inscripcion.CATEdicionesId && x.CodigoInstitucional == inscripcion.CodigoInstitucional);
         }
 
-        /// <summary>Adds the student's account of the edition with its inscription fee (less an approved exoneration, or the agreement's share) and its charge; answers an error or null. The caller saves.</summary>
+        // Answers an error or null; the caller saves.
         public async Task<string> OpenAccount(string appUserId, CATEdiciones edicion, CATConvenios convenio)
         {
-            var plan = await _context.CCTPlanCuotas.FirstOrDefaultAsync(x => x.CATEdicionesId == edicion.Id && x.CodigoTipoTransaccion == 1);
+            var plan = await context.CCTPlanCuotas.FirstOrDefaultAsync(x => x.CATEdicionesId == edicion.Id && x.CodigoTipoTransaccion == 1);
             if (plan == null) return "La edicion a la cual se quiere inscribir no cuenta con cuotas de inscripcion ";
             decimal saldo = plan.Monto;
-            var exoneracion = await _context.CCTExoneraciones.FirstOrDefaultAsync(x => x.UserAlumnoId == appUserId && x.CATEdiciones.CATCursosId == edicion.CATCursosId && x.Estado == Estado.Exoneracion_Aprobada);
+            var exoneracion = await context.CCTExoneraciones.FirstOrDefaultAsync(x => x.UserAlumnoId == appUserId && x.CATEdiciones.CATCursosId == edicion.CATCursosId && x.Estado == Estado.Exoneracion_Aprobada);
             if (exoneracion != null)
             {
-                string transacciones = await _context.CCTExoneracionesTransXCursos.Where(x => x.Id == exoneracion.Transacciones).Select(x => x.Transacciones).FirstOrDefaultAsync();
+                string transacciones = await context.CCTExoneracionesTransXCursos.Where(x => x.Id == exoneracion.Transacciones).Select(x => x.Transacciones).FirstOrDefaultAsync();
                 if ((transacciones ?? string.Empty).Split(";").Contains("PAGO DE INSCRIPCION"))
                 {
                     saldo -= Math.Round(exoneracion.porcentaje_de_solicitud / plan.Monto * 100);
@@ -182,8 +167,8 @@ namespace Application.Inscriptions
                 FechaUltimoMovimiento = now,
                 Descripcion = edicion.CATCursos.Nombre
             };
-            _context.CCTCuenta.Add(cuenta);
-            var operaciones = new SetOperaciones(_context, _userAccessor);
+            context.CCTCuenta.Add(cuenta);
+            var operaciones = new SetOperaciones(context, userAccessor);
             operaciones.CreateMovement(appUserId, cuenta.Cuenta, TipoTransaccion.Cargo, saldo, referencia, 0, convenio != null ? TipoDocumento.ElConvenido : TipoDocumento.FichaDeCobro);
             if (convenio != null && convenio.PagoExoneracion != PagoExoneracion.Si)
             {
@@ -193,36 +178,36 @@ namespace Application.Inscriptions
             return null;
         }
 
-        /// <summary>Finds (and updates) or creates the student's Moodle user by DPI, enrols it as a student in the edition, sets its certification field and mails the welcome; answers the Moodle user id.</summary>
+        // Answers the Moodle user id.
         public async Task<int> EnrollInMoodle(SGPersona persona, CATEdiciones edicion, CATConvenios convenio)
         {
             var helper = new ToolBoxHelper();
             string password = null;
-            int userId = helper.getIdUser(await _moodle.searchUserByDpi(persona.DPI));
+            int userId = helper.getIdUser(await moodle.searchUserByDpi(persona.DPI));
             if (userId > 0)
             {
-                await _moodle.updateMoodleUser(persona, userId);
+                await moodle.updateMoodleUser(persona, userId);
             }
             else
             {
                 const string chars = "abcdefghijklmnopqrstuvwxyz0123456789*$";
                 password = new string(Enumerable.Range(0, 12).Select(_ => chars[RandomNumberGenerator.GetInt32(chars.Length)]).ToArray());
-                userId = helper.getIdUser(await _moodle.CreateMoodleUser(persona, password));
+                userId = helper.getIdUser(await moodle.CreateMoodleUser(persona, password));
                 if (userId == 0) throw new Exception("No se pudo recuperar el usuario de Moodle tras su creación.");
             }
-            await _moodle.enrollStudentToCourse("5", userId.ToString(), edicion.Id.ToString(), true);
-            if (await _context.CATCertificacionSolicitudes.AnyAsync(x => x.AppUserId == persona.AppUserId && x.CATCursosId == edicion.CATCursosId && x.Estado == CertificacionSolicitudEstado.Aprobada))
+            await moodle.enrollStudentToCourse("5", userId.ToString(), edicion.Id.ToString(), true);
+            if (await context.CATCertificacionSolicitudes.AnyAsync(x => x.AppUserId == persona.AppUserId && x.CATCursosId == edicion.CATCursosId && x.Estado == CertificacionSolicitudEstado.Aprobada))
             {
-                await _moodle.UpdateUserCustomField(userId.ToString(), "codigocert", "cc");
+                await moodle.UpdateUserCustomField(userId.ToString(), "codigocert", "cc");
             }
             else if (convenio != null && !convenio.Certificacion)
             {
-                await _moodle.UpdateUserCustomField(userId.ToString(), "codigocert", "sc");
+                await moodle.UpdateUserCustomField(userId.ToString(), "codigocert", "sc");
             }
-            string email = await _context.User.Where(x => x.Id == persona.AppUserId).Select(x => x.Email).FirstOrDefaultAsync();
-            string text = File.ReadAllText(Path.Combine(_env.ContentRootPath, "Mailing", password == null ? "updateCourse.htm" : "newCourse.htm"))
+            string email = await context.User.Where(x => x.Id == persona.AppUserId).Select(x => x.Email).FirstOrDefaultAsync();
+            string text = File.ReadAllText(Path.Combine(env.ContentRootPath, "Mailing", password == null ? "updateCourse.htm" : "newCourse.htm"))
                 .Replace("[NAME]", persona.Nombres + " " + persona.Apellidos).Replace("[COURSE]", edicion.CATCursos.Nombre).Replace("[PASSWORD]", password);
-            await _mailService.SendEmailAsync(email, "Bienvenido", text);
+            await mailService.SendEmailAsync(email, "Bienvenido", text);
             return userId;
         }
     }
@@ -234,21 +219,12 @@ namespace Application.Inscriptions.GetCoursesEnrolled
     {
     }
 
-    public class Handler : IRequestHandler<Command, Result<List<EnrollmentDto>>>
+    public class Handler(DataContext context, IUserAccessor userAccessor) : IRequestHandler<Command, Result<List<EnrollmentDto>>>
     {
-        private readonly DataContext _context;
-        private readonly IUserAccessor _userAccessor;
-
-        public Handler(DataContext context, IUserAccessor userAccessor)
-        {
-            _context = context;
-            _userAccessor = userAccessor;
-        }
-
         public async Task<Result<List<EnrollmentDto>>> Handle(Command request, CancellationToken ct)
         {
-            string userId = _userAccessor.GetUserId();
-            return Result<List<EnrollmentDto>>.Success(await Enrollments.Project(_context, _context.CATInscripciones.Where(x => x.AppUserId == userId)).ToListAsync(ct));
+            string userId = userAccessor.GetUserId();
+            return Result<List<EnrollmentDto>>.Success(await Enrollments.Project(context, context.CATInscripciones.Where(x => x.AppUserId == userId)).ToListAsync(ct));
         }
     }
 }
@@ -261,28 +237,10 @@ namespace Application.Inscriptions.ListEnrollments
         public int Size { get; set; }
     }
 
-    public class Handler : IRequestHandler<Query, Result<PagedList<EnrollmentDto>>>
+    public class Handler(DataContext context) : IRequestHandler<Query, Result<PagedList<EnrollmentDto>>>
     {
-        private readonly DataContext _context;
-
-        public Handler(DataContext context)
-        {
-            _context = context;
-        }
-
-        public async Task<Result<PagedList<EnrollmentDto>>> Handle(Query request, CancellationToken ct)
-        {
-            var q = request.Apply(Enrollments.Project(_context, _context.CATInscripciones));
-            int total = await q.CountAsync(ct);
-            return Result<PagedList<EnrollmentDto>>.Success(new PagedList<EnrollmentDto>
-            {
-                Items = await q.Skip((request.Page - 1) * request.Size).Take(request.Size).ToListAsync(ct),
-                Page = request.Page,
-                Records = request.Size,
-                TotalRegistros = total,
-                TotalPaginas = request.Size > 0 ? (int)Math.Ceiling(total / (double)request.Size) : 0
-            });
-        }
+        public async Task<Result<PagedList<EnrollmentDto>>> Handle(Query request, CancellationToken ct) =>
+            Result<PagedList<EnrollmentDto>>.Success(PagedList<EnrollmentDto>.Of(await request.Apply(context).ToListAsync(ct), request.Page, request.Size));
     }
 }
 
@@ -292,20 +250,10 @@ namespace Application.Inscriptions.ExportEnrollments
     {
     }
 
-    public class Handler : IRequestHandler<Query, Result<byte[]>>
+    public class Handler(DataContext context) : IRequestHandler<Query, Result<byte[]>>
     {
-        private readonly DataContext _context;
-
-        public Handler(DataContext context)
-        {
-            _context = context;
-        }
-
-        public async Task<Result<byte[]>> Handle(Query request, CancellationToken ct)
-        {
-            var rows = await request.Apply(Enrollments.Project(_context, _context.CATInscripciones)).ToListAsync(ct);
-            return Result<byte[]>.Success(Enrollments.Excel(rows, false));
-        }
+        public async Task<Result<byte[]>> Handle(Query request, CancellationToken ct) =>
+            Result<byte[]>.Success(Enrollments.Excel(await request.Apply(context).ToListAsync(ct), false));
     }
 }
 
@@ -316,21 +264,9 @@ namespace Application.Inscriptions.GetSelectedGrades
         public List<int> InscriptionIds { get; set; }
     }
 
-    public class Handler : IRequestHandler<Query, Result<List<EnrollmentDto>>>
+    public class Handler(DataContext context, Moodle moodle) : IRequestHandler<Query, Result<List<EnrollmentDto>>>
     {
-        private readonly DataContext _context;
-        private readonly Moodle _moodle;
-
-        public Handler(DataContext context, Moodle moodle)
-        {
-            _context = context;
-            _moodle = moodle;
-        }
-
-        public Task<Result<List<EnrollmentDto>>> Handle(Query request, CancellationToken ct)
-        {
-            return Enrollments.Grades(_context, _moodle, request.InscriptionIds, ct);
-        }
+        public Task<Result<List<EnrollmentDto>>> Handle(Query request, CancellationToken ct) => Enrollments.Grades(context, moodle, request.InscriptionIds, ct);
     }
 }
 
@@ -341,20 +277,11 @@ namespace Application.Inscriptions.ExportGrades
         public List<int> InscriptionIds { get; set; }
     }
 
-    public class Handler : IRequestHandler<Command, Result<byte[]>>
+    public class Handler(DataContext context, Moodle moodle) : IRequestHandler<Command, Result<byte[]>>
     {
-        private readonly DataContext _context;
-        private readonly Moodle _moodle;
-
-        public Handler(DataContext context, Moodle moodle)
-        {
-            _context = context;
-            _moodle = moodle;
-        }
-
         public async Task<Result<byte[]>> Handle(Command request, CancellationToken ct)
         {
-            var grades = await Enrollments.Grades(_context, _moodle, request.InscriptionIds, ct);
+            var grades = await Enrollments.Grades(context, moodle, request.InscriptionIds, ct);
             return grades.IsSuccess ? Result<byte[]>.Success(Enrollments.Excel(grades.Value, true)) : Result<byte[]>.Failure(grades.Error);
         }
     }
@@ -367,27 +294,18 @@ namespace Application.Inscriptions.SyncMoodleEnrollment
         public int InscriptionId { get; set; }
     }
 
-    public class Handler : IRequestHandler<Command, Result<string>>
+    public class Handler(DataContext context, InscriptionService service) : IRequestHandler<Command, Result<string>>
     {
-        private readonly DataContext _context;
-        private readonly InscriptionService _service;
-
-        public Handler(DataContext context, InscriptionService service)
-        {
-            _context = context;
-            _service = service;
-        }
-
         public async Task<Result<string>> Handle(Command request, CancellationToken ct)
         {
-            var inscripcion = await _context.CATInscripciones.Include(x => x.CATEdiciones).ThenInclude(x => x.CATCursos).FirstOrDefaultAsync(x => x.Id == request.InscriptionId, ct);
+            var inscripcion = await context.CATInscripciones.Include(x => x.CATEdiciones).ThenInclude(x => x.CATCursos).FirstOrDefaultAsync(x => x.Id == request.InscriptionId, ct);
             if (inscripcion == null) return null;
-            if (!new ToolBoxHelper().CheckConfMoodle()) return Result<string>.Failure("Se encontro un error con la configuracion de Moodle contacta al administador");
-            var persona = await _context.SGPersona.FirstOrDefaultAsync(x => x.AppUserId == inscripcion.AppUserId, ct);
+            if (!new ToolBoxHelper().CheckConfMoodle()) return Result<string>.Failure(Enrollments.MoodleNotConfigured);
+            var persona = await context.SGPersona.FirstOrDefaultAsync(x => x.AppUserId == inscripcion.AppUserId, ct);
             if (persona == null) return Result<string>.Failure("El usuario registrado no posee ficha personal ");
             try
             {
-                int userId = await _service.EnrollInMoodle(persona, inscripcion.CATEdiciones, await _service.Convenio(inscripcion));
+                int userId = await service.EnrollInMoodle(persona, inscripcion.CATEdiciones, await service.Convenio(inscripcion));
                 return Result<string>.Success($"Usuario de Moodle {userId} matriculado en el curso {inscripcion.CATEdicionesId}");
             }
             catch (Exception error)
@@ -405,40 +323,31 @@ namespace Application.Inscriptions.Approve
         public ApproveDto Dto { get; set; }
     }
 
-    public class Handler : IRequestHandler<Command, Result<string>>
+    public class Handler(DataContext context, InscriptionService service) : IRequestHandler<Command, Result<string>>
     {
-        private readonly DataContext _context;
-        private readonly InscriptionService _service;
-
-        public Handler(DataContext context, InscriptionService service)
-        {
-            _context = context;
-            _service = service;
-        }
-
         public async Task<Result<string>> Handle(Command request, CancellationToken ct)
         {
-            var inscripcion = await _context.CATInscripciones.Include(x => x.CATEdiciones).ThenInclude(x => x.CATCursos).FirstOrDefaultAsync(x => x.Id == request.Dto.InscriptionId, ct);
+            var inscripcion = await context.CATInscripciones.Include(x => x.CATEdiciones).ThenInclude(x => x.CATCursos).FirstOrDefaultAsync(x => x.Id == request.Dto.InscriptionId, ct);
             if (inscripcion == null) return null;
             if (inscripcion.Estado != 0) return Result<string>.Failure("La solicitud de preinscripcion ya fue procesada");
             if (request.Dto.Estado == -1)
             {
                 inscripcion.Estado = -1;
                 inscripcion.CATEdiciones.CupoActual--;
-                await _context.SaveChangesAsync(ct);
+                await context.SaveChangesAsync(ct);
                 return Result<string>.Success("Preinscripcion rechazada");
             }
             if (request.Dto.Estado != 1) return Result<string>.Failure("Estado no valido: 1 aprueba, -1 rechaza");
-            var persona = await _context.SGPersona.FirstOrDefaultAsync(x => x.AppUserId == inscripcion.AppUserId, ct);
+            var persona = await context.SGPersona.FirstOrDefaultAsync(x => x.AppUserId == inscripcion.AppUserId, ct);
             if (persona == null) return Result<string>.Failure("El usuario registrado no posee ficha personal ");
-            var convenio = await _service.Convenio(inscripcion);
-            string error = await _service.OpenAccount(inscripcion.AppUserId, inscripcion.CATEdiciones, convenio);
+            var convenio = await service.Convenio(inscripcion);
+            string error = await service.OpenAccount(inscripcion.AppUserId, inscripcion.CATEdiciones, convenio);
             if (error != null) return Result<string>.Failure(error);
             inscripcion.Estado = 1;
-            await _context.SaveChangesAsync(ct);
+            await context.SaveChangesAsync(ct);
             try
             {
-                await _service.EnrollInMoodle(persona, inscripcion.CATEdiciones, convenio);
+                await service.EnrollInMoodle(persona, inscripcion.CATEdiciones, convenio);
             }
             catch (Exception e)
             {
@@ -458,22 +367,15 @@ namespace Application.Inscriptions.UpdateInstitutionalCode
         public string Institution { get; set; }
     }
 
-    public class Handler : IRequestHandler<Command, Result<string>>
+    public class Handler(DataContext context) : IRequestHandler<Command, Result<string>>
     {
-        private readonly DataContext _context;
-
-        public Handler(DataContext context)
-        {
-            _context = context;
-        }
-
         public async Task<Result<string>> Handle(Command request, CancellationToken ct)
         {
-            var inscripcion = await _context.CATInscripciones.FindAsync(new object[] { request.InscriptionId }, ct);
+            var inscripcion = await context.CATInscripciones.FindAsync(new object[] { request.InscriptionId }, ct);
             if (inscripcion == null) return null;
             inscripcion.CodigoInstitucional = request.InstitutionalCode;
             inscripcion.Institucion = request.Institution;
-            await _context.SaveChangesAsync(ct);
+            await context.SaveChangesAsync(ct);
             return Result<string>.Success("Codigo institucional actualizado");
         }
     }
