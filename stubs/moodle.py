@@ -152,6 +152,8 @@ def call(p):
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"  # keep-alive, as a real web server answers HttpClient's pooled connections
+
     def answer(self, body):
         url = urlsplit(self.path)
         if url.path != "/webservice/rest/server.php":
