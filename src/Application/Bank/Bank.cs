@@ -22,10 +22,8 @@ namespace Application.Bank
             public IFormFile File { get; set; }
         }
 
-        public class Handler : CrudHandler<RIBTGalronex>, IRequestHandler<Command, Result<int>>
+        public class Handler(DataContext context) : IRequestHandler<Command, Result<int>>
         {
-            public Handler(DataContext context) : base(context) { }
-
             public async Task<Result<int>> Handle(Command request, CancellationToken ct)
             {
                 using var book = new XLWorkbook(request.File.OpenReadStream());
@@ -36,8 +34,8 @@ namespace Application.Bank
                     Descripcion = r.Cell(3).GetString(),
                     Monto = r.Cell(4).GetValue<decimal>()
                 }).ToList();
-                _context.RIBTGalronex.AddRange(rows);
-                await _context.SaveChangesAsync(ct);
+                context.RIBTGalronex.AddRange(rows);
+                await context.SaveChangesAsync(ct);
                 return Result<int>.Success(rows.Count);
             }
         }
@@ -52,17 +50,14 @@ namespace Application.Bank
             public string EndDate { get; set; }
         }
 
-        public class Handler : CrudHandler<RIBTGalronex>, IRequestHandler<Query, Result<List<RIBTGalronex>>>
+        public class Handler(DataContext context) : IRequestHandler<Query, Result<List<RIBTGalronex>>>
         {
-            public Handler(DataContext context) : base(context) { }
-
             public async Task<Result<List<RIBTGalronex>>> Handle(Query request, CancellationToken ct)
             {
                 if (!DateTime.TryParse(request.StartDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out var start)
                     || !DateTime.TryParse(request.EndDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out var end))
                     return Result<List<RIBTGalronex>>.Failure("Fechas no válidas");
-                var end1 = end.Date.AddDays(1);
-                return Result<List<RIBTGalronex>>.Success(await _context.RIBTGalronex.Where(x => x.Fecha >= start && x.Fecha < end1).OrderBy(x => x.Fecha).ToListAsync(ct));
+                return Result<List<RIBTGalronex>>.Success(await context.RIBTGalronex.Where(x => x.Fecha >= start && x.Fecha < end.Date.AddDays(1)).OrderBy(x => x.Fecha).ToListAsync(ct));
             }
         }
     }

@@ -12,19 +12,10 @@ using Persistence;
 
 namespace Application.CCTCuentas
 {
-    /// <summary>A handler whose query its constructor gives, over the context.</summary>
-    public abstract class Consulta<Q, R> : IRequestHandler<Q, R> where Q : IRequest<R>
+    /// <summary>A handler whose query its constructor gives.</summary>
+    public abstract class Consulta<Q, R>(Func<Q, CancellationToken, Task<R>> consulta) : IRequestHandler<Q, R> where Q : IRequest<R>
     {
-        private readonly DataContext _context;
-        private readonly Func<Q, DataContext, CancellationToken, Task<R>> _consulta;
-
-        protected Consulta(DataContext context, Func<Q, DataContext, CancellationToken, Task<R>> consulta)
-        {
-            _context = context;
-            _consulta = consulta;
-        }
-
-        public Task<R> Handle(Q request, CancellationToken ct) => _consulta(request, _context, ct);
+        public Task<R> Handle(Q request, CancellationToken ct) => consulta(request, ct);
 
         protected static Result<T> Ok<T>(T value) => Result<T>.Success(value);
     }
@@ -46,50 +37,35 @@ namespace Application.CCTCuentas
     {
         public class Query : IRequest<Result<List<CCTCuenta>>> { }
 
-        public class Handler : ListHandler<Query, CCTCuenta>
-        {
-            public Handler(DataContext context) : base(context) { }
-        }
+        public class Handler(DataContext context) : ListHandler<Query, CCTCuenta>(context) { }
     }
 
     public class Details
     {
         public class Query : PorCuenta, IRequest<Result<CCTCuenta>> { }
 
-        public class Handler : DetailsHandler<Query, CCTCuenta>
-        {
-            public Handler(DataContext context) : base(context) { }
-        }
+        public class Handler(DataContext context) : DetailsHandler<Query, CCTCuenta>(context) { }
     }
 
     public class Create
     {
         public class Command : ConCuenta, IRequest<Result<Unit>> { }
 
-        public class Handler : CreateHandler<Command, CCTCuenta>
-        {
-            public Handler(DataContext context) : base(context) { }
-        }
+        public class Handler(DataContext context) : CreateHandler<Command, CCTCuenta>(context) { }
     }
 
     public class Edit
     {
         public class Command : ConCuenta, IRequest<Result<Unit>> { }
 
-        public class Handler : EditHandler<Command, CCTCuenta>
-        {
-            public Handler(DataContext context) : base(context) { }
-        }
+        public class Handler(DataContext context) : EditHandler<Command, CCTCuenta>(context) { }
     }
 
     public class Delete
     {
         public class Command : PorCuenta, IRequest<Result<Unit>> { }
 
-        public class Handler : DeleteHandler<Command, CCTCuenta>
-        {
-            public Handler(DataContext context) : base(context) { }
-        }
+        public class Handler(DataContext context) : DeleteHandler<Command, CCTCuenta>(context) { }
     }
 
     public class ListAccountsByUser
@@ -99,11 +75,8 @@ namespace Application.CCTCuentas
             public string AppUserId { get; set; }
         }
 
-        public class Handler : Consulta<Query, Result<List<CCTCuenta>>>
-        {
-            public Handler(DataContext context) : base(context, async (request, db, ct) =>
-                Ok(await db.CCTCuenta.Where(c => c.IdCliente == request.AppUserId).ToListAsync(ct))) { }
-        }
+        public class Handler(DataContext context) : Consulta<Query, Result<List<CCTCuenta>>>(async (request, ct) =>
+            Ok(await context.CCTCuenta.Where(c => c.IdCliente == request.AppUserId).ToListAsync(ct))) { }
     }
 
     public class ReportBalance
@@ -113,16 +86,13 @@ namespace Application.CCTCuentas
             public string ValorBusqueda { get; set; }
         }
 
-        public class Handler : Consulta<Query, Result<List<SaldoCuentaDto>>>
-        {
-            public Handler(DataContext context) : base(context, async (request, db, ct) =>
-                Ok(await (from c in db.CCTCuenta
-                          where c.CodigoTipoCuenta.ToString() == request.ValorBusqueda
-                          join u in db.User on c.IdCliente equals u.Id into us
-                          from u in us.DefaultIfEmpty()
-                          select new SaldoCuentaDto { IdCliente = c.IdCliente, Titular = u.DisplayName, Cuenta = c.Cuenta, Descripcion = c.Descripcion, SaldoActual = c.SaldoActual })
-                          .ToListAsync(ct))) { }
-        }
+        public class Handler(DataContext context) : Consulta<Query, Result<List<SaldoCuentaDto>>>(async (request, ct) =>
+            Ok(await (from c in context.CCTCuenta
+                      where c.CodigoTipoCuenta.ToString() == request.ValorBusqueda
+                      join u in context.User on c.IdCliente equals u.Id into us
+                      from u in us.DefaultIfEmpty()
+                      select new SaldoCuentaDto { IdCliente = c.IdCliente, Titular = u.DisplayName, Cuenta = c.Cuenta, Descripcion = c.Descripcion, SaldoActual = c.SaldoActual })
+                      .ToListAsync(ct))) { }
     }
 
     public class BalancexUser
@@ -132,14 +102,11 @@ namespace Application.CCTCuentas
             public string alumnoId { get; set; }
         }
 
-        public class Handler : Consulta<Query, Result<SaldoUsuarioDto>>
+        public class Handler(DataContext context) : Consulta<Query, Result<SaldoUsuarioDto>>(async (request, ct) =>
         {
-            public Handler(DataContext context) : base(context, async (request, db, ct) =>
-            {
-                var cuentas = await db.CCTCuenta.Where(c => c.IdCliente == request.alumnoId).ToListAsync(ct);
-                return Ok(new SaldoUsuarioDto { Cuentas = cuentas, Total = cuentas.Sum(c => c.SaldoActual) });
-            }) { }
-        }
+            var cuentas = await context.CCTCuenta.Where(c => c.IdCliente == request.alumnoId).ToListAsync(ct);
+            return Ok(new SaldoUsuarioDto { Cuentas = cuentas, Total = cuentas.Sum(c => c.SaldoActual) });
+        }) { }
     }
 
     /// <summary>The edition accounts of students inscribed under entity Id's agreements (of code Account when given).</summary>
@@ -151,16 +118,13 @@ namespace Application.CCTCuentas
             public string Account { get; set; }
         }
 
-        public class Handler : Consulta<Query, Result<List<CCTCuenta>>>
-        {
-            public Handler(DataContext context) : base(context, async (request, db, ct) =>
-                Ok(await (from c in db.CATConvenios
-                          where c.IdEntidad == request.Id
-                          join i in db.CATInscripciones on new { c.CATEdicionesId, c.CodigoInstitucional } equals new { i.CATEdicionesId, i.CodigoInstitucional }
-                          join e in db.CATEdiciones on i.CATEdicionesId equals e.Id
-                          where request.Account == null || e.CodigoCuenta == request.Account
-                          join a in db.CCTCuenta on new { IdCliente = i.AppUserId, Cuenta = e.CodigoCuenta } equals new { a.IdCliente, a.Cuenta }
-                          select a).Distinct().ToListAsync(ct))) { }
-        }
+        public class Handler(DataContext context) : Consulta<Query, Result<List<CCTCuenta>>>(async (request, ct) =>
+            Ok(await (from c in context.CATConvenios
+                      where c.IdEntidad == request.Id
+                      join i in context.CATInscripciones on new { c.CATEdicionesId, c.CodigoInstitucional } equals new { i.CATEdicionesId, i.CodigoInstitucional }
+                      join e in context.CATEdiciones on i.CATEdicionesId equals e.Id
+                      where request.Account == null || e.CodigoCuenta == request.Account
+                      join a in context.CCTCuenta on new { IdCliente = i.AppUserId, Cuenta = e.CodigoCuenta } equals new { a.IdCliente, a.Cuenta }
+                      select a).Distinct().ToListAsync(ct))) { }
     }
 }

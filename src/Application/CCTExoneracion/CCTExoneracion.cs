@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
+using Application.CCTCuentas;
 using Application.Core;
 using Application.DTOs;
 using Application.Enum;
@@ -17,23 +16,15 @@ namespace Application.CCTExoneracion
     {
         public class Query : IRequest<Result<List<CCTExoneraciones>>> { }
 
-        public class Handler : ListHandler<Query, CCTExoneraciones>
-        {
-            public Handler(DataContext context) : base(context) { }
-        }
+        public class Handler(DataContext context) : ListHandler<Query, CCTExoneraciones>(context) { }
     }
 
     public class DetailedExemption
     {
         public class Query : IRequest<Result<List<CCTExoneracionesDetalleDto>>> { }
 
-        public class Handler : CrudHandler<CCTExoneraciones>, IRequestHandler<Query, Result<List<CCTExoneracionesDetalleDto>>>
-        {
-            public Handler(DataContext context) : base(context) { }
-
-            public async Task<Result<List<CCTExoneracionesDetalleDto>>> Handle(Query request, CancellationToken ct) =>
-                Result<List<CCTExoneracionesDetalleDto>>.Success(await Of(_context, _context.CCTExoneraciones).ToListAsync(ct));
-        }
+        public class Handler(DataContext context) : Consulta<Query, Result<List<CCTExoneracionesDetalleDto>>>(async (request, ct) =>
+            Ok(await Of(context, context.CCTExoneraciones).ToListAsync(ct))) { }
 
         public static IQueryable<CCTExoneracionesDetalleDto> Of(DataContext context, IQueryable<CCTExoneraciones> rows) =>
             rows.Select(e => new CCTExoneracionesDetalleDto
@@ -58,13 +49,8 @@ namespace Application.CCTExoneracion
             public int Id { get; set; }
         }
 
-        public class Handler : CrudHandler<CCTExoneraciones>, IRequestHandler<Query, Result<CCTExoneracionesDetalleDto>>
-        {
-            public Handler(DataContext context) : base(context) { }
-
-            public async Task<Result<CCTExoneracionesDetalleDto>> Handle(Query request, CancellationToken ct) =>
-                Result<CCTExoneracionesDetalleDto>.Success(await DetailedExemption.Of(_context, _context.CCTExoneraciones.Where(e => e.Idcontrol == request.Id)).FirstOrDefaultAsync(ct));
-        }
+        public class Handler(DataContext context) : Consulta<Query, Result<CCTExoneracionesDetalleDto>>(async (request, ct) =>
+            Ok(await DetailedExemption.Of(context, context.CCTExoneraciones.Where(e => e.Idcontrol == request.Id)).FirstOrDefaultAsync(ct))) { }
     }
 
     public class ListTransXCurso
@@ -74,13 +60,8 @@ namespace Application.CCTExoneracion
             public int CourseId { get; set; }
         }
 
-        public class Handler : CrudHandler<CCTExoneracionesTransXCursos>, IRequestHandler<Query, Result<List<CCTExoneracionesTransXCursos>>>
-        {
-            public Handler(DataContext context) : base(context) { }
-
-            public async Task<Result<List<CCTExoneracionesTransXCursos>>> Handle(Query request, CancellationToken ct) =>
-                Result<List<CCTExoneracionesTransXCursos>>.Success(await _context.CCTExoneracionesTransXCursos.Where(t => t.CATCursosId == request.CourseId).ToListAsync(ct));
-        }
+        public class Handler(DataContext context) : Consulta<Query, Result<List<CCTExoneracionesTransXCursos>>>(async (request, ct) =>
+            Ok(await context.CCTExoneracionesTransXCursos.Where(t => t.CATCursosId == request.CourseId).ToListAsync(ct))) { }
     }
 
     public class Details
@@ -91,10 +72,7 @@ namespace Application.CCTExoneracion
             public object[] Keys => new object[] { Idcontrol };
         }
 
-        public class Handler : DetailsHandler<Query, CCTExoneraciones>
-        {
-            public Handler(DataContext context) : base(context) { }
-        }
+        public class Handler(DataContext context) : DetailsHandler<Query, CCTExoneraciones>(context) { }
     }
 
     /// <summary>A student's request (the signed-in user's unless the body names one); it starts as requested.</summary>
@@ -105,28 +83,18 @@ namespace Application.CCTExoneracion
             public CCTExoneracionesDto CCTExoneraciones { get; set; }
         }
 
-        public class Handler : CrudHandler<CCTExoneraciones>, IRequestHandler<Command, Result<Unit>>
+        public class Handler(DataContext context, IUserAccessor userAccessor) : Consulta<Command, Result<Unit>>(async (request, ct) =>
         {
-            private readonly IUserAccessor _userAccessor;
-
-            public Handler(DataContext context, IUserAccessor userAccessor) : base(context)
-            {
-                _userAccessor = userAccessor;
-            }
-
-            public async Task<Result<Unit>> Handle(Command request, CancellationToken ct)
-            {
-                var row = Edit.Row(request.CCTExoneraciones);
-                row.Idcontrol = 0;
-                row.UserAlumnoId ??= _userAccessor.GetUserId();
-                row.Estado = Estado.Exoneracion_Solicitada;
-                _context.CCTExoneraciones.Add(row);
-                return await Save(ct, "No se pudo crear la solicitud de exoneración");
-            }
-        }
+            var row = Edit.Row(request.CCTExoneraciones);
+            row.Idcontrol = 0;
+            row.UserAlumnoId ??= userAccessor.GetUserId();
+            row.Estado = Estado.Exoneracion_Solicitada;
+            context.CCTExoneraciones.Add(row);
+            await context.SaveChangesAsync(ct);
+            return Ok(Unit.Value);
+        }) { }
     }
 
-    /// <summary>Replaces the row's values with the body's.</summary>
     public class Edit
     {
         public class Command : IRequest<Result<Unit>>, IHasEntity<CCTExoneraciones>
@@ -135,10 +103,7 @@ namespace Application.CCTExoneracion
             public CCTExoneraciones Entity => Row(CCTExoneraciones);
         }
 
-        public class Handler : EditHandler<Command, CCTExoneraciones>
-        {
-            public Handler(DataContext context) : base(context) { }
-        }
+        public class Handler(DataContext context) : EditHandler<Command, CCTExoneraciones>(context) { }
 
         public static CCTExoneraciones Row(CCTExoneracionesDto d) => new CCTExoneraciones
         {
@@ -159,10 +124,7 @@ namespace Application.CCTExoneracion
             public object[] Keys => new object[] { Idcontrol };
         }
 
-        public class Handler : DeleteHandler<Command, CCTExoneraciones>
-        {
-            public Handler(DataContext context) : base(context) { }
-        }
+        public class Handler(DataContext context) : DeleteHandler<Command, CCTExoneraciones>(context) { }
     }
 
     /// <summary>Sets the decision (Estado); an approved exoneration is what CreateInscription later applies and closes.</summary>
@@ -173,18 +135,13 @@ namespace Application.CCTExoneracion
             public CCTExoneracionesDto CCTExoneraciones { get; set; }
         }
 
-        public class Handler : CrudHandler<CCTExoneraciones>, IRequestHandler<Command, Result<Unit>>
+        public class Handler(DataContext context) : Consulta<Command, Result<Unit>>(async (request, ct) =>
         {
-            public Handler(DataContext context) : base(context) { }
-
-            public async Task<Result<Unit>> Handle(Command request, CancellationToken ct)
-            {
-                var row = await Find(new object[] { request.CCTExoneraciones.Idcontrol }, ct);
-                if (row == null) return null;
-                row.Estado = request.CCTExoneraciones.Estado;
-                await _context.SaveChangesAsync(ct);
-                return Result<Unit>.Success(Unit.Value);
-            }
-        }
+            var row = await context.CCTExoneraciones.FindAsync(new object[] { request.CCTExoneraciones.Idcontrol }, ct);
+            if (row == null) return null;
+            row.Estado = request.CCTExoneraciones.Estado;
+            await context.SaveChangesAsync(ct);
+            return Ok(Unit.Value);
+        }) { }
     }
 }

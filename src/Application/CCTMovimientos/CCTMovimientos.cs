@@ -53,10 +53,7 @@ namespace Application.CCTMovimientos
     {
         public class Query : IRequest<Result<List<CCTMovimiento>>> { }
 
-        public class Handler : ListHandler<Query, CCTMovimiento>
-        {
-            public Handler(DataContext context) : base(context) { }
-        }
+        public class Handler(DataContext context) : ListHandler<Query, CCTMovimiento>(context) { }
     }
 
     /// <summary>The signed-in user's charges on accounts that still owe.</summary>
@@ -64,88 +61,69 @@ namespace Application.CCTMovimientos
     {
         public class Query : IRequest<Result<List<CCTMovimiento>>> { }
 
-        public class Handler : Consulta<Query, Result<List<CCTMovimiento>>>
+        public class Handler(DataContext context, IUserAccessor userAccessor) : Consulta<Query, Result<List<CCTMovimiento>>>(async (request, ct) =>
         {
-            public Handler(DataContext context, IUserAccessor userAccessor) : base(context, async (request, db, ct) =>
-            {
-                var userId = userAccessor.GetUserId();
-                var cuentas = (await db.CCTCuenta.Where(c => c.IdCliente == userId).ToListAsync(ct)).Where(c => c.SaldoActual > 0).Select(c => c.Cuenta).ToList();
-                return Ok(await (from m in db.CCTMovimiento
-                                 where m.IdCliente == userId && cuentas.Contains(m.Cuenta)
-                                 join t in db.CCTTiposDeTransaccion on m.CodigoTipoTransaccion equals t.CodigoTipoTransaccion
-                                 where t.Incrementa
-                                 select m).ToListAsync(ct));
-            }) { }
-        }
+            var userId = userAccessor.GetUserId();
+            var cuentas = (await context.CCTCuenta.Where(c => c.IdCliente == userId).ToListAsync(ct)).Where(c => c.SaldoActual > 0).Select(c => c.Cuenta).ToList();
+            return Ok(await (from m in context.CCTMovimiento
+                             where m.IdCliente == userId && cuentas.Contains(m.Cuenta)
+                             join t in context.CCTTiposDeTransaccion on m.CodigoTipoTransaccion equals t.CodigoTipoTransaccion
+                             where t.Incrementa
+                             select m).ToListAsync(ct));
+        }) { }
     }
 
     public class Details
     {
         public class Query : PorClave, IRequest<Result<CCTMovimiento>> { }
 
-        public class Handler : Consulta<Query, Result<CCTMovimiento>>
-        {
-            public Handler(DataContext context) : base(context, async (request, db, ct) => Ok(await request.Buscar(db, ct))) { }
-        }
+        public class Handler(DataContext context) : Consulta<Query, Result<CCTMovimiento>>(async (request, ct) => Ok(await request.Buscar(context, ct))) { }
     }
 
     public class Create
     {
         public class Command : ConMovimiento, IRequest<Response<int>> { }
 
-        public class Handler : Consulta<Command, Response<int>>
-        {
-            public Handler(DataContext context) : base(context, async (request, db, ct) => await PorClave.Registrar(db, request.CCTMovimiento, ct) is string error
-                ? Response<int>.Fail(error) : Response<int>.Ok(request.CCTMovimiento.CCTMovimientoId, "Movimiento registrado")) { }
-        }
+        public class Handler(DataContext context) : Consulta<Command, Response<int>>(async (request, ct) => await PorClave.Registrar(context, request.CCTMovimiento, ct) is string error
+            ? Response<int>.Fail(error) : Response<int>.Ok(request.CCTMovimiento.CCTMovimientoId, "Movimiento registrado")) { }
     }
 
-    /// <summary>A payment an entity makes on a member's account, recorded as Create does.</summary>
     public class CreateMovementEntity
     {
         public class Command : ConMovimiento, IRequest<Result<int>> { }
 
-        public class Handler : Consulta<Command, Result<int>>
-        {
-            public Handler(DataContext context) : base(context, async (request, db, ct) => await PorClave.Registrar(db, request.CCTMovimiento, ct) is string error
-                ? Result<int>.Failure(error) : Ok(request.CCTMovimiento.CCTMovimientoId)) { }
-        }
+        public class Handler(DataContext context) : Consulta<Command, Result<int>>(async (request, ct) => await PorClave.Registrar(context, request.CCTMovimiento, ct) is string error
+            ? Result<int>.Failure(error) : Ok(request.CCTMovimiento.CCTMovimientoId)) { }
     }
 
     public class Edit
     {
         public class Command : ConMovimiento, IRequest<Result<Unit>> { }
 
-        public class Handler : Consulta<Command, Result<Unit>>
+        public class Handler(DataContext context) : Consulta<Command, Result<Unit>>(async (request, ct) =>
         {
-            public Handler(DataContext context) : base(context, async (request, db, ct) =>
-            {
-                var m = request.CCTMovimiento;
-                var row = await PorClave.Buscar(db, m.IdCliente, m.Cuenta, m.CodigoTipoTransaccion, m.NumeroTransaccion, ct);
-                if (row == null) return null;
-                m.CCTMovimientoId = row.CCTMovimientoId;
-                db.Entry(row).CurrentValues.SetValues(m);
-                await db.SaveChangesAsync(ct);
-                return Ok(Unit.Value);
-            }) { }
-        }
+            var m = request.CCTMovimiento;
+            var row = await PorClave.Buscar(context, m.IdCliente, m.Cuenta, m.CodigoTipoTransaccion, m.NumeroTransaccion, ct);
+            if (row == null) return null;
+            m.CCTMovimientoId = row.CCTMovimientoId;
+            context.Entry(row).CurrentValues.SetValues(m);
+            await context.SaveChangesAsync(ct);
+            return Ok(Unit.Value);
+        }) { }
     }
 
     public class Delete
     {
         public class Command : PorClave, IRequest<Result<Unit>> { }
 
-        public class Handler : Consulta<Command, Result<Unit>>
+        public class Handler(DataContext context) : Consulta<Command, Result<Unit>>(async (request, ct) =>
         {
-            public Handler(DataContext context) : base(context, async (request, db, ct) =>
-            {
-                var row = await request.Buscar(db, ct);
-                if (row == null) return null;
-                db.CCTMovimiento.Remove(row);
-                await db.SaveChangesAsync(ct);
-                return Ok(Unit.Value);
-            }) { }
-        }
+            var row = await request.Buscar(context, ct);
+            if (row == null) return null;
+            context.CCTMovimiento.Remove(row);
+            await context.SaveChangesAsync(ct);
+            return Ok(Unit.Value);
+        }) { }
     }
 
     public class DetailCCTMovimiento
@@ -156,11 +134,8 @@ namespace Application.CCTMovimientos
             public string Cuenta { get; set; }
         }
 
-        public class Handler : Consulta<Query, Result<List<CCTMovimiento>>>
-        {
-            public Handler(DataContext context) : base(context, async (request, db, ct) =>
-                Ok(await db.CCTMovimiento.Where(m => m.IdCliente == request.IdCliente && m.Cuenta == request.Cuenta).OrderBy(m => m.Fecha).ToListAsync(ct))) { }
-        }
+        public class Handler(DataContext context) : Consulta<Query, Result<List<CCTMovimiento>>>(async (request, ct) =>
+            Ok(await context.CCTMovimiento.Where(m => m.IdCliente == request.IdCliente && m.Cuenta == request.Cuenta).OrderBy(m => m.Fecha).ToListAsync(ct))) { }
     }
 
     /// <summary>Movements from the first date through the whole last day.</summary>
@@ -171,11 +146,8 @@ namespace Application.CCTMovimientos
             public QueryListByDateRange _Form { get; set; }
         }
 
-        public class Handler : Consulta<Query, Result<List<CCTMovimiento>>>
-        {
-            public Handler(DataContext context) : base(context, async (request, db, ct) =>
-                Ok(await db.CCTMovimiento.Where(m => m.Fecha >= request._Form.FechaInicio.Date && m.Fecha < request._Form.FechaFin.Date.AddDays(1)).OrderBy(m => m.Fecha).ToListAsync(ct))) { }
-        }
+        public class Handler(DataContext context) : Consulta<Query, Result<List<CCTMovimiento>>>(async (request, ct) =>
+            Ok(await context.CCTMovimiento.Where(m => m.Fecha >= request._Form.FechaInicio.Date && m.Fecha < request._Form.FechaFin.Date.AddDays(1)).OrderBy(m => m.Fecha).ToListAsync(ct))) { }
     }
 
     public class Update
@@ -186,17 +158,14 @@ namespace Application.CCTMovimientos
             public string Estatus { get; set; }
         }
 
-        public class Handler : Consulta<Command, Response<CCTMovimiento>>
+        public class Handler(DataContext context) : Consulta<Command, Response<CCTMovimiento>>(async (request, ct) =>
         {
-            public Handler(DataContext context) : base(context, async (request, db, ct) =>
-            {
-                var row = await db.CCTMovimiento.FindAsync(new object[] { request.Id }, ct);
-                if (row == null) return Response<CCTMovimiento>.Fail("El movimiento no existe");
-                row.Estatus = request.Estatus;
-                await db.SaveChangesAsync(ct);
-                return Response<CCTMovimiento>.Ok(row, "Estatus actualizado");
-            }) { }
-        }
+            var row = await context.CCTMovimiento.FindAsync(new object[] { request.Id }, ct);
+            if (row == null) return Response<CCTMovimiento>.Fail("El movimiento no existe");
+            row.Estatus = request.Estatus;
+            await context.SaveChangesAsync(ct);
+            return Response<CCTMovimiento>.Ok(row, "Estatus actualizado");
+        }) { }
     }
 }
 
@@ -211,11 +180,8 @@ namespace Application.CuentaCorriente.CCTMovimiento
             public QueryDataResultado _Form { get; set; }
         }
 
-        public class Handler : Consulta<Query, Result<List<Movimiento>>>
-        {
-            public Handler(DataContext context) : base(context, async (request, db, ct) =>
-                Ok(await db.CCTMovimiento.Where(m => m.IdCliente.Contains(request._Form.ValorBusqueda) || m.Cuenta.Contains(request._Form.ValorBusqueda)
-                    || m.Referencia.Contains(request._Form.ValorBusqueda) || m.Descripcion.Contains(request._Form.ValorBusqueda)).ToListAsync(ct))) { }
-        }
+        public class Handler(DataContext context) : Consulta<Query, Result<List<Movimiento>>>(async (request, ct) =>
+            Ok(await context.CCTMovimiento.Where(m => m.IdCliente.Contains(request._Form.ValorBusqueda) || m.Cuenta.Contains(request._Form.ValorBusqueda)
+                || m.Referencia.Contains(request._Form.ValorBusqueda) || m.Descripcion.Contains(request._Form.ValorBusqueda)).ToListAsync(ct))) { }
     }
 }

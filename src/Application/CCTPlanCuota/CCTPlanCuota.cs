@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Application.CCTCuentas;
 using Application.Core;
 using Application.DTOs;
 using Domain;
@@ -34,10 +35,7 @@ namespace Application.CCTPlanCuota.List
 {
     public class Query : IRequest<Result<List<CCTPlanCuotas>>> { }
 
-    public class Handler : ListHandler<Query, CCTPlanCuotas>
-    {
-        public Handler(DataContext context) : base(context) { }
-    }
+    public class Handler(DataContext context) : ListHandler<Query, CCTPlanCuotas>(context) { }
 }
 
 namespace Application.CCTPlanCuota.ListByCourse
@@ -49,13 +47,8 @@ namespace Application.CCTPlanCuota.ListByCourse
             public int CATEdicionId { get; set; }
         }
 
-        public class Handler : CrudHandler<CCTPlanCuotas>, IRequestHandler<Query, Result<List<CCTPlanCuotas>>>
-        {
-            public Handler(DataContext context) : base(context) { }
-
-            public async Task<Result<List<CCTPlanCuotas>>> Handle(Query request, CancellationToken ct) =>
-                Result<List<CCTPlanCuotas>>.Success(await _context.CCTPlanCuotas.Where(p => p.CATEdicionesId == request.CATEdicionId).ToListAsync(ct));
-        }
+        public class Handler(DataContext context) : Consulta<Query, Result<List<CCTPlanCuotas>>>(async (request, ct) =>
+            Ok(await context.CCTPlanCuotas.Where(p => p.CATEdicionesId == request.CATEdicionId).ToListAsync(ct))) { }
     }
 }
 
@@ -68,13 +61,8 @@ namespace Application.CCTPlanCuota.DetailedByEdition
             public int CATEdicionId { get; set; }
         }
 
-        public class Handler : CrudHandler<CCTPlanCuotas>, IRequestHandler<Query, Result<List<CCTPlanCuotasDetalleDto>>>
-        {
-            public Handler(DataContext context) : base(context) { }
-
-            public Task<Result<List<CCTPlanCuotasDetalleDto>>> Handle(Query request, CancellationToken ct) =>
-                PlanCuotaDetalle.Of(_context, _context.CCTPlanCuotas.Where(p => p.CATEdicionesId == request.CATEdicionId), ct);
-        }
+        public class Handler(DataContext context) : Consulta<Query, Result<List<CCTPlanCuotasDetalleDto>>>((request, ct) =>
+            PlanCuotaDetalle.Of(context, context.CCTPlanCuotas.Where(p => p.CATEdicionesId == request.CATEdicionId), ct)) { }
     }
 }
 
@@ -84,12 +72,8 @@ namespace Application.CCTPlanCuota.DetailDuesList
     {
         public class Query : IRequest<Result<List<CCTPlanCuotasDetalleDto>>> { }
 
-        public class Handler : CrudHandler<CCTPlanCuotas>, IRequestHandler<Query, Result<List<CCTPlanCuotasDetalleDto>>>
-        {
-            public Handler(DataContext context) : base(context) { }
-
-            public Task<Result<List<CCTPlanCuotasDetalleDto>>> Handle(Query request, CancellationToken ct) => PlanCuotaDetalle.Of(_context, _context.CCTPlanCuotas, ct);
-        }
+        public class Handler(DataContext context) : Consulta<Query, Result<List<CCTPlanCuotasDetalleDto>>>((request, ct) =>
+            PlanCuotaDetalle.Of(context, context.CCTPlanCuotas, ct)) { }
     }
 }
 
@@ -103,10 +87,7 @@ namespace Application.CCTPlanCuota.Create
             public CCTPlanCuotas Entity => new CCTPlanCuotas { CATCursosId = CCTPlanCuotas.CATCursosId, CATEdicionesId = CCTPlanCuotas.CATEdicionesId, CodigoTipoTransaccion = CCTPlanCuotas.CodigoTipoTransaccion, Monto = CCTPlanCuotas.Monto, FechaVencimiento = CCTPlanCuotas.FechaVencimiento };
         }
 
-        public class Handler : CreateHandler<Command, CCTPlanCuotas>
-        {
-            public Handler(DataContext context) : base(context) { }
-        }
+        public class Handler(DataContext context) : CreateHandler<Command, CCTPlanCuotas>(context) { }
     }
 }
 
@@ -119,23 +100,17 @@ namespace Application.CCTPlanCuota.Edit
             public CCTPlanCuotasDto CCTPlanCuotas { get; set; }
         }
 
-        /// <summary>Sets amount and due date of the course's rows of that transaction type in that edition.</summary>
-        public class Handler : CrudHandler<CCTPlanCuotas>, IRequestHandler<Command, Result<Unit>>
+        public class Handler(DataContext context) : Consulta<Command, Result<Unit>>(async (request, ct) =>
         {
-            public Handler(DataContext context) : base(context) { }
-
-            public async Task<Result<Unit>> Handle(Command request, CancellationToken ct)
-            {
-                var d = request.CCTPlanCuotas;
-                var rows = await _context.CCTPlanCuotas
-                    .Where(p => p.CATCursosId == d.CATCursosId && p.CATEdicionesId == d.CATEdicionesId && p.CodigoTipoTransaccion == d.CodigoTipoTransaccion)
-                    .ToListAsync(ct);
-                if (rows.Count == 0) return null;
-                rows.ForEach(p => { p.Monto = d.Monto; p.FechaVencimiento = d.FechaVencimiento; });
-                await _context.SaveChangesAsync(ct);
-                return Result<Unit>.Success(Unit.Value);
-            }
-        }
+            var d = request.CCTPlanCuotas;
+            var rows = await context.CCTPlanCuotas
+                .Where(p => p.CATCursosId == d.CATCursosId && p.CATEdicionesId == d.CATEdicionesId && p.CodigoTipoTransaccion == d.CodigoTipoTransaccion)
+                .ToListAsync(ct);
+            if (rows.Count == 0) return null;
+            rows.ForEach(p => { p.Monto = d.Monto; p.FechaVencimiento = d.FechaVencimiento; });
+            await context.SaveChangesAsync(ct);
+            return Ok(Unit.Value);
+        }) { }
     }
 }
 
@@ -149,17 +124,13 @@ namespace Application.CCTPlanCuota.Delete
             public int CATEdicionId { get; set; }
         }
 
-        public class Handler : CrudHandler<CCTPlanCuotas>, IRequestHandler<Command, Result<Unit>>
+        public class Handler(DataContext context) : Consulta<Command, Result<Unit>>(async (request, ct) =>
         {
-            public Handler(DataContext context) : base(context) { }
-
-            public async Task<Result<Unit>> Handle(Command request, CancellationToken ct)
-            {
-                var rows = await _context.CCTPlanCuotas.Where(p => p.CATCursosId == request.CATCursoId && p.CATEdicionesId == request.CATEdicionId).ToListAsync(ct);
-                if (rows.Count == 0) return null;
-                _context.CCTPlanCuotas.RemoveRange(rows);
-                return await Save(ct, "No se pudo eliminar el plan de cuotas");
-            }
-        }
+            var rows = await context.CCTPlanCuotas.Where(p => p.CATCursosId == request.CATCursoId && p.CATEdicionesId == request.CATEdicionId).ToListAsync(ct);
+            if (rows.Count == 0) return null;
+            context.CCTPlanCuotas.RemoveRange(rows);
+            await context.SaveChangesAsync(ct);
+            return Ok(Unit.Value);
+        }) { }
     }
 }

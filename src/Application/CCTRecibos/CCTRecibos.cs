@@ -14,23 +14,17 @@ namespace Application.CCTRecibos.List
 {
     public class Query : IRequest<Result<List<CCTRecibo>>> { }
 
-    public class Handler : ListHandler<Query, CCTRecibo>
-    {
-        public Handler(DataContext context) : base(context) { }
-    }
+    public class Handler(DataContext context) : ListHandler<Query, CCTRecibo>(context) { }
 
     public class ListReceiptsXUsers
     {
         public class Query : IRequest<Result<List<CCTRecibo>>> { }
 
-        public class Handler : Consulta<Query, Result<List<CCTRecibo>>>
+        public class Handler(DataContext context, IUserAccessor userAccessor) : Consulta<Query, Result<List<CCTRecibo>>>(async (request, ct) =>
         {
-            public Handler(DataContext context, IUserAccessor userAccessor) : base(context, async (request, db, ct) =>
-            {
-                var userId = userAccessor.GetUserId();
-                return Ok(await db.CCTRecibo.Where(r => r.IdCliente == userId).ToListAsync(ct));
-            }) { }
-        }
+            var userId = userAccessor.GetUserId();
+            return Ok(await context.CCTRecibo.Where(r => r.IdCliente == userId).ToListAsync(ct));
+        }) { }
     }
 }
 
@@ -44,13 +38,9 @@ namespace Application.CCTRecibos.Details
             public object[] Keys => new object[] { Id_Recibo };
         }
 
-        public class Handler : DetailsHandler<Query, CCTRecibo>
-        {
-            public Handler(DataContext context) : base(context) { }
-        }
+        public class Handler(DataContext context) : DetailsHandler<Query, CCTRecibo>(context) { }
     }
 
-    /// <summary>The receipt with its holder's name.</summary>
     public class DetailsQR
     {
         public class Query : IRequest<Result<ReciboQRDto>>
@@ -58,21 +48,17 @@ namespace Application.CCTRecibos.Details
             public int id { get; set; }
         }
 
-        public class Handler : Consulta<Query, Result<ReciboQRDto>>
-        {
-            public Handler(DataContext context) : base(context, async (request, db, ct) =>
-                Ok(await (from r in db.CCTRecibo
-                          where r.Id_Recibo == request.id
-                          join u in db.User on r.IdCliente equals u.Id into us
-                          from u in us.DefaultIfEmpty()
-                          select new ReciboQRDto { Id_Recibo = r.Id_Recibo, Titular = u.DisplayName, Cuenta = r.Cuenta, Monto = r.Monto, Fecha = r.Fecha }).FirstOrDefaultAsync(ct))) { }
-        }
+        public class Handler(DataContext context) : Consulta<Query, Result<ReciboQRDto>>(async (request, ct) =>
+            Ok(await (from r in context.CCTRecibo
+                      where r.Id_Recibo == request.id
+                      join u in context.User on r.IdCliente equals u.Id into us
+                      from u in us.DefaultIfEmpty()
+                      select new ReciboQRDto { Id_Recibo = r.Id_Recibo, Titular = u.DisplayName, Cuenta = r.Cuenta, Monto = r.Monto, Fecha = r.Fecha }).FirstOrDefaultAsync(ct))) { }
     }
 }
 
 namespace Application.CCTRecibos.Create
 {
-    /// <summary>A receipt dated now; answers it with its id.</summary>
     public class Create
     {
         public class Command : IRequest<Result<CCTRecibo>>
@@ -80,17 +66,14 @@ namespace Application.CCTRecibos.Create
             public DtoCCTRecibos DtoCCTRecibos { get; set; }
         }
 
-        public class Handler : Consulta<Command, Result<CCTRecibo>>
+        public class Handler(DataContext context) : Consulta<Command, Result<CCTRecibo>>(async (request, ct) =>
         {
-            public Handler(DataContext context) : base(context, async (request, db, ct) =>
-            {
-                var d = request.DtoCCTRecibos;
-                var recibo = new CCTRecibo { IdCliente = d.IdCliente, Cuenta = d.Cuenta, CCTMovimientoId = d.CCTMovimientoId, Monto = d.Monto, Fecha = DateTime.Now };
-                db.CCTRecibo.Add(recibo);
-                await db.SaveChangesAsync(ct);
-                return Ok(recibo);
-            }) { }
-        }
+            var d = request.DtoCCTRecibos;
+            var recibo = new CCTRecibo { IdCliente = d.IdCliente, Cuenta = d.Cuenta, CCTMovimientoId = d.CCTMovimientoId, Monto = d.Monto, Fecha = DateTime.Now };
+            context.CCTRecibo.Add(recibo);
+            await context.SaveChangesAsync(ct);
+            return Ok(recibo);
+        }) { }
     }
 }
 
@@ -104,10 +87,7 @@ namespace Application.CCTRecibos.Edit
             public CCTRecibo Entity => CCTRecibo;
         }
 
-        public class Handler : EditHandler<Command, CCTRecibo>
-        {
-            public Handler(DataContext context) : base(context) { }
-        }
+        public class Handler(DataContext context) : EditHandler<Command, CCTRecibo>(context) { }
     }
 }
 
@@ -121,9 +101,6 @@ namespace Application.CCTRecibos.Delete
             public object[] Keys => new object[] { Id_Recibo };
         }
 
-        public class Handler : DeleteHandler<Command, CCTRecibo>
-        {
-            public Handler(DataContext context) : base(context) { }
-        }
+        public class Handler(DataContext context) : DeleteHandler<Command, CCTRecibo>(context) { }
     }
 }

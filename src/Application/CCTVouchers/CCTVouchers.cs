@@ -13,10 +13,7 @@ namespace Application.CCTVouchers
             public CCTVoucher Entity => CCTVoucher;
         }
 
-        public class Handler : CreateHandler<Command, CCTVoucher>
-        {
-            public Handler(DataContext context) : base(context) { }
-        }
+        public class Handler(DataContext context) : CreateHandler<Command, CCTVoucher>(context) { }
     }
 
     public class Detail
@@ -27,9 +24,6 @@ namespace Application.CCTVouchers
             public object[] Keys => new object[] { Id };
         }
 
-        public class Handler : DetailsHandler<Query, CCTVoucher>
-        {
-            public Handler(DataContext context) : base(context) { }
-        }
+        public class Handler(DataContext context) : DetailsHandler<Query, CCTVoucher>(context) { }
     }
 }

@@ -22,17 +22,8 @@ namespace Application.ImportData.CreateUser
         public IFormFile File { get; set; }
     }
 
-    public class Handler : IRequestHandler<Command, Response<int>>
+    public class Handler(DataContext context, UserManager<AppUser> userManager) : IRequestHandler<Command, Response<int>>
     {
-        private readonly DataContext _context;
-        private readonly UserManager<AppUser> _userManager;
-
-        public Handler(DataContext context, UserManager<AppUser> userManager)
-        {
-            _context = context;
-            _userManager = userManager;
-        }
-
         public async Task<Response<int>> Handle(Command request, CancellationToken ct)
         {
             using var book = new XLWorkbook(request.File.OpenReadStream());
@@ -40,11 +31,11 @@ namespace Application.ImportData.CreateUser
             foreach (var r in book.Worksheet(1).RowsUsed().Skip(1))
             {
                 var email = r.Cell(1).GetString().Trim();
-                if (await _userManager.Users.AnyAsync(u => u.Email == email, ct)) continue;
+                if (await userManager.Users.AnyAsync(u => u.Email == email, ct)) continue;
                 var user = new AppUser { Email = email, UserName = email, DisplayName = r.Cell(2).GetString(), CreatedAt = DateTime.Now, UpdatedAt = DateTime.Now };
-                if (!(await _userManager.CreateAsync(user, "Uv" + Guid.NewGuid().ToString("N").Substring(0, 10) + "#1")).Succeeded) continue;
+                if (!(await userManager.CreateAsync(user, "Uv" + Guid.NewGuid().ToString("N").Substring(0, 10) + "#1")).Succeeded) continue;
                 string nombre = r.Cell(4).GetString(), paterno = r.Cell(5).GetString(), materno = r.Cell(6).GetString();
-                _context.SGPersona.Add(new SGPersona
+                context.SGPersona.Add(new SGPersona
                 {
                     AppUserId = user.Id,
                     DPI = r.Cell(3).GetString(),
@@ -55,7 +46,7 @@ namespace Application.ImportData.CreateUser
                     Apellidos = (paterno + " " + materno).Trim(),
                     Created = DateTime.Now
                 });
-                await _context.SaveChangesAsync(ct);
+                await context.SaveChangesAsync(ct);
                 creados++;
             }
             return Response<int>.Ok(creados, $"{creados} usuarios creados");
@@ -73,43 +64,35 @@ namespace Application.ImportData
             public IFormFile File { get; set; }
         }
 
-        public class Handler : CrudHandler<CCTCuenta>, IRequestHandler<Command, Result<int>>
+        public class Handler(DataContext context, IUserAccessor userAccessor) : IRequestHandler<Command, Result<int>>
         {
-            private readonly IUserAccessor _userAccessor;
-
-            public Handler(DataContext context, IUserAccessor userAccessor) : base(context)
-            {
-                _userAccessor = userAccessor;
-            }
-
             public async Task<Result<int>> Handle(Command request, CancellationToken ct)
             {
                 using var book = new XLWorkbook(request.File.OpenReadStream());
-                var tipos = await _context.CCTTiposDeTransaccion.ToDictionaryAsync(t => t.CodigoTipoTransaccion, ct);
-                var operaciones = new SetOperaciones(_context, _userAccessor);
-                var movimientos = 0;
-                foreach (var r in book.Worksheet(1).RowsUsed().Skip(1))
+                var tipos = await context.CCTTiposDeTransaccion.ToDictionaryAsync(t => t.CodigoTipoTransaccion, ct);
+                var operaciones = new SetOperaciones(context, userAccessor);
+                var rows = book.Worksheet(1).RowsUsed().Skip(1).ToList();
+                foreach (var r in rows)
                 {
                     string idCliente = r.Cell(1).GetString(), numero = r.Cell(2).GetString();
                     var codigo = r.Cell(4).GetValue<int>();
                     var monto = r.Cell(5).GetValue<decimal>();
                     var fecha = r.Cell(6).GetValue<DateTime>();
                     if (!tipos.TryGetValue(codigo, out var tipo)) return Result<int>.Failure($"Fila {r.RowNumber()}: no existe el tipo de transacción {codigo}");
-                    var cuenta = await _context.CCTCuenta.FindAsync(new object[] { idCliente, numero }, ct);
+                    var cuenta = await context.CCTCuenta.FindAsync(new object[] { idCliente, numero }, ct);
                     if (cuenta == null)
                     {
                         cuenta = new CCTCuenta { IdCliente = idCliente, Cuenta = numero, CodigoTipoCuenta = r.Cell(3).GetValue<int>(), Descripcion = r.Cell(9).GetString(), FechaApertura = fecha };
-                        _context.CCTCuenta.Add(cuenta);
+                        context.CCTCuenta.Add(cuenta);
                     }
                     var movimiento = operaciones.CreateMovement(idCliente, numero, (TipoTransaccion)codigo, monto, r.Cell(7).GetString(), 0, (TipoDocumento)r.Cell(8).GetValue<int>());
                     movimiento.Fecha = fecha;
                     movimiento.Descripcion = tipo.Descripcion;
                     cuenta.SaldoActual += tipo.Incrementa ? monto : -monto;
                     cuenta.FechaUltimoMovimiento = fecha;
-                    movimientos++;
                 }
-                await _context.SaveChangesAsync(ct);
-                return Result<int>.Success(movimientos);
+                await context.SaveChangesAsync(ct);
+                return Result<int>.Success(rows.Count);
             }
         }
     }

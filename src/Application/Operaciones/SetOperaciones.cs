@@ -11,15 +11,12 @@ namespace Application.Operaciones
     public class SetOperaciones
     {
         private readonly DataContext _context;
-        private readonly IUserAccessor _userAccessor;
 
         public SetOperaciones(DataContext context, IUserAccessor userAccessor)
         {
             _context = context;
-            _userAccessor = userAccessor;
         }
 
-        /// <summary>Adds a movement of the given transaction and document type with the account's next number for that type.</summary>
         public CCTMovimiento CreateMovement(string appUserId, string cuenta, TipoTransaccion tipo, decimal monto, string referencia, int numeroDocumento, TipoDocumento documento)
         {
             var movimiento = new CCTMovimiento
