@@ -135,11 +135,12 @@ public class InscriptionTests(ApiFactory api) : IClassFixture<ApiFactory>
     }
 
     [Fact]
-    public async Task Grades_export_resync_code_change_and_unenrollment()
+    public async Task Grades_export_resync_code_change_unenrollment_and_inscribing_again()
     {
-        var e = Edition(e => e.CupoActual = 1);
+        var e = Edition();
         var (c, u, dpi) = await Student(true);
-        var ids = new[] { Inscription(u.Id, e), Inscription((await Student()).U.Id, e) };
+        await Inscribe(c, u.Id, e);
+        var ids = new[] { _api.Db(db => db.CATInscripciones.Single(x => x.AppUserId == u.Id).Id), Inscription((await Student()).U.Id, e) };
         await Moodle($"core_grades_update_grades&courseid={e.Id}&grades[0][studentid]={(await MoodleUser(dpi)).GetProperty("id")}&grades[0][grade]=85.5");
         var grades = await (await c.PostAsJsonAsync("api/Inscriptions/GetSelectedGrades", new { InscriptionIds = ids })).Content.ReadFromJsonAsync<List<EnrollmentDto>>();
         Assert.Equal(new double?[] { 85.5, null }, grades.OrderBy(g => g.Id).Select(g => g.Nota));
@@ -154,5 +155,9 @@ public class InscriptionTests(ApiFactory api) : IClassFixture<ApiFactory>
         (await c.PostAsJsonAsync("api/Inscriptions/UnEnrollment", new InscriptionsDto { AppUserId = u.Id, CodigoCursoId = e.CATCursosId })).EnsureSuccessStatusCode();
         Assert.False(await Enrolled(dpi, e.Id));
         Assert.Equal((false, 0), _api.Db(db => (db.CATInscripciones.Any(x => x.Id == i), db.CATEdiciones.Find(e.Id).CupoActual)));
+        Assert.Equal("Registro creado exitosamente", await Inscribe(c, u.Id, e));
+        Assert.Equal((500m, 500m), Account(u.Id));
+        Assert.Equal(1, _api.Db(db => db.CCTMovimiento.Count(x => x.IdCliente == u.Id)));
+        Assert.True(await Enrolled(dpi, e.Id));
     }
 }

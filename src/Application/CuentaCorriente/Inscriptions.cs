@@ -33,6 +33,9 @@ namespace Application.CuentaCorriente.Inscriptions
                 int userId = string.IsNullOrEmpty(dpi) ? 0 : new ToolBoxHelper().getIdUser(await moodle.searchUserByDpi(dpi));
                 if (userId > 0) await moodle.UnenrollStudent(userId, inscripcion.CATEdicionesId);
                 context.CATInscripciones.Remove(inscripcion);
+                string cuenta = inscripcion.CATEdiciones.CodigoCuenta;
+                context.CCTMovimiento.RemoveRange(await context.CCTMovimiento.Where(x => x.IdCliente == s.AppUserId && x.Cuenta == cuenta).ToListAsync(ct));
+                context.CCTCuenta.RemoveRange(await context.CCTCuenta.Where(x => x.IdCliente == s.AppUserId && x.Cuenta == cuenta).ToListAsync(ct));
                 inscripcion.CATEdiciones.CupoActual--;
                 await context.SaveChangesAsync(ct);
                 return Response<Unit>.Ok(Unit.Value, "Desasignacion realizada exitosamente");
