@@ -273,7 +273,7 @@ namespace API.Controllers
 		public async Task<IActionResult> Get(int Page = 1, int Records = 12, int Delegacion = 0)
 		{
 			var list = await (from users in _context.Users
-							  join up in _context.SGPersona
+							  join up in _context.SGPersona.Where(p => Delegacion == 0 || p.CATDelegacionId == Delegacion)
 							  on users.Id equals up.AppUserId
 							  orderby users.Id descending
 							  select new
@@ -306,7 +306,7 @@ namespace API.Controllers
 
 			int TotalRegistros = list.Count();
 
-			var paginacion = new Pager(TotalRegistros, Page);
+			var paginacion = new Pager(TotalRegistros, Page, Records);
 
 			int Saltar = (paginacion.PaginaActual - 1) * paginacion.TamañoPagina;
 
@@ -469,7 +469,7 @@ namespace API.Controllers
 
             int TotalRegistros = list.Count();
 
-			var paginacion = new Pager(TotalRegistros, userSearchDto.Page);
+			var paginacion = new Pager(TotalRegistros, userSearchDto.Page, userSearchDto.Records);
 
 			int Saltar = (paginacion.PaginaActual - 1) * paginacion.TamañoPagina;
 

@@ -4,12 +4,14 @@ using Application.Core;
 using Application.DTOs;
 using Domain;
 using MediatR;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 
 namespace API.Controllers
 {
     public class AccountsManagerController:BaseApiController
     {
+        [AllowAnonymous]
         [HttpPost("request-reset-password")]
         public async Task<ActionResult> RequestResetPassword(Application.AccountsManager.SendEmailResetPassword.Command Command)
         {
@@ -17,6 +19,7 @@ namespace API.Controllers
             return HandleResponse(ResultCommand);
         }
 
+        [AllowAnonymous]
         [HttpPost("reset-password")]
         public async Task<ActionResult> ResetPassword(Application.AccountsManager.ResetPassword.Command Command)
         {
@@ -24,6 +27,7 @@ namespace API.Controllers
             return HandleResponse(ResultPassword);
         }
 
+        [AllowAnonymous]
         [HttpPost("forgot-user")] 
         public async Task<IActionResult> ForgotUser(ForgotUser.Command Command)
         {

@@ -9,9 +9,9 @@ namespace API.Tests
 {
     public class AccountTests(ApiFactory api) : IClassFixture<ApiFactory>
     {
-        private void Person(string userId, string nombre) => api.Db(db =>
+        private void Person(string userId, string nombre, int delegacion = 0) => api.Db(db =>
         {
-            db.SGPersona.Add(new SGPersona { AppUserId = userId, Nombre = nombre });
+            db.SGPersona.Add(new SGPersona { AppUserId = userId, Nombre = nombre, CATDelegacionId = delegacion });
             return db.SaveChanges();
         });
 
@@ -61,19 +61,20 @@ namespace API.Tests
         }
 
         [Fact]
-        public async Task List_pages_persons_and_search_filters_them()
+        public async Task List_pages_persons_of_a_delegation_and_search_filters_and_pages_them()
         {
             var (client, user) = await api.SignUp();
-            var (_, other) = await api.SignUp();
             await api.SignUp();
-            Person(user.Id, "Marta");
-            Person(other.Id, "Pedro");
+            Person(user.Id, "Marta", 7);
+            Person((await api.SignUp()).User.Id, "Pedro", 7);
+            Person((await api.SignUp()).User.Id, "Mario", 7);
+            Person((await api.SignUp()).User.Id, "Luis");
 
-            var page = await client.GetFromJsonAsync<JsonElement>("api/account/List/1");
-            Assert.Equal(2, page.GetProperty("items").GetArrayLength());
+            async Task<int> Items(string page) => (await client.GetFromJsonAsync<JsonElement>("api/account/List/" + page)).GetProperty("items").GetArrayLength();
+            Assert.Equal((4, 2, 1), (await Items("1"), await Items("1/7/2"), await Items("2/7/2")));
 
-            var found = await (await client.PostAsJsonAsync("api/account/Search", new UserSearchDTO { Nombre = "mar", Page = 1, Records = 12 })).Content.ReadFromJsonAsync<JsonElement>();
-            Assert.Equal(user.Id, Assert.Single(found.GetProperty("items").EnumerateArray()).GetProperty("id").GetString());
+            var found = await (await client.PostAsJsonAsync("api/account/Search", new UserSearchDTO { Nombre = "mar", Page = 1, Records = 1 })).Content.ReadFromJsonAsync<JsonElement>();
+            Assert.Equal((1, 2), (found.GetProperty("items").GetArrayLength(), found.GetProperty("totalRegistros").GetInt32()));
         }
 
         [Fact]
@@ -101,9 +102,10 @@ namespace API.Tests
         }
 
         [Fact]
-        public async Task Weather_gives_five_forecasts()
+        public async Task Weather_gives_five_forecasts_and_swagger_documents_the_routes()
         {
             Assert.Equal(5, (await (await api.SignUp()).Client.GetFromJsonAsync<JsonElement>("WeatherForecast")).GetArrayLength());
+            Assert.Contains("/api/Account/List", await api.CreateClient().GetStringAsync("swagger/v1/swagger.json"));
         }
     }
 }

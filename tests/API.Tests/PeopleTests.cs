@@ -59,15 +59,16 @@ namespace API.Tests
         }
 
         [Fact]
-        public async Task Reset_forgot_update_change_password()
+        public async Task Reset_and_forgot_signed_out_then_update_change_password()
         {
             var (c, u) = await api.SignUp();
+            var anon = api.CreateClient();
             const string url = "api/AccountsManager/";
-            await Do(c.PostAsJsonAsync(url + "request-reset-password", new { u.Email }));
+            await Do(anon.PostAsJsonAsync(url + "request-reset-password", new { u.Email }));
             var token = Regex.Match(api.Mail.Sent.Last().Body, "<code>(.*)</code>").Groups[1].Value;
-            await Do(c.PostAsJsonAsync(url + "reset-password", new { u.Email, Token = token, NewPassword = "Nuevo$123" }));
+            await Do(anon.PostAsJsonAsync(url + "reset-password", new { u.Email, Token = token, NewPassword = "Nuevo$123" }));
 
-            await Do(c.PostAsJsonAsync(url + "forgot-user", new { u.Email }));
+            await Do(anon.PostAsJsonAsync(url + "forgot-user", new { u.Email }));
             Assert.Contains(u.UserName, api.Mail.Sent.Last().Body);
 
             await Do(c.PutAsJsonAsync(url + "update-user", new { DisplayName = "Luz", Email = "luz@test.local" }));
