@@ -25,7 +25,6 @@ using Persistence;
 
 namespace API.Controllers
 {
-	[AllowAnonymous]
 	[ApiController]
 	[Route("api/[controller]")]
 	public class AccountController : ControllerBase
@@ -61,6 +60,7 @@ namespace API.Controllers
 			_phisicalPath = config.Value.fisicalPath;
 		}
 		#region Inicio de Sesiòn
+		[AllowAnonymous]
 		[HttpPost("login")]
 		public async Task<ActionResult<UserDto>> Login(LoginDto loginDto)
 		{
@@ -145,6 +145,7 @@ namespace API.Controllers
 
 		#region News User
 		//post: api/user/register
+		[AllowAnonymous]
 		[HttpPost("register")]
 		public async Task<ActionResult<UserDto>> Register(RegisterDto registerDto)
 		{
@@ -199,6 +200,7 @@ namespace API.Controllers
 		{
 			#region User List
 			var user = await _userManager.Users.Include(p => p.Fotos).FirstOrDefaultAsync(x => x.Email == User.FindFirstValue(ClaimTypes.Email));
+			if (user == null) return Unauthorized();
 			#endregion
 
 			#region ValidateUserPermisions
@@ -506,7 +508,8 @@ namespace API.Controllers
 				return Ok(JsonSerializer.Serialize(new { codigo = 403, mensaje = "El usuario posee cursos asignados, por favor elimine primero los cursos que tiene asignados" }));
 			}
 
-			//Transaction
+			//Transaction: photo files are deleted only once it commits
+			List<string> archivos = new List<string>();
 			using (var transaction = _context.Database.BeginTransaction())
 			{
 				//Deleting profile
@@ -530,8 +533,8 @@ namespace API.Controllers
 							
 							if (System.IO.File.Exists(fisicalPath + "/" + NameImg[NameImg.Length - 1]))
 							{
-								//File Exist && Delete
-								System.IO.File.Delete(fisicalPath + "/" + NameImg[NameImg.Length - 1]);
+								//File Exist: deleted after the commit
+								archivos.Add(fisicalPath + "/" + NameImg[NameImg.Length - 1]);
 							}
 
 							//remove de db
@@ -544,13 +547,15 @@ namespace API.Controllers
 				}
 
 				//Deleting user
-				await _userManager.DeleteAsync(User);
+				var borrado = await _userManager.DeleteAsync(User);
 
 				//Commit
 				try
 				{
+					if (!borrado.Succeeded) throw new Exception(String.Join(" ", borrado.Errors.Select(e => e.Description)));
 					await _context.SaveChangesAsync();
 					await transaction.CommitAsync();
+					archivos.ForEach(System.IO.File.Delete);
 					return Ok(JsonSerializer.Serialize(new { codigo = 200, mensaje = "Se ha eliminado de la base de datos el usuario solicitado" }));
 				}
 				catch (Exception ex)
@@ -589,6 +594,7 @@ namespace API.Controllers
 		#endregion
 
 		#region Refresh Token
+		[AllowAnonymous]
 		[HttpPost("refresh")]
 		public async Task<ActionResult<UserDto>> RefreshToken([FromBody] RefreshTokenRequest request)
 		{
@@ -741,6 +747,7 @@ namespace API.Controllers
 					Console.WriteLine($"❌ DEBUG: Error saving: {ex.Message}");
 					Console.WriteLine($"❌ DEBUG: Inner exception: {ex.InnerException?.Message}");
 					Console.WriteLine($"❌ DEBUG: Stack trace: {ex.StackTrace}");
+					throw;
 				}
 
 				var dto = new UserDto

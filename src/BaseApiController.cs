@@ -30,7 +30,7 @@ namespace API.Controllers
             if(result==null) return NotFound();
             if(!result.Error && result.Data !=null)
              return Ok(result.Message);
-             if(result.Error && result.Data==null)
+             if(!result.Error && result.Data==null)
              return NotFound();
              return BadRequest(result.Message);
         }

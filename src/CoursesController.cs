@@ -101,10 +101,9 @@ namespace API.Controllers
                 if (Convert.ToInt32(x?.Nivel?.Substring(0, 2)) == 17
                     || Convert.ToInt32(x?.Nivel?.Substring(0, 2)) == 18)
                 {
-                    // The lambda is async void, so ForEach does not wait for it. Its body holds no
-                    // await and runs synchronously against the shared context before ForEach
-                    // returns.
-                    cATEdicionesL.ForEach(async y =>
+                    // The lambda runs synchronously against the shared context, so an error fails
+                    // the request.
+                    cATEdicionesL.ForEach(y =>
                     {
                         List<CATFechaProceso> cATFechaProcesos = _context.CATFechaProceso
                             .Where(xx => xx.CATEdicionesId == y.Id)

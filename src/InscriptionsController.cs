@@ -171,7 +171,7 @@ namespace API.Controllers
             {
                 return Content("Se encontro mas de una edicion activa para este curso, contacte al administrador");
             }
-            if (editions[0].LimiteCupo > 0 && editions[0].CupoActual == editions[0].LimiteCupo)
+            if (editions[0].LimiteCupo > 0 && editions[0].CupoActual >= editions[0].LimiteCupo)
             {
                 return Content("La edicion ya no cuenta con cupo");
             }
@@ -230,11 +230,11 @@ namespace API.Controllers
                 }
             }
 
-            if (inscriptions.Solicitud == "preinscripcion" && !editions[0].PreInscripcion)
+            if (inscriptions.Solicitud.ToLower() == "preinscripcion" && !editions[0].PreInscripcion)
             {
                 return Content("La edicion a la cual esta realizando la solicitud no cuenta con configuracion de preinscripcion");
             }
-            if (inscriptions.Solicitud == "inscripcion" && editions[0].PreInscripcion)
+            if (inscriptions.Solicitud.ToLower() == "inscripcion" && editions[0].PreInscripcion)
             {
                 return Content("La edicion a la cual esta realizando la solicitud no cuenta con la configuracion para inscripcion");
             }
@@ -279,7 +279,7 @@ namespace API.Controllers
             {
                 if (has_asigned_this_course == null || has_assignation(-1, inscriptions.AppUserId, inscriptions.CodigoCursoId))
                 {
-                    if (inscriptions.Solicitud == "preinscripcion")
+                    if (inscriptions.Solicitud.ToLower() == "preinscripcion")
                     {
                         var newInscription = new CATInscripciones
                         {
@@ -351,7 +351,7 @@ namespace API.Controllers
                         return Content("La edicion a la cual se quiere inscribir no cuenta con cuotas de inscripcion ");
                     }
 
-                    descuento_solicitud = (decimal)(int)Math.Round((double)has_exoneration.porcentaje_de_solicitud / (double)plan_de_cuotas.Monto * 100);
+                    descuento_solicitud = (decimal)(int)Math.Round((double)plan_de_cuotas.Monto * (double)has_exoneration.porcentaje_de_solicitud / 100);
                     cantidad = ApplyToInscription ? plan_de_cuotas.Monto - descuento_solicitud : plan_de_cuotas.Monto;
 
                     has_exoneration.Estado = Application.Enum.Estado.Exoneracion_Aprobada_Finalizada;
@@ -554,8 +554,9 @@ namespace API.Controllers
                     await _mailService.SendEmailAsync(user.Email, "Bienvenido", replacedText);
 
                 }
-                catch (Exception)
+                catch (Exception error)
                 {
+                    return Content("La inscripcion fue registrada, pero fallo la matriculacion en Moodle o el envio del correo: " + error.Message);
                 }
 
                 return Content("Registro creado exitosamente");

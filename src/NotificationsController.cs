@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Application.Interfaces;
@@ -17,7 +18,7 @@ namespace API.Controllers
         private readonly IConfiguration _conf;
         private readonly IMailService _mailService;
 
-        private readonly HttpClient client = new HttpClient();
+        private static readonly HttpClient client = new HttpClient();
 
         public NotificationsController(IWebHostEnvironment wenvironment, IConfiguration config, IMailService mailService)
         {
@@ -39,7 +40,7 @@ namespace API.Controllers
             string MessageBody = string.Empty;
 
             
-            MessageBody = HTMLcontent.Replace("[MESSAGE]", model.Message == null ? "" : model.Message);
+            MessageBody = HTMLcontent.Replace("[MESSAGE]", model.Message == null ? "" : WebUtility.HtmlEncode(model.Message));
 
             await _mailService.SendEmailAsync(model.To, model.Subject, MessageBody);
 

@@ -52,7 +52,7 @@ namespace API.Controllers
         [HttpPut("{DPI}")]
         public async Task<IActionResult> EditSGPersona(string dpi, SGPersona sgpersona)
         {
-            Result<Unit> rol = await Mediator.Send(new Application.SGPersonas.Edit.Command{SGPersona = sgpersona});
+            Result<Unit> rol = await Mediator.Send(new Application.SGPersonas.Edit.Command{DPI = dpi, SGPersona = sgpersona});
             return HandleResult<Unit>(rol);
         }
 

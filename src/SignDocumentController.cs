@@ -26,7 +26,7 @@ namespace API.Controllers
         private readonly IConfiguration _conf;
         private readonly IOptions<Signbox> _signbox;
 
-        readonly HttpClient client = new();
+        static readonly HttpClient client = new();
 
         public SignDocumentController(IWebHostEnvironment wenvironment, IConfiguration config, IOptions<Signbox> signbox)
         {
@@ -91,6 +91,7 @@ namespace API.Controllers
                     content.Add(new StreamContent(file.OpenReadStream()), "file_in", FileName);
 
                     HttpResponseMessage response = await client.PostAsync(_signbox.Value.URLAPI, content);
+                    response.EnsureSuccessStatusCode();
 
                     // Success is HTTP 201 with code 200 in the body and the GUID as message.
                     return Created(string.Empty, new { code = (int)HttpStatusCode.OK, message = FileName });

@@ -96,7 +96,9 @@ namespace API.Tests
             Assert.Equal(403, await Codigo(client.DeleteAsync("api/account?AppUserId=" + user.Id)));
 
             api.Db(db => { db.CATInscripciones.RemoveRange(db.CATInscripciones.Where(i => i.AppUserId == user.Id)); return db.SaveChanges(); });
+            Assert.Equal(HttpStatusCode.Unauthorized, (await api.CreateClient().DeleteAsync("api/account?AppUserId=" + user.Id)).StatusCode);
             Assert.Equal(200, await Codigo(client.DeleteAsync("api/account?AppUserId=" + user.Id)));
+            Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("api/account")).StatusCode);
             Assert.False(File.Exists(Path.Combine(dir.FullName, "a.jpg")));
             Assert.False(api.Db(db => db.Users.Any(u => u.Id == user.Id) || db.SGPersona.Any(p => p.AppUserId == user.Id) || db.Fotos.Any()));
         }

@@ -57,9 +57,9 @@ namespace API.Tests
         public async Task Notification_mails_the_message_inside_the_template()
         {
             var (client, _) = await api.SignUp();
-            var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["To"] = "luis@test.local", ["Subject"] = "Aviso", ["Message"] = "Clase suspendida" });
+            var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["To"] = "luis@test.local", ["Subject"] = "Aviso", ["Message"] = "Clase <b>suspendida</b>" });
             Assert.True((await client.PostAsync("api/Notifications", form)).IsSuccessStatusCode);
-            Assert.Contains(api.Mail.Sent, m => m.To == "luis@test.local" && m.Subject == "Aviso" && m.Body.Contains("<p>Clase suspendida</p>"));
+            Assert.Contains(api.Mail.Sent, m => m.To == "luis@test.local" && m.Subject == "Aviso" && m.Body.Contains("<p>Clase &lt;b&gt;suspendida&lt;/b&gt;</p>"));
         }
     }
 }

@@ -5,6 +5,8 @@ using System.Text.Json;
 using Application.DTOs;
 using Domain;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 
 namespace API.Tests
 {
@@ -117,6 +119,9 @@ namespace API.Tests
             Assert.Equal(pdf, File.ReadAllBytes($"{api.Received}/{name}"));
 
             Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsync("api/SignDocument", new MultipartFormDataContent { { new StringContent("1"), "CUI" } })).StatusCode);
+            // A service that answers an error status: the Moodle stand-in knows no such path.
+            api.Services.GetRequiredService<IOptions<Signbox>>().Value.URLAPI = api.StartMoodle().MoodleUrl + "/api/sign";
+            Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsync("api/SignDocument", new MultipartFormDataContent { { new ByteArrayContent(pdf), "File", "d.pdf" } })).StatusCode);
         }
     }
 }

@@ -83,7 +83,8 @@ namespace API.Tests
             await c.PutAsync($"{M}updateStatus/id/{(await Json(c.GetAsync(url))).GetProperty("cctMovimientoId")}/status/Pagado", null);
             var m = await c.GetFromJsonAsync<CCTMovimiento>(url);
             Assert.Equal(("Q" + id, "Pagado"), (m.Referencia, m.Estatus));
-            Assert.Equal(NotFound, (await c.PutAsync(M + "updateStatus/id/0/status/X", null)).StatusCode);
+            var none = await c.PutAsync(M + "updateStatus/id/0/status/X", null);
+            Assert.Equal((BadRequest, "El movimiento no existe"), (none.StatusCode, await none.Content.ReadAsStringAsync()));
             Assert.Equal(3, await Len(c, $"{M}{id}/C1"));
             Assert.Equal(1, (await Json(c.PostAsJsonAsync(M + "ReportByString", new { ValorBusqueda = "Q" + id }))).GetArrayLength());
             await c.DeleteAsync(url);

@@ -66,13 +66,18 @@ public class InscriptionTests(ApiFactory api) : IClassFixture<ApiFactory>
     {
         var (c, u, dpi) = await Student();
         Assert.Contains("no cuenta con ediciones", await Inscribe(c, u.Id, Edition(e => e.is_active = false)));
-        Assert.Contains("no cuenta con cupo", await Inscribe(c, u.Id, Edition(e => e.CupoActual = 9)));
+        Assert.Contains("no cuenta con cupo", await Inscribe(c, u.Id, Edition(e => e.CupoActual = 10)));
         Assert.Contains("fuera del rango", await Inscribe(c, u.Id, Edition(e => e.FechaDeInicioInscripcion = DateTime.Now.AddDays(1))));
         var pre = Edition(e => e.Prerequisitos.Add(new CATPrerequisitos { PrerequisitoCodigoCuenta = "B1", NombrePrerequisito = "Basico" }));
         Assert.Contains("prerequisito: Basico", await Inscribe(c, u.Id, pre));
         Save(new Diplomas_back { Dpi = dpi, Codigo = "B1" });
         Application.Settings.AppSettings.Current.TokenMoodle = "";
-        try { Assert.Contains("configuracion de Moodle", await Inscribe(c, u.Id, pre)); }
+        try
+        {
+            Assert.Contains("configuracion de Moodle", await Inscribe(c, u.Id, pre));
+            Application.Settings.AppSettings.Current.TokenMoodle = "mal";
+            Assert.Contains("fallo la matriculacion en Moodle o el envio del correo: Invalid token", await Inscribe(c, u.Id, pre));
+        }
         finally { Application.Settings.AppSettings.Current.TokenMoodle = "devtoken"; }
     }
 
@@ -109,9 +114,9 @@ public class InscriptionTests(ApiFactory api) : IClassFixture<ApiFactory>
 
         var (_, v, _) = await Student(true);
         var t = Save(new CCTExoneracionesTransXCursos { Transacciones = "PAGO DE INSCRIPCION;MENSUALIDAD" });
-        Save(new CCTExoneraciones { UserAlumnoId = v.Id, CATEdicionesId = e.Id, Estado = Estado.Exoneracion_Aprobada, porcentaje_de_solicitud = 250, Transacciones = t.Id });
+        Save(new CCTExoneraciones { UserAlumnoId = v.Id, CATEdicionesId = e.Id, Estado = Estado.Exoneracion_Aprobada, porcentaje_de_solicitud = 20, Transacciones = t.Id });
         Assert.Equal("Registro creado exitosamente", await Inscribe(c, v.Id, e));
-        Assert.Equal((450m, 450m), Account(v.Id));
+        Assert.Equal((400m, 400m), Account(v.Id));
     }
 
     [Fact]

@@ -102,7 +102,7 @@ namespace API.Tests
             await Do(c.PostAsJsonAsync("api/SGPersonas", new SGPersona { AppUserId = u.Id, DPI = "2501", Nombres = "Ana", Apellidos = "Paz" }));
             Assert.Equal(1, (await Get(c, "api/SGPersonas")).GetArrayLength());
             var p = await c.GetFromJsonAsync<SGPersona>("api/SGPersonas/" + u.Id);
-            p.Nombres = "Ana Luz";
+            (p.Nombres, p.Id) = ("Ana Luz", Guid.NewGuid());
             await Do(c.PutAsJsonAsync("api/SGPersonas/2501", p));
             Assert.Equal("Ana Luz Paz", P((await Get(c, "api/SGPersonas/getDpiAndNames"))[0], "nombreCompleto").GetString());
             Assert.Equal(u.Id, P((await Get(c, "api/findByDPI/2501"))[0], "appUserId").GetString());

@@ -146,7 +146,7 @@ namespace Application.Inscriptions
                 string transacciones = await context.CCTExoneracionesTransXCursos.Where(x => x.Id == exoneracion.Transacciones).Select(x => x.Transacciones).FirstOrDefaultAsync();
                 if ((transacciones ?? string.Empty).Split(";").Contains("PAGO DE INSCRIPCION"))
                 {
-                    saldo -= Math.Round(exoneracion.porcentaje_de_solicitud / plan.Monto * 100);
+                    saldo -= Math.Round(plan.Monto * exoneracion.porcentaje_de_solicitud / 100);
                 }
                 exoneracion.Estado = Estado.Exoneracion_Aprobada_Finalizada;
             }

@@ -68,14 +68,24 @@ namespace Application.SGPersonas.Create
 
 namespace Application.SGPersonas.Edit
 {
-    public class Command : IRequest<Result<Unit>>, IHasEntity<SGPersona>
+    public class Command : IRequest<Result<Unit>>
     {
+        public string DPI { get; set; }
         public SGPersona SGPersona { get; set; }
-        public SGPersona Entity => SGPersona;
     }
 
-    public class Handler(DataContext context) : EditHandler<Command, SGPersona>(context)
+    // The route's DPI names the person edited, whatever id the body carries.
+    public class Handler(DataContext context) : IRequestHandler<Command, Result<Unit>>
     {
+        public async Task<Result<Unit>> Handle(Command request, CancellationToken ct)
+        {
+            var persona = await context.SGPersona.FirstOrDefaultAsync(p => p.DPI == request.DPI, ct);
+            if (persona == null) return null;
+            request.SGPersona.Id = persona.Id;
+            context.Entry(persona).CurrentValues.SetValues(request.SGPersona);
+            await context.SaveChangesAsync(ct);
+            return Result<Unit>.Success(Unit.Value);
+        }
     }
 }
 
