@@ -144,12 +144,11 @@ namespace API.Controllers
             string account;
             var editions = await _context.CATEdiciones.Where(x => x.CATCursosId == inscriptions.CodigoCursoId).Where(x => x.is_active == true).Include(x => x.CATCursos).ToListAsync();
             var user = _context.User.FirstOrDefault(x => x.Id == inscriptions.AppUserId);
-            var query = new CATConvenios();
+            CATConvenios convenio = null;
             bool ApplyToInscription = false;
             int userId = 0;
 
-            SetOperaciones e = new SetOperaciones(_context, _userAccessor);
-            var has_asigned_this_course = new CATInscripciones();
+            CATInscripciones has_asigned_this_course = null;
 
             ToolBoxHelper helper = new ToolBoxHelper();
             int delegacion = await _context.SGPersona.Where(w => w.AppUserId == inscriptions.AppUserId).Select(s => s.CATDelegacionId).FirstOrDefaultAsync();
@@ -239,36 +238,35 @@ namespace API.Controllers
                 return Content("La edicion a la cual esta realizando la solicitud no cuenta con la configuracion para inscripcion");
             }
 
-            query = _context.CATConvenios
+            convenio = _context.CATConvenios
                 .Where(x => x.CATEdicionesId == editions[0].Id && x.CodigoInstitucional == inscriptions.CodigoInstitucional)
                 .Include(x => x.SGTEntidad)
                 .SingleOrDefault();
 
             var EntityName = string.Empty;
             var CodeInstitution = string.Empty;
-            double recalculo_monto = 0;
-            double descuento = 0;
+            double monto_descuento = 0;
+            double monto_con_descuento = 0;
             double monto_a_pagar = 0;
-            if (query != null)
+            if (convenio != null)
             {
-                if (query.EstadoConvenio != Application.Enum.EstadoConvenio.Aprobacion)
+                if (convenio.EstadoConvenio != Application.Enum.EstadoConvenio.Aprobacion)
                 {
                     return Content("El convenio aún se encuentra en fase de análisis, aún no puede realizar su inscripción.");
                 }
 
-                var con_entidad = await _context.CATInscripciones.Where(w => w.CodigoInstitucional == inscriptions.CodigoInstitucional).Select(s => s.AppUserId).CountAsync();
-                var cantidad_con_entidad = con_entidad;
+                var cantidad_con_entidad = await _context.CATInscripciones.Where(w => w.CodigoInstitucional == inscriptions.CodigoInstitucional).Select(s => s.AppUserId).CountAsync();
 
-                if (cantidad_con_entidad > 0 && query.Participantes <= cantidad_con_entidad)
+                if (cantidad_con_entidad > 0 && convenio.Participantes <= cantidad_con_entidad)
                 {
                     return Content("Se ha llegado al límite de participantes permitidos para este convenio");
                 }
 
-                recalculo_monto = (double)query.Monto * (query.Descuento / 100);
-                descuento = (double)query.Monto - recalculo_monto;
-                monto_a_pagar = descuento / query.Participantes;
-                EntityName = query.SGTEntidad.Entidad;
-                CodeInstitution = query.CodigoInstitucional;
+                monto_descuento = (double)convenio.Monto * (convenio.Descuento / 100);
+                monto_con_descuento = (double)convenio.Monto - monto_descuento;
+                monto_a_pagar = monto_con_descuento / convenio.Participantes;
+                EntityName = convenio.SGTEntidad.Entidad;
+                CodeInstitution = convenio.CodigoInstitucional;
             }
             else if (!string.IsNullOrEmpty(inscriptions.CodigoInstitucional))
             {
@@ -292,8 +290,7 @@ namespace API.Controllers
                         };
 
                         _context.CATInscripciones.Add(newInscription);
-                        var new_cupo = Convert.ToInt32(editions[0].CupoActual) + 1;
-                        editions[0].CupoActual = new_cupo;
+                        editions[0].CupoActual = editions[0].CupoActual + 1;
                         await _context.SaveChangesAsync();
                     }
                     else
@@ -373,7 +370,7 @@ namespace API.Controllers
 
                 }
 
-                Decimal saldo = query != null && !string.IsNullOrEmpty(inscriptions.CodigoInstitucional) ? (decimal)monto_a_pagar : cantidad;
+                Decimal saldo = convenio != null && !string.IsNullOrEmpty(inscriptions.CodigoInstitucional) ? (decimal)monto_a_pagar : cantidad;
 
                 var add_account = new CCTCuenta
                 {
@@ -397,22 +394,22 @@ namespace API.Controllers
                 {
                     //metodo creacion de cargo
                     SetOperaciones setOperaciones = new SetOperaciones(_context, _userAccessor);
-                    if (query != null)
+                    if (convenio != null)
                     {
-                        if (query.PagoExoneracion == Application.Enum.PagoExoneracion.Si)
+                        if (convenio.PagoExoneracion == Application.Enum.PagoExoneracion.Si)
                         {
-                            setOperaciones.CreateMovement(inscriptions.AppUserId, add_account.Cuenta, Application.Enum.TipoTransaccion.Cargo, (decimal)monto_a_pagar, Convert.ToString(course.CodigoCurso), 0, Application.Enum.TipoDocumento.ElConvenido);
+                            setOperaciones.CreateMovement(inscriptions.AppUserId, add_account.Cuenta, Application.Enum.TipoTransaccion.Cargo, (decimal)monto_a_pagar, course.CodigoCurso, 0, Application.Enum.TipoDocumento.ElConvenido);
                         }
                         else
                         {
-                            setOperaciones.CreateMovement(inscriptions.AppUserId, add_account.Cuenta, Application.Enum.TipoTransaccion.Cargo, (decimal)monto_a_pagar, Convert.ToString(course.CodigoCurso), 0, Application.Enum.TipoDocumento.ElConvenido);
-                            setOperaciones.CreateMovement(inscriptions.AppUserId, add_account.Cuenta, Application.Enum.TipoTransaccion.Pago, (decimal)monto_a_pagar, Convert.ToString(course.CodigoCurso), 0, Application.Enum.TipoDocumento.ElConvenido);
+                            setOperaciones.CreateMovement(inscriptions.AppUserId, add_account.Cuenta, Application.Enum.TipoTransaccion.Cargo, (decimal)monto_a_pagar, course.CodigoCurso, 0, Application.Enum.TipoDocumento.ElConvenido);
+                            setOperaciones.CreateMovement(inscriptions.AppUserId, add_account.Cuenta, Application.Enum.TipoTransaccion.Pago, (decimal)monto_a_pagar, course.CodigoCurso, 0, Application.Enum.TipoDocumento.ElConvenido);
                             add_account.SaldoActual = 0;
                         }
                     }
                     else
                     {
-                        setOperaciones.CreateMovement(inscriptions.AppUserId, add_account.Cuenta, Application.Enum.TipoTransaccion.Cargo, saldo, Convert.ToString(course.CodigoCurso), 0, Application.Enum.TipoDocumento.FichaDeCobro);
+                        setOperaciones.CreateMovement(inscriptions.AppUserId, add_account.Cuenta, Application.Enum.TipoTransaccion.Cargo, saldo, course.CodigoCurso, 0, Application.Enum.TipoDocumento.FichaDeCobro);
                     }
 
                 }
@@ -435,8 +432,7 @@ namespace API.Controllers
                     MedioDeteccion = inscriptions.MedioDeteccion
                 };
 
-                var new_cupo_normal = Convert.ToInt32(editions[0].CupoActual) + 1;
-                editions[0].CupoActual = new_cupo_normal;
+                editions[0].CupoActual = editions[0].CupoActual + 1;
                 _context.CATInscripciones.Add(newIncription);
                 await _context.SaveChangesAsync();
 
@@ -445,11 +441,10 @@ namespace API.Controllers
                 string templatePath = System.IO.Path.Combine(_env.ContentRootPath + "/Mailing/newCourse.htm");
                 try
                 {
-                    ToolBoxHelper getId = helper;
 
                     string output = await _moodle.searchUserByDpi(persona.DPI);
 
-                    userId = getId.getIdUser(output);
+                    userId = helper.getIdUser(output);
 
                     if (userId > 0)
                     {
@@ -474,7 +469,7 @@ namespace API.Controllers
                                 {
                                     await _moodle.UpdateUserCustomField(userId.ToString(), "codigocert", "cc");
                                 }
-                                else if (query != null && !query.Certificacion)
+                                else if (convenio != null && !convenio.Certificacion)
                                 {
                                     await _moodle.UpdateUserCustomField(userId.ToString(), "codigocert", "sc");
                                 }
@@ -496,18 +491,17 @@ namespace API.Controllers
                     {
                         await _moodle.CreateMoodleUser(persona, password);
                         await Task.Delay(2500);
-                        ToolBoxHelper getIdNewUser = helper;
 
                         string new_output = await _moodle.searchUserByDpi(persona.DPI);
 
-                        userId = getIdNewUser.getIdUser(new_output);
+                        userId = helper.getIdUser(new_output);
                         if (userId > 0)
                         {
                             bool enrolled = false;
-                            int maxAttempts = 0;
-                            int attempts = 3;
+                            int attempts = 0;
+                            int maxAttempts = 3;
 
-                            while (!enrolled && maxAttempts < attempts)
+                            while (!enrolled && attempts < maxAttempts)
                             {
                                 try
                                 {
@@ -523,7 +517,7 @@ namespace API.Controllers
                                     {
                                         await _moodle.UpdateUserCustomField(userId.ToString(), "codigocert", "cc");
                                     }
-                                    else if (query != null && !query.Certificacion)
+                                    else if (convenio != null && !convenio.Certificacion)
                                     {
                                         await _moodle.UpdateUserCustomField(userId.ToString(), "codigocert", "sc");
                                     }
@@ -531,8 +525,8 @@ namespace API.Controllers
                                 }
                                 catch (Exception error)
                                 {
-                                    maxAttempts++;
-                                    if (maxAttempts < attempts)
+                                    attempts++;
+                                    if (attempts < maxAttempts)
                                         await Task.Delay(2500);
                                     else
                                         throw new Exception("La matriculación falló tras el máximo de intentos", error);
