@@ -178,9 +178,7 @@ namespace API.Controllers
 				#endregion
 
 				var textfile = System.IO.File.ReadAllText(Path.Combine(_env.ContentRootPath + "/Mailing/" , "welcomeUser.htm"));
-				var Message = String.Empty;
-
-				Message = textfile.Replace("[NAME]", registerDto.DisplayName);
+				var Message = textfile.Replace("[NAME]", registerDto.DisplayName);
 				#region Email Send
 				await _mailService.SendEmailAsync(user.Email, "Bienvenida", Message);
 				#endregion
@@ -312,12 +310,11 @@ namespace API.Controllers
 
 			int Saltar = (paginacion.PaginaActual - 1) * paginacion.TamañoPagina;
 
-			var List2 = list.Skip(Saltar).Take(paginacion.TamañoPagina);
+			var Pagina = list.Skip(Saltar).Take(paginacion.TamañoPagina);
 
 			// Return the JSON result
 
-			PagedList<dynamic> result = new PagedList<dynamic>();
-			result = PagedList<dynamic>.getList(List2, list, Page, Records);
+			PagedList<dynamic> result = PagedList<dynamic>.getList(Pagina, list, Page, Records);
 
 			return Ok(result);
 		}
@@ -475,12 +472,11 @@ namespace API.Controllers
 
 			int Saltar = (paginacion.PaginaActual - 1) * paginacion.TamañoPagina;
 
-			var List2 = list.Skip(Saltar).Take(paginacion.TamañoPagina);
+			var Pagina = list.Skip(Saltar).Take(paginacion.TamañoPagina);
 
 			// Return the JSON result
 
-			PagedList<dynamic> result = new PagedList<dynamic>();
-			result = PagedList<dynamic>.getList(List2, list, userSearchDto.Page, userSearchDto.Records);
+			PagedList<dynamic> result = PagedList<dynamic>.getList(Pagina, list, userSearchDto.Page, userSearchDto.Records);
 
 			return Ok(result);
 		}
@@ -524,7 +520,7 @@ namespace API.Controllers
 					List<Domain.Foto> fotosUser = await _context.Fotos.Where(f => f.AppUserId == User.Id).ToListAsync();
 
 					if (fotosUser.Any()){
-						string fisicalPath = new string(Path.Combine(_phisicalPath, "AppUserImages", User.Id.ToString()));
+						string fisicalPath = Path.Combine(_phisicalPath, "AppUserImages", User.Id);
 
 						foreach (var foto in fotosUser)
 						{
@@ -584,12 +580,12 @@ namespace API.Controllers
 								  _CCT = _context.CCTMovimiento.Where(a => a.CCTMovimientoId == u.CCTMovimientoId).ToList()
 							  }).ToListAsync();
 
-			var RpPerfilURLFotoIsMain = new
+			var RpPerfil = new
 			{
 				courses = list.ToList()
 			};
 
-			return Ok(RpPerfilURLFotoIsMain);
+			return Ok(RpPerfil);
 		}
 		#endregion
 

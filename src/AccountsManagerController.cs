@@ -31,8 +31,8 @@ namespace API.Controllers
         [HttpPost("forgot-user")] 
         public async Task<IActionResult> ForgotUser(ForgotUser.Command Command)
         {
-            var ResultElmail=  await Mediator.Send(Command);
-            return HandleResponse(ResultElmail);
+            var ResultEmail=  await Mediator.Send(Command);
+            return HandleResponse(ResultEmail);
         }
 
         [HttpGet("GetEntityByUser/{Usuario}")]

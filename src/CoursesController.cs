@@ -134,7 +134,7 @@ namespace API.Controllers
                         CATCatedraticos catedratico =
                             _context.CATCatedraticos.Where(z => z.CATEdicionesId == y.Id)
                                     .FirstOrDefault();
-                        y.Catedratico = catedratico?.SGPersonaId ?? null;
+                        y.Catedratico = catedratico?.SGPersonaId;
                     });
                 }
             });

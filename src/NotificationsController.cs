@@ -37,10 +37,7 @@ namespace API.Controllers
 
             string HTMLcontent = System.IO.File.ReadAllText(pathe);
 
-            string MessageBody = string.Empty;
-
-            
-            MessageBody = HTMLcontent.Replace("[MESSAGE]", model.Message == null ? "" : WebUtility.HtmlEncode(model.Message));
+            string MessageBody = HTMLcontent.Replace("[MESSAGE]", model.Message == null ? "" : WebUtility.HtmlEncode(model.Message));
 
             await _mailService.SendEmailAsync(model.To, model.Subject, MessageBody);
 

@@ -45,15 +45,15 @@ namespace API.Controllers
         [HttpPost]
         public async Task<IActionResult> CreateSGPersona(SGPersona sgpersona)
         {  
-            Result<Unit> rol = await Mediator.Send(new Application.SGPersonas.Create.Command {SGPersona = sgpersona});
-            return HandleResult<Unit>(rol);
+            Result<Unit> result = await Mediator.Send(new Application.SGPersonas.Create.Command {SGPersona = sgpersona});
+            return HandleResult<Unit>(result);
         }
 
         [HttpPut("{DPI}")]
         public async Task<IActionResult> EditSGPersona(string dpi, SGPersona sgpersona)
         {
-            Result<Unit> rol = await Mediator.Send(new Application.SGPersonas.Edit.Command{DPI = dpi, SGPersona = sgpersona});
-            return HandleResult<Unit>(rol);
+            Result<Unit> result = await Mediator.Send(new Application.SGPersonas.Edit.Command{DPI = dpi, SGPersona = sgpersona});
+            return HandleResult<Unit>(result);
         }
 
         [HttpDelete("{UserID}")]
