@@ -339,7 +339,7 @@ namespace API.Controllers
 
                     Domain.CCTPlanCuotas? plan_de_cuotas = _context.CCTPlanCuotas
                         .Where(x => x.CATEdiciones.CATCursosId == inscriptions.CodigoCursoId)
-                        .Where(x => x.CodigoTipoTransaccion == 1)
+                        .Where(x => x.CodigoTipoTransaccion == (int)Application.Enum.TipoTransaccion.Cargo)
                         .Where(x => x.CATEdiciones.Year == now.Year)
                         .FirstOrDefault();
 
@@ -357,7 +357,7 @@ namespace API.Controllers
                 {
                     Domain.CCTPlanCuotas? plan_de_cuotas = _context.CCTPlanCuotas
                         .Where(x => x.CATEdiciones.CATCursosId == inscriptions.CodigoCursoId)
-                        .Where(x => x.CodigoTipoTransaccion == 1)
+                        .Where(x => x.CodigoTipoTransaccion == (int)Application.Enum.TipoTransaccion.Cargo)
                         .Where(x => x.CATEdiciones.Year == now.Year)
                         .FirstOrDefault();
 

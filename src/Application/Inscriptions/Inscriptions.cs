@@ -137,7 +137,7 @@ namespace Application.Inscriptions
         // Answers an error or null; the caller saves.
         public async Task<string> OpenAccount(string appUserId, CATEdiciones edicion, CATConvenios convenio)
         {
-            var plan = await context.CCTPlanCuotas.FirstOrDefaultAsync(x => x.CATEdicionesId == edicion.Id && x.CodigoTipoTransaccion == 1);
+            var plan = await context.CCTPlanCuotas.FirstOrDefaultAsync(x => x.CATEdicionesId == edicion.Id && x.CodigoTipoTransaccion == (int)TipoTransaccion.Cargo);
             if (plan == null) return "La edicion a la cual se quiere inscribir no cuenta con cuotas de inscripcion ";
             decimal saldo = plan.Monto;
             var exoneracion = await context.CCTExoneraciones.FirstOrDefaultAsync(x => x.UserAlumnoId == appUserId && x.CATEdiciones.CATCursosId == edicion.CATCursosId && x.Estado == Estado.Exoneracion_Aprobada);
