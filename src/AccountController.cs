@@ -31,7 +31,7 @@ namespace API.Controllers
 	{
 		#region Variables
 		private readonly UserManager<AppUser> _userManager;
-        private readonly SignInManager<AppUser> _singInManager;
+        private readonly SignInManager<AppUser> _signInManager;
         private readonly TokenService _tokenService;
         private readonly DataContext _context;
 		private readonly IMailService _mailService;
@@ -43,7 +43,7 @@ namespace API.Controllers
 		#region Constructor
 		public AccountController(
 			UserManager<AppUser> userManager, 
-			SignInManager<AppUser> singInManager, 
+			SignInManager<AppUser> signInManager, 
 			TokenService tokenService,
 			DataContext context,
 			IMailService mailService,
@@ -53,7 +53,7 @@ namespace API.Controllers
         {
 			_tokenService = tokenService;
 			_userManager = userManager;
-			_singInManager = singInManager;
+			_signInManager = signInManager;
 			_context = context;
 			_mailService = mailService;
 			_env = env;
@@ -133,7 +133,7 @@ namespace API.Controllers
 			#endregion
 
 			#region Login
-			var result = await _singInManager.CheckPasswordSignInAsync(user, loginDto.Password, false);
+			var result = await _signInManager.CheckPasswordSignInAsync(user, loginDto.Password, false);
 			if (result.Succeeded)
 			{
 				return await CreateUserObject(user, permissionList);
